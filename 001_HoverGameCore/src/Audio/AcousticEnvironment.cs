@@ -1,0 +1,42 @@
+/*
+ * Defines value types for regional ambient sound: a tone kind, a positioned looping cue with a
+ * radius, and a resolved environment that pairs a kind with amounts described as [0, 1] plus a
+ * wall distance. These structs store values without clamping. Record equality compares every
+ * field.
+ */
+using System.Collections.Immutable;
+using System.Numerics;
+
+namespace HoverGame.Core.Audio;
+
+// ─────────────────────────────────────────────────────────────────────────────
+// Per-region acoustic tones: a canyon bed, a crowd hum, a wormhole whoosh and a
+// starport hum, modelled as spatialized environmental tones.
+// ─────────────────────────────────────────────────────────────────────────────
+
+/// <summary>An acoustic-region tone. None == open field (no tone).</summary>
+public enum AcousticKind : byte
+{
+    /// <summary>
+    /// Zero is the enum's default, so an unset AcousticKind or a default AudioEnvironment reads as
+    /// open field with no tone.
+    /// </summary>
+    None = 0,
+    /// <summary>A canyon/gorge layer — heaviest where the rider's wall distance is tight.</summary>
+    CanyonBed = 1,
+    /// <summary>An urban-crowding layer — heaviest on busier, less-ordered sectors.</summary>
+    CrowdHum = 2,
+    /// <summary>A wormhole-passage whoosh — the inter-world hop.</summary>
+    Wormhole = 3,
+    /// <summary>A starport/laydown hum — the racer rests or laps at a starport.</summary>
+    StarportHum = 4,
+}
+
+/// <summary>A positioned ambient loop — a cue id placed in the world with a
+/// radius (a canyon wall, a scatter of buildings, a wormhole gate, a starport pad).</summary>
+public readonly record struct AmbientLoop(string CueId, Vector3 Position, float Radius);
+
+/// <summary>One resolved acoustic environment — kind + [0, 1] amount, a [0, 1]
+/// flange amount and the wall distance in metres.</summary>
+public readonly record struct AudioEnvironment(
+    AcousticKind Kind, float Amount01, float Flange01, float WallDistance);

@@ -1,0 +1,3 @@
+namespace HoverGame.Core.Content;
+
+public enum CraftStyle { PodBehind, PodBetween, LiftFan, Unibody }

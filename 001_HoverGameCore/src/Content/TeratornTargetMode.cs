@@ -1,0 +1,3 @@
+namespace HoverGame.Core.Content;
+
+public enum TeratornTargetMode { Waypoints, Craft, Player }

@@ -1,0 +1,3 @@
+namespace HoverGame.Core.Discovery;
+
+public enum PublishResult { Created, Updated, Forbidden, BadRequest }

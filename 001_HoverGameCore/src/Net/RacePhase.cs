@@ -1,0 +1,3 @@
+namespace HoverGame.Core.Net;
+
+public enum RacePhase : byte { Lobby, Countdown, Racing, Results }

@@ -1,0 +1,3 @@
+namespace HoverGame.Core.Progression;
+
+public enum UnlockState { Unlocked, Purchasable, Locked }

@@ -1,0 +1,7 @@
+using System.Numerics;
+
+namespace HoverGame.Core.Settings;
+
+public enum RaceMode { Standard, TimeTrial, Expedition }
+
+public enum RaceGhostRival { WorldRecord, SecondPlace, ThirdPlace, PersonalBest }

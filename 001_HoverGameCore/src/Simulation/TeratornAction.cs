@@ -1,0 +1,11 @@
+namespace HoverGame.Core.Simulation;
+
+public enum TeratornAction
+{
+    None,
+    Circling,
+    ShadowSweep,
+    Screech,
+    Swoop,
+    TalonGrab,
+}

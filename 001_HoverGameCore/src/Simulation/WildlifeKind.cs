@@ -1,0 +1,3 @@
+namespace HoverGame.Core.Simulation;
+
+public enum WildlifeKind { Flock, Herd }
