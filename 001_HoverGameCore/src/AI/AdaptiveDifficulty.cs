@@ -8,7 +8,7 @@ namespace HoverGame.Core.AI;
 /// resets the streak.
 ///
 /// The same easy-win streak also surfaces a SpeedClass suggestion, one step
-/// up from the current class — Delta is the ceiling.
+/// up from the current class — Expert is the ceiling.
 /// </summary>
 public static class AdaptiveDifficulty
 {
@@ -67,10 +67,10 @@ public static class AdaptiveDifficulty
     /// SpeedClass one step up from <paramref name="current"/> once
     /// <paramref name="streak"/> reaches <see cref="SuggestStreak"/>, or
     /// <c>null</c> if the streak hasn't qualified yet or <paramref name="current"/>
-    /// is already Delta (the ceiling — nothing higher to suggest).
+    /// is already Expert (the ceiling — nothing higher to suggest).
     /// </summary>
     public static HoverGame.Core.Content.SpeedClass? SuggestSpeedClass(int streak, HoverGame.Core.Content.SpeedClass current)
-        => streak >= SuggestStreak && current < HoverGame.Core.Content.SpeedClass.Delta
+        => streak >= SuggestStreak && current < HoverGame.Core.Content.SpeedClass.Expert
             ? (HoverGame.Core.Content.SpeedClass)((int)current + 1)
             : null;
 

@@ -17,7 +17,7 @@ public sealed class FollowerDriver : IDriver
 
     public FollowerDriver(TrackData track, int leaderId, DriverProfile? profile = null, float craftRadius = 1.8f)
     {
-        _line = new WaypointDriver(track, profile, loop: true, craftRadius);
+        _line = new WaypointDriver(track, profile, craftRadius: craftRadius);
         _leaderId = leaderId;
     }
 

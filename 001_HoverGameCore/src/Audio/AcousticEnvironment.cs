@@ -14,24 +14,6 @@ namespace HoverGame.Core.Audio;
 // starport hum, modelled as spatialized environmental tones.
 // ─────────────────────────────────────────────────────────────────────────────
 
-/// <summary>An acoustic-region tone. None == open field (no tone).</summary>
-public enum AcousticKind : byte
-{
-    /// <summary>
-    /// Zero is the enum's default, so an unset AcousticKind or a default AudioEnvironment reads as
-    /// open field with no tone.
-    /// </summary>
-    None = 0,
-    /// <summary>A canyon/gorge layer — heaviest where the rider's wall distance is tight.</summary>
-    CanyonBed = 1,
-    /// <summary>An urban-crowding layer — heaviest on busier, less-ordered sectors.</summary>
-    CrowdHum = 2,
-    /// <summary>A wormhole-passage whoosh — the inter-world hop.</summary>
-    Wormhole = 3,
-    /// <summary>A starport/laydown hum — the racer rests or laps at a starport.</summary>
-    StarportHum = 4,
-}
-
 /// <summary>A positioned ambient loop — a cue id placed in the world with a
 /// radius (a canyon wall, a scatter of buildings, a wormhole gate, a starport pad).</summary>
 public readonly record struct AmbientLoop(string CueId, Vector3 Position, float Radius);

@@ -16,7 +16,7 @@ public static class Artifacts
         new Artifact(
             Id:          "bonefield-resonator",
             Name:        "Bonefield Resonator",
-            Description: "A fossil-bound resonance core from the drowned bone-cutting — " +
+            Blurb:       "A fossil-bound resonance core from the drowned bone-cutting — " +
                          "the first hint that the ancients flew.")
     };
 

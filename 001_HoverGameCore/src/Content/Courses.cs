@@ -112,7 +112,7 @@ public readonly record struct VisualKit(
         Weapon = HasWeapon ? new WeaponEffect(1, 1, 0, 1, 0) : null,
         Projectile = HasProjectile
             ? new ProjectileEffect(1, 1, 1, 0, 1, 0,
-                Homing: ProjectileHoming ? 1f : 0f,
+                TurnRate: ProjectileHoming ? 1f : 0f,
                 BlastRadius: ProjectileBlast ? 1f : 0f)
             : null,
         Shield = HasShield ? new ShieldEffect(1, 0, 0) : null,

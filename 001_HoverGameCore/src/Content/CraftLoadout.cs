@@ -2,7 +2,7 @@
  * Holds the player's assembled craft as one immutable value: weapon, ammunition, shield,
  * distraction and perk slots, performance and survival multipliers, and cosmetic ids, finishes and
  * 0xRRGGBB colours. Every property is init-only and has a default that means "nothing fitted" or
- * "default look": None for effect slots, Identity for tuning, an empty string for ids and
+ * "default look": null for effect slots, Identity for tuning, an empty string for ids and
  * finishes, and 0 for colours. Because it is a record, equality compares every property by value,
  * so two loadouts with the same choices compare equal. Variants are built with object initializers
  * or `with` expressions rather than by mutation.
@@ -25,26 +25,26 @@ namespace HoverGame.Core.Content;
 /// </summary>
 public sealed record CraftLoadout
 {
-    /// <summary>Heavy cap gun slot; None = none fitted.</summary>
-    public WeaponEffect Weapon { get; init; } = WeaponEffect.None;
+    /// <summary>Heavy cap gun slot; null = none fitted.</summary>
+    public WeaponEffect? Weapon { get; init; }
 
-    /// <summary>Shield slot; None = none fitted.</summary>
-    public ShieldEffect Shield { get; init; } = ShieldEffect.None;
+    /// <summary>Shield slot; null = none fitted.</summary>
+    public ShieldEffect? Shield { get; init; }
 
-    /// <summary>Distraction slot (field-loadout style gadget); None = none fitted.</summary>
-    public DistractionEffect Distraction { get; init; } = DistractionEffect.None;
+    /// <summary>Distraction slot (field-loadout style gadget); null = none fitted.</summary>
+    public DistractionEffect? Distraction { get; init; }
 
-    /// <summary>Heavy gun ammo projectile; None = default (fresh gun stock); else kind/count.</summary>
-    public ProjectileEffect Projectile { get; init; } = ProjectileEffect.None;
+    /// <summary>Heavy gun ammo projectile; null = default (fresh gun stock); else kind/count.</summary>
+    public ProjectileEffect? Projectile { get; init; }
 
-    /// <summary>Light gun slot; None = none fitted.</summary>
-    public WeaponEffect Weapon2 { get; init; } = WeaponEffect.None;
+    /// <summary>Light gun slot; null = none fitted.</summary>
+    public WeaponEffect? Weapon2 { get; init; }
 
-    /// <summary>Light gun ammo projectile; None = default.</summary>
-    public ProjectileEffect Projectile2 { get; init; } = ProjectileEffect.None;
+    /// <summary>Light gun ammo projectile; null = default.</summary>
+    public ProjectileEffect? Projectile2 { get; init; }
 
-    /// <summary>Passive perk slot; None = none fitted.</summary>
-    public PerkEffect Perk { get; init; } = PerkEffect.None;
+    /// <summary>Passive perk slot; null = none fitted.</summary>
+    public PerkEffect? Perk { get; init; }
 
     /// <summary>Pure surface tuning (<see cref="PerfMods"/>) initial-state multipliers for the
     /// crafted hull; identity = unchanged. Resolved by <see cref="CraftModelCatalog.Resolve"/>.</summary>

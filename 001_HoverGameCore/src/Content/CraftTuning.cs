@@ -8,7 +8,6 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using HoverGame.Core.Combat;
 using HoverGame.Core.Simulation;
 
 namespace HoverGame.Core.Content;

@@ -8,8 +8,6 @@
 namespace HoverGame.Core.Content;
 
 using System.Numerics;
-using HoverGame.Core.Control;
-using HoverGame.Core.Hover;
 
 // Survival data types (REQ-077/REQ-078).
 public sealed record SurvivalData

@@ -1,3 +1,3 @@
 namespace HoverGame.Core.Content;
 
-public enum TeratornTargetMode { Waypoints, Craft, Player }
+public enum TeratornTargetMode { Waypoints, Craft, Player, Ward }

@@ -10,30 +10,6 @@ using System.Numerics;
 
 namespace HoverGame.Core.Content;
 
-/// <summary>Hazard species (spec §7.3 / §7.4).</summary>
-public enum TrackHazardType : byte
-{
-    Spin = 0,
-    Piston = 1,
-    Vent = 2,
-    Crush = 3,
-    Ice = 4,
-    Magnet = 5,
-    Spike = 6,
-    Elevator = 7,
-    LaserEye = 8,
-    BoulderRoll = 9,
-    WindGust = 10,
-    LavaGeyser = 11,
-    FanPair = 12,
-    SlaloomGate = 13,
-    MovingPlatform = 14,
-    WaterRise = 15
-}
-
-/// <summary>How desired heading is derived for a spin or turbine (spec §7.3).</summary>
-public enum HeadingDir : byte { Inward, Outward, Custom }
-
 /// <summary>
 /// A hazard as the track data declares it. Every per-type field lives here so one pool entry
 /// describes the whole hazard.

@@ -223,12 +223,12 @@ public sealed class GameClient
     {
         var zones = EffectiveZones();
         int n = 0;
-        foreach (var z in zones) if (z.Kind == HazardKind.Deterrent && z.Alive) n++;
+        foreach (var z in zones) if (z.Kind == HazardKind.TeratornDeterrent && z.Alive) n++;
         if (n == 0) return Array.Empty<DeterrentZone>();
         var arr = new DeterrentZone[n];
         int i = 0;
         foreach (var z in zones)
-            if (z.Kind == HazardKind.Deterrent && z.Alive)
+            if (z.Kind == HazardKind.TeratornDeterrent && z.Alive)
                 arr[i++] = new DeterrentZone(z.Position, z.Radius);
         return arr;
     }

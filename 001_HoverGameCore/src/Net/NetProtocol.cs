@@ -518,7 +518,7 @@ namespace HoverGame.Core.Net
                 // server, which reads back as "no escort".
                 var escort = r.BaseStream.Position < r.BaseStream.Length
                     ? (EscortStatus)r.ReadByte()
-                    : EscortStatus.None;
+                    : EscortStatus.Ongoing;
                 // Trailing rock roster: old streams simply have nothing left to read.
                 var rockfalls = System.Array.Empty<FallingRock>();
                 var shots = System.Array.Empty<WeaponShot>();

@@ -101,12 +101,12 @@ public static class Challenges
         // outcomes until it reaches the target.
         new Challenge("week-triple-win", "Hat Trick",
             "Win 3 races this week.", 140,
-            (_, _) => false, target: 3, metric: (o, _) => o.FinishPlace == 1 ? 1 : 0),
+            (_, _) => false, Target: 3, Progress: (o, _) => o.FinishPlace == 1 ? 1 : 0),
         new Challenge("week-payday", "Payday", "Earn 400 race coins this week.", 120,
-            (_, _) => false, target: 400, metric: (o, _) => EconomyRules.CoinsFor(o)),
+            (_, _) => false, Target: 400, Progress: (o, _) => EconomyRules.CoinsFor(o)),
         new Challenge("week-clock-in", "Clock In",
             "Finish 5 races this week.", 90,
-            (_, _) => false, target: 5, metric: (o, _) => o.FinishPlace >= 1 ? 1 : 0),
+            (_, _) => false, Target: 5, Progress: (o, _) => o.FinishPlace >= 1 ? 1 : 0),
     };
 
     /// <summary>The once-a-day pool, drawn from the weekly pool with everything

@@ -22,7 +22,7 @@ public static class CraftUnlockRules
             return UnlockState.Locked;
         if (unlock.Cost <= 0)
             return UnlockState.Unlocked;
-        return profile.Coins >= unlock.Cost ? UnlockState.Purchasable : UnlockState.Unaffordable;
+        return profile.Coins >= unlock.Cost ? UnlockState.Purchasable : UnlockState.Visible;
     }
 
     public static bool IsOwned(CraftTuning craft, PlayerProfile profile) =>

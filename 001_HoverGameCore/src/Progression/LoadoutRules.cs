@@ -258,54 +258,55 @@ public static class LoadoutRules
     public static CraftLoadout Clamp(CraftLoadout loadout, CraftLoadout bounds,
         float[] kindStrengths = null, float[] perkMagnitudes = null)
     {
-        var clamped = new CraftLoadout();
         var perf = loadout.Perf;
         var bperf = bounds.Perf;
-        clamped.Perf = new PerfMods(Cap(perf.ThrustMul, bperf.ThrustMul), Cap(perf.MaxSpeedMul, bperf.MaxSpeedMul),
-            Cap(perf.SteerMul, bperf.SteerMul), Cap(perf.BoostMul, bperf.BoostMul));
         var surv = loadout.Survival;
         var bsurv = bounds.Survival;
-        clamped.Survival = new SurvivalMods(Cap(surv.FuelCapacityMul, bsurv.FuelCapacityMul),
-            Cap(surv.MaxIntegrityMul, bsurv.MaxIntegrityMul),
-            Math.Max(Finite(surv.DamageScale, 1f), bsurv.DamageScale)); // lower damage scale = stronger
-        clamped.Weapon = ClampWeapon(loadout.Weapon, bounds.Weapon);
-        clamped.Weapon2 = ClampWeapon(loadout.Weapon2, bounds.Weapon);
         var sb = bounds.Shield;
-        clamped.Shield = sb == null || loadout.Shield == null ? null : new ShieldEffect(
-            Math.Clamp(Finite(loadout.Shield.DamageScale, 1f), sb.DamageScale, 1f), // milder only, never harsher than stock
-            Math.Clamp(Finite(loadout.Shield.Capacity, 0f), 0f, sb.Capacity),
-            Math.Clamp(Finite(loadout.Shield.Recharge, 0f), 0f, sb.Recharge));
         var db = bounds.Distraction;
-        clamped.Distraction = db == null || loadout.Distraction == null ? null : new DistractionEffect(
-            Cap(loadout.Distraction.Radius, db.Radius), Cap(loadout.Distraction.Lifetime, db.Lifetime),
-            Cap(loadout.Distraction.SlowFactor,
-                kindStrengths != null && kindStrengths.Length == 4
-                    ? kindStrengths[(byte)CapKind(loadout.Distraction.Kind)]
-                    : db.SlowFactor),
-            Floor(loadout.Distraction.Cooldown, db.Cooldown), // lower cooldown = stronger
-            Cap(loadout.Distraction.SpawnOffset, db.SpawnOffset),
-            CapAmmo(loadout.Distraction.Ammo, db.Ammo), CapKind(loadout.Distraction.Kind));
-        clamped.Projectile = ClampProjectile(loadout.Projectile, bounds.Projectile);
-        clamped.Projectile2 = ClampProjectile(loadout.Projectile2, bounds.Projectile);
         var pb = bounds.Perk;
-        clamped.Perk = pb == null || loadout.Perk == null ? null : new PerkEffect(
-            Cap(loadout.Perk.Magnitude, perkMagnitudes != null && perkMagnitudes.Length == 5
-                ? perkMagnitudes[(byte)CapPerkKind(loadout.Perk.Kind)]
-                : pb.Magnitude),
-            Floor(loadout.Perk.Cooldown, pb.Cooldown),
-            CapAmmo(loadout.Perk.Ammo, pb.Ammo), CapPerkKind(loadout.Perk.Kind));
-        clamped.DecorationId = CapDecoration(loadout.DecorationId);
-        clamped.PaintId = CapDecoration(loadout.PaintId);
-        clamped.UnderglowId = CapDecoration(loadout.UnderglowId);
-        clamped.DecalId = CapDecoration(loadout.DecalId);
-        clamped.PaintColor = loadout.PaintColor; // opaque ARGB, clamped at wire/profile read time; no-op colouring
-        clamped.PaintFinish = CapDecoration(loadout.PaintFinish); // a finish rides VisualId like any other cosmetic part
-        clamped.SpeckleColor = loadout.SpeckleColor;
-        clamped.ChameleonColor2 = loadout.ChameleonColor2;
-        clamped.EnginePaintFinish = CapDecoration(loadout.EnginePaintFinish);
-        clamped.EnginePaintColor = loadout.EnginePaintColor;
-        clamped.Research = new VisualResearch(loadout.Research.Tier);
-        return clamped;
+        return new CraftLoadout
+        {
+            Perf = new PerfMods(Cap(perf.ThrustMul, bperf.ThrustMul), Cap(perf.MaxSpeedMul, bperf.MaxSpeedMul),
+                Cap(perf.SteerMul, bperf.SteerMul), Cap(perf.BoostMul, bperf.BoostMul)),
+            Survival = new SurvivalMods(Cap(surv.FuelCapacityMul, bsurv.FuelCapacityMul),
+                Cap(surv.MaxIntegrityMul, bsurv.MaxIntegrityMul),
+                Math.Max(Finite(surv.DamageScaleMul, 1f), bsurv.DamageScaleMul)), // lower damage scale = stronger
+            Weapon = ClampWeapon(loadout.Weapon, bounds.Weapon),
+            Weapon2 = ClampWeapon(loadout.Weapon2, bounds.Weapon),
+            Shield = sb == null || loadout.Shield == null ? null : new ShieldEffect(
+                Math.Clamp(Finite(loadout.Shield.DamageScale, 1f), sb.DamageScale, 1f), // milder only, never harsher than stock
+                Math.Clamp(Finite(loadout.Shield.Capacity, 0f), 0f, sb.Capacity),
+                Math.Clamp(Finite(loadout.Shield.Recharge, 0f), 0f, sb.Recharge)),
+            Distraction = db == null || loadout.Distraction == null ? null : new DistractionEffect(
+                Cap(loadout.Distraction.Radius, db.Radius), Cap(loadout.Distraction.Lifetime, db.Lifetime),
+                Cap(loadout.Distraction.SlowFactor,
+                    kindStrengths != null && kindStrengths.Length == 4
+                        ? kindStrengths[(byte)CapKind(loadout.Distraction.Kind)]
+                        : db.SlowFactor),
+                Floor(loadout.Distraction.Cooldown, db.Cooldown), // lower cooldown = stronger
+                Cap(loadout.Distraction.SpawnOffset, db.SpawnOffset),
+                CapAmmo(loadout.Distraction.Ammo, db.Ammo), CapKind(loadout.Distraction.Kind)),
+            Projectile = ClampProjectile(loadout.Projectile, bounds.Projectile),
+            Projectile2 = ClampProjectile(loadout.Projectile2, bounds.Projectile),
+            Perk = pb == null || loadout.Perk == null ? null : new PerkEffect(
+                Cap(loadout.Perk.Magnitude, perkMagnitudes != null && perkMagnitudes.Length == 5
+                    ? perkMagnitudes[(byte)CapPerkKind(loadout.Perk.Kind)]
+                    : pb.Magnitude),
+                Floor(loadout.Perk.Cooldown, pb.Cooldown),
+                CapAmmo(loadout.Perk.Ammo, pb.Ammo), CapPerkKind(loadout.Perk.Kind)),
+            DecorationId = CapDecoration(loadout.DecorationId),
+            PaintId = CapDecoration(loadout.PaintId),
+            UnderglowId = CapDecoration(loadout.UnderglowId),
+            DecalId = CapDecoration(loadout.DecalId),
+            PaintColor = loadout.PaintColor, // opaque ARGB, clamped at wire/profile read time; no-op colouring
+            PaintFinish = CapDecoration(loadout.PaintFinish), // a finish rides VisualId like any other cosmetic part
+            SpeckleColor = loadout.SpeckleColor,
+            ChameleonColor2 = loadout.ChameleonColor2,
+            EnginePaintFinish = CapDecoration(loadout.EnginePaintFinish),
+            EnginePaintColor = loadout.EnginePaintColor,
+            Research = new VisualResearch(loadout.Research.Tier),
+        };
     }
 
     static WeaponEffect ClampWeapon(WeaponEffect w, WeaponEffect bound)

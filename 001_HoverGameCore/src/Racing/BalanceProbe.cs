@@ -1,6 +1,5 @@
 using HoverGame.Core.AI;
 using HoverGame.Core.Content;
-using HoverGame.Core.Physics;
 using HoverGame.Core.Ports;
 using System;
 using System.Runtime;
@@ -30,7 +29,7 @@ public static class BalanceProbe
     {
         var (race, ai) = RaceFactory.CreateStandard(
             track, refCraft, world, refCount, new[] { refProfile }, craft, randomBoost: false, loadout: loadout);
-        var driver = new WaypointDriver(track, refProfile, looping: true);
+        var driver = new WaypointDriver(track, refProfile);
 
         int ticks = 0;
         while (!race.AllFinished && ticks < maxTicks)

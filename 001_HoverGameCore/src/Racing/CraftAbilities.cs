@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using HoverGame.Core.Content;
-using HoverGame.Core.Physics;
 using HoverGame.Core.Ports;
 using HoverGame.Core.Racing;
 using HoverGame.Core.Simulation;

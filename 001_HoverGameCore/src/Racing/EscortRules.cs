@@ -68,7 +68,7 @@ public static class EscortRules
     public static EscortStatus Evaluate(bool playerFinished, bool wardFinished, bool wardWrecked)
     {
         if (wardWrecked) return EscortStatus.Failed;
-        return playerFinished & wardFinished ? EscortStatus.Complete : EscortStatus.Active;
+        return playerFinished & wardFinished ? EscortStatus.Succeeded : EscortStatus.Ongoing;
     }
 
     /// <summary>v0.212 the escorted ward is dead once it has survival data and its integrity reached zero.</summary>

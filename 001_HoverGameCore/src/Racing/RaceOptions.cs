@@ -7,6 +7,4 @@ public enum WeatherChoice { Default, Clear, Overcast, Storm, Fog, Superstorm, Ra
 
 public enum TimeOfDay { Default, Dawn, Noon, Dusk, Night, Random }
 
-public enum RaceToggle { Default, On, Off }
-
 public enum TrackDirection { Forward, Reverse }

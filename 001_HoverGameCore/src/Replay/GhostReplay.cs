@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using HoverGame.Core.AI;
 using HoverGame.Core.Content;
-using HoverGame.Core.Physics;
 using HoverGame.Core.Ports;
 using HoverGame.Core.Racing;
 using HoverGame.Core.Simulation;

@@ -30,11 +30,11 @@ public enum VfxQuality
     High,
 }
 
-/// <summary>Touch control layout: a drag stick, or on-screen buttons.</summary>
+/// <summary>Touch control layout: a drag stick, or tank-style twin sliders.</summary>
 public enum TouchScheme
 {
     Stick,
-    Buttons,
+    Tank,
 }
 
 /// <summary>Colour-vision support palette. None keeps the original palette.</summary>
