@@ -1,0 +1,107 @@
+using System.Numerics;
+using HoverGame.Core.AI;
+using HoverGame.Core.Content;
+using HoverGame.Core.Racing;
+using HoverGame.Core.Simulation;
+
+namespace HoverGame.Tests;
+
+public class RaceTests
+{
+    private const float Dt = 1f / 60f;
+
+    /// <summary>A 240 m square loop, waypoints every 60 m, a gate mid-way along each side and the
+    /// lap line at the start; optional shortcut branch across the second side.</summary>
+    internal static TrackData Square(int laps = 2, bool branch = false)
+    {
+        var wps = new List<Vector3>();
+        Vector3[] corners = { new(0, 0, 0), new(0, 0, 240), new(240, 0, 240), new(240, 0, 0) };
+        for (int c = 0; c < 4; c++)
+            for (int k = 0; k < 4; k++)
+                wps.Add(Vector3.Lerp(corners[c], corners[(c + 1) % 4], k / 4f));
+        return new TrackData
+        {
+            Id = "square", Laps = laps, Width = 14f, Waypoints = wps,
+            Checkpoints = new[] { new Vector3(0, 0, 120), new Vector3(120, 0, 240), new Vector3(240, 0, 120), new Vector3(120, 0, 0), new Vector3(0, 0, 0) },
+            StartPosition = new Vector3(0, 1.5f, -20), StartYawDeg = 0,
+            Branches = branch
+                ? new[] { new BranchData { Id = "cut", Waypoints = new[] { new Vector3(0, 0, 180), new Vector3(60, 0, 150), new Vector3(120, 0, 150), new Vector3(180, 0, 180), new Vector3(240, 0, 180) }, BotShare = 1f } }
+                : Array.Empty<BranchData>(),
+        };
+    }
+
+    internal static RaceEntrant Entrant(int id, TrackData track, IDriver driver, bool player, Vector3 at)
+        => new(id, "e" + id, driver, new CraftTuning(), CraftState.AtRest(at, 0f),
+               new RaceState(track.Laps, track.Checkpoints.Count), player);
+
+    private static Race NewRace(TrackData track, params RaceEntrant[] entrants)
+        => new(track, new HeightFieldWorld(new HeightField(track.Terrain)), entrants);
+
+    [Fact]
+    public void BotsLapTheLoopAndAreRankedByProgress()
+    {
+        var track = Square();
+        var fast = Entrant(1, track, new WaypointDriver(track, DriverProfile.Ace), false, track.StartPosition);
+        var parked = Entrant(2, track, new HumanDriver(), true, track.StartPosition + new Vector3(6, 0, 0));
+        var race = NewRace(track, fast, parked);
+        for (int i = 0; i < 60 * 120 && !fast.Progress.Finished; i++) race.Step(Dt);
+
+        Assert.True(fast.Progress.Finished);
+        Assert.Equal(2, fast.Progress.Lap);
+        Assert.Equal(1, fast.Progress.FinishPlace);
+        Assert.Equal(new[] { 1, 2 }, race.Standings().Select(s => s.EntrantId));
+        Assert.Equal(1f, race.Progress01(fast));
+    }
+
+    /// <summary>Puts the craft just short of <paramref name="gate"/> moving through it along <paramref name="dir"/>, and steps.</summary>
+    private static void Cross(Race race, RaceEntrant e, Vector3 gate, Vector3 dir)
+    {
+        e.State = CraftState.AtRest(gate - dir * 0.5f + new Vector3(0, 1.5f, 0), MathF.Atan2(dir.X, dir.Z));
+        e.State.Velocity = dir * 60f;
+        race.Step(Dt);
+    }
+
+    [Fact]
+    public void GatesCountOnlyForwardAndInOrder()
+    {
+        var track = Square(laps: 1);
+        var e = Entrant(1, track, new HumanDriver(), true, track.StartPosition);
+        var race = NewRace(track, e);
+
+        Cross(race, e, track.Checkpoints[0], -Vector3.UnitZ);         // backwards through gate 0
+        Assert.Equal(-1, e.Progress.CurrentGate);
+        Cross(race, e, track.Checkpoints[1], Vector3.UnitX);          // gate 1 before gate 0
+        Assert.Equal(-1, e.Progress.CurrentGate);
+        Cross(race, e, track.Checkpoints[0], Vector3.UnitZ);
+        Assert.Equal(0, e.Progress.CurrentGate);
+        Cross(race, e, track.Checkpoints[1], Vector3.UnitX);
+        Cross(race, e, track.Checkpoints[2], -Vector3.UnitZ);
+        Cross(race, e, track.Checkpoints[3], -Vector3.UnitX);
+        Assert.False(e.Progress.Finished);
+        Cross(race, e, track.Checkpoints[4], Vector3.UnitZ);          // the lap line ends the one-lap race
+        Assert.True(e.Progress.Finished);
+    }
+
+    [Fact]
+    public void BranchRejoinsWithProgressComparableToTheMainLine()
+    {
+        var track = Square(branch: true);
+        var route = RouteGraph.Build(track);
+        Assert.Equal(5, route.MainGateCount);
+        Assert.Equal(8, route.NodeCount);                       // three interior branch gates
+        Assert.Contains(5, route.Successors(0));                // the fork leaves after gate 0 ...
+        Assert.Contains(2, route.Successors(7));                // ... and merges at gate 2, bypassing gate 1
+        Assert.Equal(2, route.AcceptedNormals(2).Count());      // the merge gate takes both approaches
+        for (int n = 5; n < 8; n++)
+            Assert.InRange(route.ContProgressAt(n), route.ContProgressAt(0), route.ContProgressAt(2));
+
+        var e = Entrant(1, track, new HumanDriver(), true, track.StartPosition);
+        var race = NewRace(track, e);
+        Cross(race, e, track.Checkpoints[0], Vector3.UnitZ);
+        foreach (var p in track.Branches[0].Waypoints.Skip(1).SkipLast(1))
+            Cross(race, e, p, Vector3.Normalize(new Vector3(1, 0, 0)));
+        Cross(race, e, track.Checkpoints[2], -Vector3.UnitZ);
+        Assert.Equal(2, e.Progress.CurrentGate);
+        Assert.Equal(3, e.Progress.CheckpointsPassed);
+    }
+}
