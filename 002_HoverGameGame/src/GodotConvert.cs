@@ -1,5 +1,7 @@
 using System.Numerics;
 using Godot;
+using Quaternion = System.Numerics.Quaternion;
+using Vector3 = System.Numerics.Vector3;
 
 namespace HoverGame.Game;
 

@@ -1,7 +1,6 @@
 using System;
 using Godot;
 using HoverGame.Core.Content;
-using HoverGame.Core.Save;
 using HoverGame.Core.Settings;
 using HoverGame.Game.Adapters;
 using HoverGame.Game.Ui;

@@ -21,8 +21,8 @@ public static class ServerBoot
         int players = 8;
         int bots = 0;
         string discovery = "", name = "";
-        var mode = RaceMode.GrandPrix;
-        var difficulty = FieldDifficulty.Standard;
+        var mode = RaceMode.Standard;
+        var difficulty = FieldDifficulty.Medium;
 
         for (int i = 0; i < args.Length; i++)
         {
@@ -47,5 +47,5 @@ public static class ServerBoot
     }
 
     public readonly record struct ServerArgs(int Port, string Track, int Players, int Bots, string Discovery, string Name,
-        RaceMode Mode = RaceMode.GrandPrix, FieldDifficulty Difficulty = FieldDifficulty.Standard);
+        RaceMode Mode = RaceMode.Standard, FieldDifficulty Difficulty = FieldDifficulty.Medium);
 }

@@ -7,7 +7,6 @@ using HoverGame.Core.Racing;
 using HoverGame.Core.Settings;
 using HoverGame.Core.Simulation;
 using HoverGame.Game.Visuals;
-using HoverGame.Game.Screens;
 
 namespace HoverGame.Game;
 

@@ -15,7 +15,6 @@ using Godot;
 using HoverGame.Core.Content;
 using HoverGame.Core.Discovery;
 using HoverGame.Core.Progression;
-using HoverGame.Game.Models;
 using HoverGame.Game.Net;
 
 namespace HoverGame.Game.Ui;

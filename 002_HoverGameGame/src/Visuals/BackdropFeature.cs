@@ -1,7 +1,6 @@
 using Godot;
 using System.Collections.Generic;
 using Content = HoverGame.Core.Content;
-using Game = HoverGame.Core.RaceGame;
 using Settings = HoverGame.Core.Settings;
 using Sim = HoverGame.Core.Simulation;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using HoverGame.Core.Content;
-using HoverGame.Game.Racing;
 
 namespace HoverGame.Game.Visuals;
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using Godot;
 using HoverGame.Core;
-using HoverGame.Core.Definitions;
-using HoverGame.Core.Gameplay;
 using HoverGame.Core.Settings;
 
 namespace HoverGame.Game.Visuals;
@@ -18,23 +16,15 @@ public partial class CraftVisual : Node3D
     internal readonly List<Node3D> Engines = new();
     internal readonly List<Vector3> EngineCentres = new();
 
-    private MakerAccent _accent = new(Colors.White, Colors.White);
     private readonly List<Plume> _trails = new();
     private readonly List<Node3D> _headlights = new();
-    private static readonly Shader FinishShader = ResourceLoader.Load<Shader>("res://shaders/paint_finish.gdshader");
-    private static readonly Shader CouplingShader = ResourceLoader.Load<Shader>("res://shaders/coupling.gdshader");
     private static readonly PartLibrary Parts = new();
     private float _shieldCharge = 1f;
     private float _shieldLastIntegrity = -1f;
     private static readonly Shader ShieldShader = ResourceLoader.Load<Shader>("res://shaders/shield.gdshader");
     private static readonly Color PhaseTint = new(0.55f, 0.85f, 1.7f, 1f);
 
-    private float BodyProfile(float z, ref CraftAaBuild a) => a.deck != null ? SampleProfile(a.deck, a.hull, z) : a.deckTop;
-
     private readonly record struct MakerAccent(Color Trim, Color? BinderGlow, Color? FlankStrips = null, bool Branded = false);
-
-    private readonly record struct Plume(CpuParticles3D Node, Color Tint, bool Hot, float VRestMin, float VRestMax, float VFastMin, float VFastMax);
-    private readonly record struct TrailSpec(Color Tint, int Amount, float Lifetime, float Spread, float VRestMin, float VRestMax, float VFastMin, float VFastMax, float ScaleMin, float ScaleMax, float GravityY, float QuadSize);
 
     // Live visual state, rebuilt in Setup
     private MotionProfile _motion = MotionProfile.For("");

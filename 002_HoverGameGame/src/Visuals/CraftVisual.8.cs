@@ -1,13 +1,10 @@
 using Godot;
 using Content = HoverGame.Core.Content;
-using Game = HoverGame.Core.RaceGame;
 
 namespace HoverGame.Game.Visuals;
 
 public partial class CraftVisual : Node3D
 {
-    private readonly partial record struct Binder;
-
     // How a socketed part is fastened to the body.
     private enum SocketHardware
     {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using HoverGame.Core;
 using HoverGame.Core.Content;
-using static HoverGame.Game.Util;
 
 namespace HoverGame.Game.Visuals;
 
