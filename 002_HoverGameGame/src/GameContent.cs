@@ -1,4 +1,5 @@
 using Godot;
+using FileAccess = Godot.FileAccess;
 using HoverGame.Core.Audio;
 using HoverGame.Core.Content;
 

@@ -117,11 +117,11 @@ public static class KitPerfBoot
         return (t, d);
     }
 
-    private static WeaponEffect Wpn() => new(EnergyDamage: 14f, RangeMetres: 35f, CooldownSeconds: 20f,
-        LockConeDeg: 3f, AssistCone: 6f, ScorePerPickup: -1);
+    private static WeaponEffect Wpn() => new(Range: 35f, ConeDegrees: 3f, Impulse: 0f,
+        Cooldown: 20f, Damage: -14f, Ammo: -1);
 
     private static ProjectileEffect Proj(float turn, float blast) => new(40f, 3f, 2f, 16f, 3f, 6f, turn, blast, -1);
 
-    private static DistractionEffect Distr() => new(RadiusMetres: 9f, CooldownSeconds: 6f, LifetimeSeconds: 2.5f,
-        DecoyOffsetMetres: 7f, AssistCone: 6f, ScorePerPickup: -1);
+    private static DistractionEffect Distr() => new(Radius: 9f, Lifetime: 2.5f, SlowFactor: 1f,
+        Cooldown: 6f, SpawnOffset: 7f, Ammo: -1);
 }

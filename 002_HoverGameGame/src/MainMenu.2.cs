@@ -159,8 +159,8 @@ public partial class MainMenu : Control
 
 	private static string GhostRivalName(RaceGhostRival r) => r switch
 	{
-		RaceGhostRival.Top2nd => "#2 on the board",
-		RaceGhostRival.Top3rd => "#3 on the board",
+		RaceGhostRival.SecondPlace => "#2 on the board",
+		RaceGhostRival.ThirdPlace => "#3 on the board",
 		RaceGhostRival.PersonalBest => "Personal best",
 		_ => "World record",
 	};
@@ -231,8 +231,8 @@ public partial class MainMenu : Control
 
 	private static string OppCraftName(OpponentCraft o) => o switch
 	{
-		OpponentCraft.Mine => "Same as mine",
-		OpponentCraft.Mixed => "Mixed",
+		OpponentCraft.SameAsPlayer => "Same as mine",
+		OpponentCraft.Random => "Mixed",
 		_ => "All default",
 	};
 
@@ -566,7 +566,7 @@ public partial class MainMenu : Control
 
 	private void CycleScheme(int dir)
 	{
-		var scheme = Session.Settings.TouchScheme == TouchScheme.DualStick ? TouchScheme.SingleStick : TouchScheme.DualStick;
+		var scheme = Session.Settings.TouchScheme == TouchScheme.Tank ? TouchScheme.Stick : TouchScheme.Tank;
 		Session.Settings = Session.Settings with { TouchScheme = scheme };
 		Session.SaveSettings();
 		RefreshSettings();
@@ -574,7 +574,7 @@ public partial class MainMenu : Control
 
 	private void CycleHandedness(int dir)
 	{
-		var h = Session.Settings.TouchHandedness == Handedness.Right ? Handedness.Left : Handedness.Right;
+		var h = Session.Settings.TouchHandedness == Handedness.RightHanded ? Handedness.LeftHanded : Handedness.RightHanded;
 		Session.Settings = Session.Settings with { TouchHandedness = h };
 		Session.SaveSettings();
 		RefreshSettings();
@@ -603,7 +603,7 @@ public partial class MainMenu : Control
 
 	private void ToggleVfx(int dir)
 	{
-		var vfx = Session.Settings.VfxQuality == VfxQuality.Full ? VfxQuality.Light : VfxQuality.Full;
+		var vfx = Session.Settings.VfxQuality == VfxQuality.High ? VfxQuality.Low : VfxQuality.High;
 		Session.Settings = Session.Settings with { VfxQuality = vfx };
 		Session.SaveSettings();
 		RefreshSettings();

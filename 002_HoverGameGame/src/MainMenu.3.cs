@@ -64,7 +64,7 @@ public partial class MainMenu : Control
         if (_handed == null) return; // buttons not built yet
         var s = Session.Settings;
         _scheme.Text = "Touch controls:  " + (s.TouchScheme == TouchScheme.Tank ? "Tank" : "Stick");
-        _handed.Text = "Stick side:  " + (s.TouchHandedness == Handedness.Left ? "Left" : "Right");
+        _handed.Text = "Stick side:  " + (s.TouchHandedness == Handedness.LeftHanded ? "Left" : "Right");
         _sensitivity.Text = $"Steer sensitivity:  {s.SteerSensitivity:0.00}";
         _deadzone.Text = $"Dead-zone:  {s.ThrottleDeadzone:0.00}";
         _haptics.Text = "Haptics:  " + (s.HapticsEnabled ? "On" : "Off");
@@ -398,14 +398,14 @@ public partial class MainMenu : Control
         {
             switch (UnlockRules.Evaluate(track, Session.Profile))
             {
-                case UnlockState.CanPurchase:
+                case UnlockState.Purchasable:
                     if (UnlockRules.TryPurchase(track, Session.Profile))
                     {
                         Session.SaveProfile();
                         Refresh();
                     }
                     return; // purchasing is one action, not also a race start
-                case UnlockState.Locked:
+                case UnlockState.Locked or UnlockState.Visible:
                     return; // not earned yet
             }
             // Charged at the moment of decision — the countdown runs on knowing you paid.
@@ -460,8 +460,8 @@ public partial class MainMenu : Control
 
         switch (s.GhostRival)
         {
-            case RaceGhostRival.ClassChampion or RaceGhostRival.OpenChampion:
-                var rank = s.GhostRival == RaceGhostRival.ClassChampion ? 1 : 2;
+            case RaceGhostRival.SecondPlace or RaceGhostRival.ThirdPlace:
+                var rank = s.GhostRival == RaceGhostRival.SecondPlace ? 1 : 2;
                 GhostClient.FetchTop(this, trackKey, rank + 1, ranked =>
                 {
                     if (ranked is null || ranked.Count <= rank)
@@ -469,15 +469,13 @@ public partial class MainMenu : Control
                         GhostClient.FetchBest(this, trackKey,
                             ok => { if (!ok) Session.Storage.Save(GhostClient.RivalKey(trackKey), ""); launch(); });
                     else
-                    {
-                        var key = GhostClient.RivalKey(trackKey);
-                        Session.Storage.Save(key, ranked[rank].RecordingIzr);
-                        launch();
-                    }
+                        // The ranked rival's own ghost, cached under the rival key.
+                        GhostClient.FetchPlayer(this, trackKey, ranked[rank].PlayerId,
+                            ok => { if (!ok) Session.Storage.Save(GhostClient.RivalKey(trackKey), ""); launch(); });
                 });
                 return;
-            case RaceGhostRival.None:
-                // No rival: an empty entry so nothing stale is replayed.
+            case RaceGhostRival.PersonalBest:
+                // No downloaded rival: an empty entry so nothing stale is replayed.
                 Session.Storage.Save(GhostClient.RivalKey(trackKey), "");
                 launch();
                 return;

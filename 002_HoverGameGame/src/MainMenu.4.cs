@@ -36,7 +36,7 @@ public partial class MainMenu : Control
             RaceMode.Expedition => "Expedition (escort)",
             _ => "Race",
         };
-        _opponents.Disabled = Session.Settings.Mode != RaceMode.Race;   // timed modes race alone
+        _opponents.Disabled = Session.Settings.Mode != RaceMode.Standard;   // timed modes race alone
         var charSel = Session.Settings.BotCharacter;
         var blurb = charSel.Equals("Mixed", System.StringComparison.OrdinalIgnoreCase)
             ? "a varied field"
@@ -44,7 +44,7 @@ public partial class MainMenu : Control
               ?? "a varied field";
         _botCharacter.Text = "Rivals:  " + charSel;
         _botCharacter.TooltipText = blurb;
-        _botCharacter.Disabled = Session.Settings.Mode != RaceMode.Race;
+        _botCharacter.Disabled = Session.Settings.Mode != RaceMode.Standard;
         var raceRouteId = TrackRoutes.EffectiveId(Session.SelectedTrackId, Session.Settings.Direction);
         _best.Text = Session.Records.TryGetBestRace(raceRouteId, out var bestTime)
             ? "Best  " + Hud.FormatTime(bestTime) + (Session.Settings.Direction == TrackDirection.Reverse ? " (rev)" : "")
@@ -56,16 +56,16 @@ public partial class MainMenu : Control
         _lockInfo.Text = track == null ? "" : state != UnlockState.Unlocked
             ? LockHint(track, state)
             : fee <= 0 ? "" : canAfford ? $"Entry fee: {fee} coins" : $"Entry fee: {fee} coins — need {fee - Session.Profile.Coins} more (free-tier tracks are free)";
-        _raceButton.Text = state == UnlockState.Available
+        _raceButton.Text = state == UnlockState.Purchasable
             ? $"UNLOCK  ({track!.Unlock.Cost} coins)"
-            : state == UnlockState.Locked ? "LOCKED" : (fee > 0 ? $"RACE  ·  fee {fee}" : "RACE");
-        _raceButton.Disabled = state == UnlockState.Locked || (fee > 0 && !canAfford);
+            : state is UnlockState.Locked or UnlockState.Visible ? "LOCKED" : (fee > 0 ? $"RACE  ·  fee {fee}" : "RACE");
+        _raceButton.Disabled = state is UnlockState.Locked or UnlockState.Visible || (fee > 0 && !canAfford);
     }
 
     private static string LockHint(TrackData td, UnlockState state)
     {
         UnlockData u = td.Unlock;
-        if (state == UnlockState.Available)
+        if (state == UnlockState.Purchasable)
         {
             return $"Unlock for {u.Cost} coins";
         }

@@ -68,7 +68,7 @@ public partial class MainMenu : Control
         _pendingRivalPlayerId = playerId;
         Session.Settings = Session.Settings with
         {
-            Mode = RaceMode.Race,
+            Mode = RaceMode.Standard,
             TimeTrial = true,
             Direction = TrackDirection.Forward
         };

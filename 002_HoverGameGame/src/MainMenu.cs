@@ -156,8 +156,8 @@ public partial class MainMenu : Control
         Pin(leftFrame, 0f, 0.5f, new Vector2(40, 0));
         _frontDoor.AddChild(leftFrame);
 
-        // Cockpit overlay at Standard VFX quality only.
-        if (Session.Settings.VfxQuality == VfxQuality.Standard)
+        // Cockpit overlay at High VFX quality only.
+        if (Session.Settings.VfxQuality == VfxQuality.High)
         {
             var overlay = new CockpitOverlay();
             overlay.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);

@@ -390,7 +390,7 @@ public partial class OnlineMain : Node3D
         _audio.PlayMusic("music-race");
         var loops = new List<AmbientLoop>();
         foreach (var hazard in _track.TrackHazards)
-            if (hazard.Type == TrackHazardType.Lava)
+            if (hazard.Type == TrackHazardType.LavaZone)
                 loops.Add(new AmbientLoop("lava", hazard.At, hazard.Radius));
         _audio.SetAmbientLoops(loops);
 
@@ -475,9 +475,9 @@ public partial class OnlineMain : Node3D
         {
             if (_mode == RaceMode.Expedition)
             {
-                if (client.Escort == EscortStatus.Delivered)
+                if (client.Escort == EscortStatus.Succeeded)
                     AwardLocalResult(client, true);
-                else if (client.Escort == EscortStatus.Lost)
+                else if (client.Escort == EscortStatus.Failed)
                     AwardExpeditionFailed(client);
                 else if (racing)
                     UpdateWardHud(client);
@@ -1010,7 +1010,7 @@ public partial class OnlineMain : Node3D
     private Vector3? NearestGrabbed(in TeratornState bird)
     {
         // Only a bird that grabs, mid-grab, carries a craft.
-        if (!bird.Grab || bird.Action != TeratornAction.Grabbing || _grabbedScratch.Count == 0)
+        if (!bird.Grab || bird.Action != TeratornAction.TalonGrab || _grabbedScratch.Count == 0)
             return null;
         Vector3? best = null;
         float bestSq = GrabPinMaxDistSq;
@@ -1050,8 +1050,8 @@ public partial class OnlineMain : Node3D
             var bird = birds[i];
             if (!bird.Active) { _swoopAtPlayer[i] = false; continue; }
 
-            bool diving = (bird.Action == TeratornAction.Diving
-                || bird.Action == TeratornAction.Grabbing) && bird.Swoop.Live;
+            bool diving = (bird.Action == TeratornAction.Swoop
+                || bird.Action == TeratornAction.TalonGrab) && bird.Swoop.Live;
 
             // First sighting of a dive aimed near us.
             if (diving
@@ -1106,7 +1106,7 @@ public partial class OnlineMain : Node3D
         foreach (var bird in client.Teratorns)
         {
             if (!bird.Active || bird.Telegraph <= 0f
-                || bird.Action == TeratornAction.Idle || bird.Action == TeratornAction.Circling)
+                || bird.Action == TeratornAction.None || bird.Action == TeratornAction.Circling)
                 continue;
             var at = GodotConvert.ToGodot(bird.Position);
             bool behind = _camera.IsPositionBehind(at);

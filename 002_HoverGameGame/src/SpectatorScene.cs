@@ -334,15 +334,15 @@ public partial class SpectatorScene : Node3D
 
     private void FreeFly(float dt)
     {
-        float v = _flySpeed * (Input.IsKeyPressed(Key.Shift) ? 4f : 1f) * dt;
+        float v = _flySpeed * (Godot.Input.IsKeyPressed(Key.Shift) ? 4f : 1f) * dt;
         Vector3 move = Vector3.Zero;
         var basis = _cam!.GlobalTransform.Basis;
-        if (Input.IsKeyPressed(Key.W)) move -= basis.Z;
-        if (Input.IsKeyPressed(Key.S)) move += basis.Z;
-        if (Input.IsKeyPressed(Key.A)) move -= basis.X;
-        if (Input.IsKeyPressed(Key.D)) move += basis.X;
-        if (Input.IsKeyPressed(Key.R)) move += Vector3.Up;
-        if (Input.IsKeyPressed(Key.F)) move += Vector3.Down;
+        if (Godot.Input.IsKeyPressed(Key.W)) move -= basis.Z;
+        if (Godot.Input.IsKeyPressed(Key.S)) move += basis.Z;
+        if (Godot.Input.IsKeyPressed(Key.A)) move -= basis.X;
+        if (Godot.Input.IsKeyPressed(Key.D)) move += basis.X;
+        if (Godot.Input.IsKeyPressed(Key.R)) move += Vector3.Up;
+        if (Godot.Input.IsKeyPressed(Key.F)) move += Vector3.Down;
         _cam.Position += move * v;
     }
 
@@ -355,8 +355,8 @@ public partial class SpectatorScene : Node3D
             return;
         }
         if (e is InputEventMouseButton mb && mb.ButtonIndex == MouseButton.Right)
-            Input.MouseMode = mb.Pressed ? Input.MouseModeEnum.Captured : Input.MouseModeEnum.Visible;
-        if (e is InputEventMouseMotion mm && Input.MouseMode == Input.MouseModeEnum.Captured)
+            Godot.Input.MouseMode = mb.Pressed ? Godot.Input.MouseModeEnum.Captured : Godot.Input.MouseModeEnum.Visible;
+        if (e is InputEventMouseMotion mm && Godot.Input.MouseMode == Godot.Input.MouseModeEnum.Captured)
         {
             _yaw -= mm.Relative.X * 0.005f;
             _pitch = Mathf.Clamp(_pitch - mm.Relative.Y * 0.005f, -1.5f, 1.5f);

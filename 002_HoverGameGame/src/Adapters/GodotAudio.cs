@@ -88,7 +88,7 @@ public sealed partial class GodotAudio : Node, IAudio
         AddChild(_engine);
         _engine.Play();
         _enginePlayback = _engine.GetStreamPlayback() as AudioStreamGeneratorPlayback;
-        _synth = new EngineSynth(EngineVoice.Standard);
+        _synth = new EngineSynth(EngineVoice.Standard, (int)EngineMixRate);
 
         for (int i = 0; i < RivalVoiceCount; i++)
         {
@@ -105,7 +105,7 @@ public sealed partial class GodotAudio : Node, IAudio
                 Player = voicePlayer,
                 Stream = voiceStream,
                 Playback = voicePlayer.GetStreamPlayback() as AudioStreamGeneratorPlayback,
-                Synth = new EngineSynth(EngineVoice.Standard),
+                Synth = new EngineSynth(EngineVoice.Standard, (int)EngineMixRate),
             });
         }
 
@@ -303,7 +303,7 @@ public sealed partial class GodotAudio : Node, IAudio
         (float rm, float dmp, float sp, float pre, float wet) = kind switch
         {
             AcousticKind.Cave => (0.9f, 0.2f, 1f, 300f, 0.58f * a),
-            AcousticKind.Tunnel => (0.42f, 0.8f, 0.3f, 55f, 0.52f * a),
+            AcousticKind.Canyon => (0.42f, 0.8f, 0.3f, 55f, 0.52f * a),
             _ => (0.5f, 0.5f, 0.6f, 150f, 0f),
         };
         _reverb.Wet = Mathf.Lerp(_reverb.Wet, wet, 0.1f);

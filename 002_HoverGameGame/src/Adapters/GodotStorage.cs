@@ -1,4 +1,5 @@
 using Godot;
+using FileAccess = Godot.FileAccess;
 using HoverGame.Core.Ports;
 
 namespace HoverGame.Game.Adapters;

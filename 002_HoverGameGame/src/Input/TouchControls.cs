@@ -74,7 +74,7 @@ public partial class TouchControls : Control
         float scale = Mathf.Clamp(Session.Settings.TouchScale, 0.7f, 2f);
         float aw = AbilityW * scale, ah = AbilityH * scale, inset = 32f * scale, gap = 16f * scale;
         int font = Mathf.RoundToInt(28f * scale);
-        bool onRight = Session.Settings.TouchHandedness == Handedness.Left;
+        bool onRight = Session.Settings.TouchHandedness == Handedness.LeftHanded;
         // Fire and perk sit side by side; smoke stacks above fire.
         static void Place(Button? b, float inset, float bottom, bool onRight,
             float w, float h, int font)

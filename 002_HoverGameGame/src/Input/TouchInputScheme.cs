@@ -28,7 +28,7 @@ public abstract partial class TouchInputScheme : Control
     public void RefreshSettings()
     {
         var s = Session.Settings;
-        PrimaryOnLeft = s.TouchHandedness == Handedness.Left;
+        PrimaryOnLeft = s.TouchHandedness == Handedness.LeftHanded;
         Sensitivity = s.SteerSensitivity;
         Deadzone = s.ThrottleDeadzone;
         UiScale = s.TouchScale;

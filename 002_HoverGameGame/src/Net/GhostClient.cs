@@ -45,7 +45,7 @@ public partial class GhostClient : Node
         client._req.RequestCompleted += client.OnUploadDone;
         var headers = new[] { "Content-Type: application/json", "X-Claim-Token: " + claimToken };
         string url = baseUrl + "/ghosts/" + Uri.EscapeDataString(recording.TrackId);
-        if (client._req.Request(url, headers, HttpClient.Method.Post, shared.ToJson()) != Error.Ok)
+        if (client._req.Request(url, headers, Godot.HttpClient.Method.Post, shared.ToJson()) != Error.Ok)
             client.QueueFree();
     }
 

@@ -12,7 +12,7 @@ public sealed class LanBeacon : IDisposable
 	public LanBeacon()
 	{
 		_udp.SetBroadcastEnabled(true);
-		var error = _udp.SetDestAddress("255.255.255.255", LanBeaconCodec.Port);
+		var error = _udp.SetDestAddress("255.255.255.255", LanBeaconCodec.LanPort);
 		_ready = error == Error.Ok;
 		if (!_ready) GD.PushWarning($"[lan] beacon could not set broadcast dest: {error} — LAN discovery off.");
 	}
@@ -20,9 +20,9 @@ public sealed class LanBeacon : IDisposable
 	{
 		if (!_ready) return;
 		_udp.PutPacket(LanBeaconCodec.Encode(info));
-		_udp.SetDestAddress("127.0.0.1", LanBeaconCodec.Port);
+		_udp.SetDestAddress("127.0.0.1", LanBeaconCodec.LanPort);
 		_udp.PutPacket(LanBeaconCodec.Encode(info));
-		_udp.SetDestAddress("255.255.255.255", LanBeaconCodec.Port);
+		_udp.SetDestAddress("255.255.255.255", LanBeaconCodec.LanPort);
 	}
 	public void Dispose() => _udp.Close();
 }
@@ -35,9 +35,9 @@ public sealed class LanBrowser : IDisposable
 	private readonly Dictionary<string, (ServerInfo Info, ulong Seen)> _seen = new();
 	public LanBrowser()
 	{
-		var error = _udp.Bind(LanBeaconCodec.Port);
+		var error = _udp.Bind(LanBeaconCodec.LanPort);
 		_ready = error == Error.Ok;
-		if (!_ready) GD.PushWarning($"[lan] browser could not bind UDP {LanBeaconCodec.Port}: {error}.");
+		if (!_ready) GD.PushWarning($"[lan] browser could not bind UDP {LanBeaconCodec.LanPort}: {error}.");
 	}
 	public void Poll(ulong nowMs)
 	{

@@ -34,7 +34,7 @@ public partial class ProfilePublisher : Node
 		var headers = new List<string> { "Content-Type: application/json" };
 		string token = Session.Settings.ClaimToken;
 		if (!string.IsNullOrEmpty(token)) headers.Add("X-Claim-Token: " + token);
-		Error err = _req.Request(url, headers.ToArray(), HttpClient.Method.Put, pub.ToJson());
+		Error err = _req.Request(url, headers.ToArray(), Godot.HttpClient.Method.Put, pub.ToJson());
 		if (err != Error.Ok) { _done?.Invoke(false, $"Publish failed ({err})."); QueueFree(); }
 	}
 

@@ -30,8 +30,8 @@ public partial class ColorPickerDialog : ConfirmationDialog
         OkButtonText = "Keep";
         _box = new VBoxContainer
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
         };
         _box.AddThemeConstantOverride("separation", 8);
         _picker = new ColorPicker
@@ -41,7 +41,7 @@ public partial class ColorPickerDialog : ConfirmationDialog
             // The flat wheel, small enough that the finish chips and the
             // Keep/Stock buttons below it fit the dialog at small window sizes.
             PickerShape = ColorPicker.PickerShapeType.HsvWheel,
-            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
         };
         // Palette presets: the looks that read best in flight and repaint on
         // the live dummy like any typed hex.
@@ -59,14 +59,14 @@ public partial class ColorPickerDialog : ConfirmationDialog
         _finishLabel.AddThemeFontSizeOverride("font_size", UiTheme.Scaled(14));
         _finishLabel.AddThemeColorOverride("font_color", new Color(0.72f, 0.82f, 0.95f, 1f));
         _box.AddChild(_finishLabel);
-        _finishChips = new HBoxContainer { SizeFlagsHorizontal = SizeFlags.ExpandFill };
+        _finishChips = new HBoxContainer { SizeFlagsHorizontal = Control.SizeFlags.ExpandFill };
         _finishChips.AddThemeConstantOverride("separation", 6);
         _box.AddChild(_finishChips);
         // Secondary colour (speckle flakes / iridescent flip): its own little
         // picker, shown only for the finishes with a colour role.
         _secondaryRow = new HBoxContainer
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill, Visible = false,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill, Visible = false,
         };
         _secondaryRow.AddThemeConstantOverride("separation", 8);
         _secondaryLabel = new Label { Text = "Speckle flakes" };
@@ -82,8 +82,8 @@ public partial class ColorPickerDialog : ConfirmationDialog
         // player scroll at small window sizes.
         var scroll = new ScrollContainer
         {
-            SizeFlagsHorizontal = SizeFlags.ExpandFill,
-            SizeFlagsVertical = SizeFlags.ExpandFill,
+            SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
+            SizeFlagsVertical = Control.SizeFlags.ExpandFill,
             HorizontalScrollMode = ScrollContainer.ScrollMode.Disabled,
         };
         scroll.AddChild(_box);

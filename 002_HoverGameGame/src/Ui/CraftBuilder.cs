@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using HoverGame.Core.Content;
 using HoverGame.Core.Settings;
 using HoverGame.Game.Visuals;
@@ -317,7 +318,7 @@ public partial class CraftBuilder : Control
                 0 => null,
                 1 => new DistractionEffect(8f, 12f, 2.2f, 2.5f, -12f, -1, Core.Racing.HazardKind.Smoke),
                 2 => new DistractionEffect(8f, 12f, 2.2f, 2.5f, -12f, -1, Core.Racing.HazardKind.Mine),
-                3 => new DistractionEffect(8f, 12f, 2.2f, 2.5f, -12f, -1, Core.Racing.HazardKind.EmpField),
+                3 => new DistractionEffect(8f, 12f, 2.2f, 2.5f, -12f, -1, Core.Racing.HazardKind.Emp),
                 4 => new DistractionEffect(8f, 12f, 2.2f, 2.5f, -12f, -1, Core.Racing.HazardKind.Vortex),
                 _ => null,
             },

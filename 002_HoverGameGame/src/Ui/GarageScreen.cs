@@ -423,7 +423,7 @@ public partial class GarageScreen : Control
     {
         CraftTuning craft = KitCraft();
         UnlockState state = CraftUnlockRules.Evaluate(craft, Session.Profile);
-        bool owned = state == UnlockState.Owned;
+        bool owned = state == UnlockState.Unlocked;
 
         _coins.Text = $"Coins:  {Session.Profile.Coins}";
         _craftName.Text = craft.DisplayName;
@@ -848,7 +848,7 @@ public partial class GarageScreen : Control
     private void AddEnginePaintRow(CraftTuning craft, bool owned)
     {
         // Hull-embedded engines have no separate blocks, so no row is added.
-        if (craft.EngineFamily == EngineFamily.HullEmbedded)
+        if (craft.EngineFamily == EngineFamily.Integrated)
         {
             return;
         }

@@ -462,21 +462,21 @@ public partial class GraphScreen : Control
         if (timed)
             body.Append("Completes:  after ").Append((int)node.Amount).Append(' ').Append(ModeUnit(node.CompletionKind)).Append(" of play\n");
         string status;
-        if (state == UnlockState.Owned)
+        if (state == UnlockState.Unlocked)
             status = "Researched.";
         else if (inProgress)
         {
             int pct = (int)System.Math.Round(ResearchRules.ProgressFraction(node, Session.Profile) * 100);
             status = $"Researching…  {pct}%   ({(int)Session.Profile.ResearchProgress(node.Id)} / {(int)node.Amount} {ModeUnit(node.CompletionKind)})";
         }
-        else if (state == UnlockState.Available)
+        else if (state == UnlockState.Purchasable)
             status = !timed ? "Available to research." : slotFree ? "Available — research to begin." : "No free research slot — increase capacity or finish a project first.";
         else
             status = "Locked — requirements not met.";
         body.Append('\n').Append(status);
         _infoBody.Text = body.ToString();
 
-        if (state == UnlockState.Owned)
+        if (state == UnlockState.Unlocked)
         {
             _infoAction.Text = "RESEARCHED";
             _infoAction.Disabled = true;
@@ -489,12 +489,12 @@ public partial class GraphScreen : Control
         else
         {
             _infoAction.Text = $"RESEARCH ({node.Cost})";
-            _infoAction.Disabled = state != UnlockState.Available || !slotFree;
+            _infoAction.Disabled = state != UnlockState.Purchasable || !slotFree;
         }
         _info.Visible = true;
-        var rstate = state == UnlockState.Owned
+        var rstate = state == UnlockState.Unlocked
             ? DependencyGraph.NodeState.Owned
-            : inProgress || state == UnlockState.Available
+            : inProgress || state == UnlockState.Purchasable
                 ? DependencyGraph.NodeState.Available
                 : DependencyGraph.NodeState.Locked;
         ShowNodeVisual(null, node, rstate);
@@ -589,9 +589,9 @@ public partial class GraphScreen : Control
 
     private static string LockHint(TrackData td, UnlockState state)
     {
-        if (state == UnlockState.Owned || td.Unlock == null)
+        if (state == UnlockState.Unlocked || td.Unlock == null)
             return "";
-        if (state == UnlockState.Available)
+        if (state == UnlockState.Purchasable)
             return $"Unlock for {td.Unlock.Cost} coins";
         var parts = new List<string>();
         foreach (string id in td.Unlock.RequiredTracks)
@@ -637,8 +637,8 @@ public partial class GraphScreen : Control
             }
             DependencyGraph.NodeState state = UnlockRules.Evaluate(td, Session.Profile) switch
             {
-                UnlockState.Owned => DependencyGraph.NodeState.Owned,
-                UnlockState.Available => DependencyGraph.NodeState.Available,
+                UnlockState.Unlocked => DependencyGraph.NodeState.Owned,
+                UnlockState.Purchasable => DependencyGraph.NodeState.Available,
                 _ => DependencyGraph.NodeState.Locked,
             };
             IReadOnlyList<string> req = td.Unlock?.RequiredTracks ?? System.Array.Empty<string>();
@@ -672,8 +672,8 @@ public partial class GraphScreen : Control
         {
             DependencyGraph.NodeState state = ResearchRules.Evaluate(node, Session.Profile) switch
             {
-                UnlockState.Owned => DependencyGraph.NodeState.Owned,
-                UnlockState.Available => DependencyGraph.NodeState.Available,
+                UnlockState.Unlocked => DependencyGraph.NodeState.Owned,
+                UnlockState.Purchasable => DependencyGraph.NodeState.Available,
                 _ => DependencyGraph.NodeState.Locked,
             };
             IReadOnlyList<string> req = node.Requirements?.RequiredResearch ?? System.Array.Empty<string>();

@@ -363,7 +363,7 @@ public partial class Hud : CanvasLayer
             Gravity = new Vector2(0, 340), InitialVelocityMin = 140, InitialVelocityMax = 360,
             ScaleAmountMin = 2f, ScaleAmountMax = 4.5f,
             AngularVelocityMin = -540, AngularVelocityMax = 540,
-            EmissionShape = CpuParticles2D.EmissionShapeEnum.Rect,
+            EmissionShape = CpuParticles2D.EmissionShapeEnum.Rectangle,
             EmissionRectExtents = new Vector2(340, 4),
             ColorRamp = ConfettiRamp(),
         };
@@ -488,7 +488,7 @@ public partial class Hud : CanvasLayer
 
     static string TouchHint() => Session.Settings.TouchScheme switch
     {
-        TouchScheme.LeftRight => "Left & right pads: drive each track up/down — both up = boost, both down = brake",
+        TouchScheme.Tank => "Left & right pads: drive each track up/down — both up = boost, both down = brake",
         _ => "Stick half: steer + throttle (pull back to brake)   Other half: hold to boost",
     };
 
@@ -611,7 +611,7 @@ public partial class Hud : CanvasLayer
     /// <summary>Label a reward perk by its effect.</summary>
     public static string PerkLabel(PerkEffect p) => p?.Kind switch
     {
-        PerkKind.Boost => "BOOST",
+        PerkKind.Overdrive => "BOOST",
         PerkKind.Cleanse => "CLEANSE",
         PerkKind.Repair => "REPAIR",
         _ => "PERK",

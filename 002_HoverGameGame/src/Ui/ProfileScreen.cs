@@ -413,7 +413,7 @@ public partial class ProfileScreen : Control
         // The bar is added only for unfinished cumulative goals; finished rows show just the ✓
         // text.
         if (!done && c.IsCumulative)
-            col.AddChild(UiTheme.GoalProgress(Session.Profile.ChallengeProgress(key), c.Target, UiTheme.Gold));
+            col.AddChild(UiTheme.GoalProgress((long)Session.Profile.ChallengeProgress(key), (long)c.Target, UiTheme.Gold));
         return col;
     }
 

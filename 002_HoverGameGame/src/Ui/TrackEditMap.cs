@@ -4,6 +4,7 @@ using System.Numerics;
 using HoverGame.Core.Content;
 using HoverGame.Core.Simulation;
 using Godot;
+using FileAccess = Godot.FileAccess;
 using GColor = Godot.Color;
 using Vector3 = System.Numerics.Vector3;
 

@@ -32,7 +32,7 @@ public partial class UpgradePickerDialog : ConfirmationDialog
         OkButtonText = "Equip";
         Size = new Vector2I(500, 540);
         var root = new VBoxContainer();
-        root.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        root.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         root.OffsetLeft = 12; root.OffsetRight = -12; root.OffsetTop = 8; root.OffsetBottom = -44;
         root.AddThemeConstantOverride("separation", 8);
         AddChild(root);
@@ -132,7 +132,7 @@ public partial class UpgradePickerDialog : ConfirmationDialog
             MouseFilter = Control.MouseFilterEnum.Ignore,
             SizeFlagsHorizontal = Control.SizeFlags.ExpandFill,
         };
-        row.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
+        row.SetAnchorsAndOffsetsPreset(Control.LayoutPreset.FullRect);
         row.OffsetLeft = 12; row.OffsetRight = -12;
         row.AddThemeConstantOverride("separation", 10);
         // Leading mark: the option's color swatch, else the upgrade's icon, else a blank spacer.
@@ -142,7 +142,7 @@ public partial class UpgradePickerDialog : ConfirmationDialog
         {
             var icon = new NodeIcon { CustomMinimumSize = new Vector2(30, 30), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, MouseFilter = Control.MouseFilterEnum.Ignore };
             row.AddChild(icon);
-            icon.Set(NodeIcon.ForUpgrade(n), new Color(0.8f, 0.85f, 0.95f));
+            icon.Set(NodeIcon.ForUpgrade(n), new Color(0.8f, 0.85f, 0.95f), null);
         }
         else
             row.AddChild(new Control { CustomMinimumSize = new Vector2(30, 0), MouseFilter = Control.MouseFilterEnum.Ignore });

@@ -72,7 +72,7 @@ public partial class CraftVisual
         float footprintHalf = Mathf.Max(0.5f, aabb.Size.Z * 0.5f);
         var baseExhaust = new Vector3(0f, aabb.Position.Y + aabb.Size.Y * 0.6f, aabb.Position.Z - 0.2f);
         var bodyExhaust = Socket("perf_exhaust", baseExhaust);
-        Vector3? baseDownwash = tuning.Style == CraftStyle.Hover
+        Vector3? baseDownwash = tuning.Style == CraftStyle.LiftFan
             ? new Vector3(0f, aabb.Position.Y + 0.1f, aabb.GetCenter().Z) : null;
         BuildFx(color, quality, tuning.EngineFamily, nozzles, bodyExhaust, half, half, footprintHalf, baseDownwash);
     }
@@ -158,15 +158,15 @@ public partial class CraftVisual
         }
     }
 
-    // Trail spec per engine family: the fusion thruster's tint leans toward a warm grey, Skyforge runs a short,
+    // Trail spec per engine family: the split radiator's tint leans toward a warm grey, the integrated engine runs a short,
     // bright, fast plume, and every other family gets a lightened tint of the craft's colour.
     private static TrailSpec FamilyTrail(EngineFamily family, Color color, bool high) => family switch
     {
-        EngineFamily.FusionThruster => new(
+        EngineFamily.SplitRadiator => new(
             new Color(0.42f, 0.38f, 0.35f).Lerp(color, 0.35f), high ? 70 : 11, 0.6f, 24f,
             VRestMin: 2f, VRestMax: 4f, VFastMin: 6f, VFastMax: 11f, GravityY: high ? 0.26f : 0.42f,
             ScaleMin: high ? 0.6f : 0.85f, ScaleMax: 2.4f, QuadSize: high ? 0.4f : 0.6f),
-        EngineFamily.Skyforge => new(
+        EngineFamily.Integrated => new(
             color.Lightened(0.55f), high ? 60 : 10, 0.3f, 18f,
             VRestMin: 3f, VRestMax: 6f, VFastMin: 8f, VFastMax: 15f, GravityY: high ? 0.16f : 0.3f,
             ScaleMin: high ? 0.34f : 0.5f, ScaleMax: 1.2f, QuadSize: high ? 0.3f : 0.55f),
@@ -269,7 +269,7 @@ public partial class CraftVisual
         ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
         BlendMode = BaseMaterial3D.BlendModeEnum.Add, VertexColorUseAsAlbedo = true,
         AlbedoTexture = ParticleSprite.Soft,
-        BillboardMode = BaseMaterial3D.BillboardModeEnum.ParticlesBillboard,
+        BillboardMode = BaseMaterial3D.BillboardModeEnum.Particles,
         BillboardKeepScale = true,
     };
 
@@ -280,7 +280,7 @@ public partial class CraftVisual
         ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded, Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
         VertexColorUseAsAlbedo = true,
         AlbedoTexture = ParticleSprite.Soft,
-        BillboardMode = BaseMaterial3D.BillboardModeEnum.ParticlesBillboard,
+        BillboardMode = BaseMaterial3D.BillboardModeEnum.Particles,
         BillboardKeepScale = true,
     };
 

@@ -46,7 +46,7 @@ public partial class CraftVisual : Node3D
             var g = root.AddEngineGroup(centre);
             switch (tuning.EngineFamily)
             {
-                case EngineFamily.Plasma:
+                case EngineFamily.SplitRadiator:
                     // A wide barrel with two crossed intake slats and an
                     // engine-glow core behind the nozzle.
                     float fw = rad * 1.12f;
@@ -89,7 +89,7 @@ public partial class CraftVisual : Node3D
                     root.AddSpinner(g, centre + new Vector3(0f, 0f, len * 0.45f + 0.02f),
                         new Vector3(Mathf.Pi / 2f, 0f, 0f), fw * 0.78f, 3, intakeMat);
                     break;
-                case EngineFamily.Rail:
+                case EngineFamily.Integrated:
                     // A short rail shaft with a flush ring and spinner in
                     // front and one wide glow slot behind.
                     float gapY = rad * 0.9f;
@@ -185,7 +185,7 @@ public partial class CraftVisual : Node3D
         Vector3 torsoDorsal = new(0f, 0.42f, L - engZ * 0.5f - 0.25f);
         switch (tuning.Style)
         {
-            case CraftStyle.Orb:
+            case CraftStyle.PodBetween:
             {
                 AddEngine(new Vector3(-gap, 0.42f, L), engZ, r);
                 AddEngine(new Vector3(gap, 0.42f, L), engZ, r);
@@ -216,7 +216,7 @@ public partial class CraftVisual : Node3D
                     gap + r, gap + r, L + engZ * 0.5f + 0.5f);
                 break;
             }
-            case CraftStyle.Bat:
+            case CraftStyle.Unibody:
             {
                 float satZ = Mathf.Lerp(2f, 2.5f, sp);  // body half-length along Z
                 float satX = Mathf.Lerp(0.95f, 1.25f, dur); // half-width at bridge
@@ -324,7 +324,7 @@ public partial class CraftVisual : Node3D
                     satX * 0.8f, satX, satZ);
                 break;
             }
-            case CraftStyle.Mantis:
+            case CraftStyle.LiftFan:
             { // Ring-wing craft: a dark torus, a flat deck, a central spinner
               // hub, the pod on top and twin engines on struts.
                 float pZ = gap * 1.15f;   // hub radius

@@ -41,7 +41,7 @@ public partial class CraftVisual : Node3D
 
     private Vector3[] AddImportedEngines(CraftTuning tuning, Color color, string finish = "")
     {
-        if (_importedHull is not Aabb hull || tuning.EngineFamily is EngineFamily.JetPack)
+        if (_importedHull is not Aabb hull || tuning.EngineFamily is EngineFamily.Integrated)
             return Array.Empty<Vector3>();
         var centre = hull.GetCenter();
         // In the clear band between the sled deck and the top sockets: the
@@ -56,7 +56,7 @@ public partial class CraftVisual : Node3D
         offX = engSocket.X - centre.X;
         offY = engSocket.Y;
         offZ = engSocket.Z;
-        var kit = tuning.EngineFamily == EngineFamily.Thruster
+        var kit = tuning.EngineFamily == EngineFamily.SplitRadiator
             ? "engine-splitradiator"
             : "engine-turbine";
         var fanMat = new StandardMaterial3D
@@ -72,7 +72,7 @@ public partial class CraftVisual : Node3D
             var c = new Vector3(centre.X + dir * offX, offY, offZ);
             var eng = AddEngineGroup(c);
             var socket = Mount("engine_0", c, eng, dir < 0);
-            var tint = PaintedMaterial(finish, color);
+            var tint = PaintedMaterial(finish, color, 0.45f, 0.35f);
             if (tint is BaseMaterial3D bm) bm.CullMode = BaseMaterial3D.CullModeEnum.Disabled;
             if (!TryPart(kit, c, new Vector3(nacelleLen, nacelleR * 2, nacelleR * 2),
                 socket, tint, new Basis(Vector3.Up, Mathf.Pi / 2)))
@@ -106,14 +106,14 @@ public partial class CraftVisual : Node3D
             Rings = 1,
         };
         // Tapered painted cylinder along the nacelle, a dark rim and a glowing exhaust.
-        Material nacelleMat = PaintedMaterial(finish, color);
+        Material nacelleMat = PaintedMaterial(finish, color, 0.45f, 0.35f);
         var dark = new StandardMaterial3D
         {
             AlbedoColor = color.Darkened(0.4f), Metallic = 0.6f, Roughness = 0.3f
         };
         var glow = Emissive(color.Lightened(0.2f), 3.2f);
         var rotate90 = new Vector3(90f, 0f, 0f);
-        if (family == EngineFamily.Thruster)
+        if (family == EngineFamily.SplitRadiator)
         {
             // Squat pod nacelle, side stabiliser fins and a jet nozzle.
             var rr = rad * 1.12f;
@@ -413,8 +413,8 @@ public partial class CraftVisual : Node3D
         var lit = kind switch
         {
             HazardKind.Mine => new Color(0.9f, 0.25f, 0.15f),
-            HazardKind.EmpMine => new Color(0.25f, 0.85f, 1f),
-            HazardKind.Anchor => new Color(0.65f, 0.4f, 1f),
+            HazardKind.Emp => new Color(0.25f, 0.85f, 1f),
+            HazardKind.Vortex => new Color(0.65f, 0.4f, 1f),
             _ => new Color(0.7f, 0.7f, 0.72f),
         };
         if (!TryPart("dispenser", slot, new Vector3(0.45f, 0.35f, 0.6f), tube))

@@ -495,7 +495,7 @@ public partial class CraftVisual : Node3D
                 var pl = new Vector3(center.X - halfX, yBand, zc);
                 var pr = new Vector3(center.X + halfX, yBand, zc);
                 SetSocket(nameL, pl); SetSocket(nameR, pr);
-                AddBinder(Socket(nameL, pl), Socket(nameR, pr), 0.07f, plasmaMat);
+                AddBinder(Socket(nameL, pl), Socket(nameR, pr), 0.07f, plasmaMat, BodyGroup, BodyGroup);
             }
             // One spark emitter above the hull's center, off until switched on.
             SetSocket("coupling_spark", new Vector3(center.X, yBand + 0.1f, center.Z));

@@ -51,8 +51,8 @@ public sealed partial class HazardRenderer : Node3D
         Mesh mesh = kind switch
         {
             HazardKind.Mine  => _mineMesh,
-            HazardKind.Field => _fieldMesh,
-            HazardKind.Funnel => _funnelMesh,
+            HazardKind.Emp => _fieldMesh,
+            HazardKind.Vortex => _funnelMesh,
             _ => _cloudMesh
         };
         var mi = new MeshInstance3D
@@ -67,7 +67,7 @@ public sealed partial class HazardRenderer : Node3D
         };
 
         // Funnel debris ring.
-        if (kind == HazardKind.Funnel) AddDebris(mi);
+        if (kind == HazardKind.Vortex) AddDebris(mi);
         return mi;
     }
 
@@ -97,8 +97,8 @@ public sealed partial class HazardRenderer : Node3D
     private static Color BaseColor(HazardKind kind) => kind switch
     {
         HazardKind.Mine  => new Color(0.9f, 0.25f, 0.15f, 0.85f),
-        HazardKind.Field => new Color(0.25f, 0.85f, 1.0f, 0.35f),
-        HazardKind.Funnel=> new Color(0.65f, 0.40f, 1.0f, 0.45f),
+        HazardKind.Emp => new Color(0.25f, 0.85f, 1.0f, 0.35f),
+        HazardKind.Vortex=> new Color(0.65f, 0.40f, 1.0f, 0.45f),
         _ /* Cloud */    => new Color(0.6f, 0.6f, 0.62f, 0.50f)
     };
 
@@ -113,13 +113,13 @@ public sealed partial class HazardRenderer : Node3D
                 float fuse  = 0.45f + 0.55f * Mathf.Abs(Mathf.Sin(z.Remaining * 6f));
                 SetAlbedo(mi, new Color(c.R, c.G, c.B, c.A * fuse));
                 break;
-            case HazardKind.Field:
+            case HazardKind.Emp:
                 mi.Position = new Vector3(z.Position.X, z.Position.Y - 0.4f, z.Position.Z);
                 mi.Scale    = new Vector3(z.Radius, 1f, z.Radius);
                 float flicker = 0.7f + 0.3f * Mathf.Sin(z.Remaining * 23f);
                 SetAlbedo(mi, new Color(c.R, c.G, c.B, c.A * flicker * Mathf.Clamp(z.Remaining / 1.5f, 0.2f, 1f)));
                 break;
-            case HazardKind.Funnel:
+            case HazardKind.Vortex:
                 float fh = 1.5f + z.Radius * 0.3f;
                 float ground = FunnelHeight * fh * 0.5f;
                 mi.Position = new Vector3(z.Position.X, z.Position.Y + ground - 0.5f, z.Position.Z);

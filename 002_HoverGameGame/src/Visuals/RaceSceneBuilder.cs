@@ -549,7 +549,7 @@ public static class RaceSceneBuilder
         parent.AddChild(new MeshInstance3D
         {
             Mesh = TrackMeshBuilder.Road(centers, track.Width, gap, roadHeight, track.Loop, true, widthScale),
-            MaterialOverride = materials.RoadSurface() ?? materials.Get("road", true)
+            MaterialOverride = (Material?)materials.RoadSurface() ?? materials.Get("road", true)
         });
 
         if (draped)

@@ -29,7 +29,7 @@ public sealed class SceneryFeature : IWorldFeature
             foreach (var sp in SceneryScatter.Place(sd))
             {
                 float baseY = field.Height(sp.Position.X, sp.Position.Z);
-                var basis = new Basis(Vector3.Up, sp.Yaw)
+                var basis = new Basis(Vector3.Up, sp.YawRad)
                             .Scaled(new Vector3(sp.Scale, sp.Scale, sp.Scale));
                 var t = new Transform3D(basis,
                     new Vector3(sp.Position.X, baseY + sp.Scale * 0.5f, sp.Position.Z));

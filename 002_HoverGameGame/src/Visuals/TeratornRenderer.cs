@@ -153,7 +153,7 @@ public sealed partial class TeratornRenderer : Node3D
         // Sky-walk: while grabbing, pin the bird just above the held craft
         // and blend towards that pose.
         bool storyMode = grabbedCraftPos.HasValue
-            && t.Action == TeratornAction.Grab
+            && t.Action == TeratornAction.TalonGrab
             && Godot.OS.GetEnvironment("HOVERGAME_NO_TALONPIN").Length == 0;
         if (storyMode)
         {
@@ -174,13 +174,13 @@ public sealed partial class TeratornRenderer : Node3D
         // uses the same formula to stay aligned.
         _bird.Rotation = new Vector3(0f, -t.Heading + Mathf.Pi * 0.5f, 0f);
         float flap = Mathf.Sin(t.WingPhase * Mathf.Tau);
-        bool dip = t.Action is TeratornAction.Dive or TeratornAction.Grab;
+        bool dip = t.Action is TeratornAction.Swoop or TeratornAction.TalonGrab;
         if (_heroAnim is not null)
         {
             // Armature flight clips
             string want = dip
                 ? (t.Grab && t.Telegraph > 0.55f ? "grab" : "dive")
-                : (t.Action is TeratornAction.Circle or TeratornAction.Swoop
+                : (t.Action is TeratornAction.Circling or TeratornAction.Swoop
                     ? "flap"
                     : "glide");
             // A clip the model lacks is skipped without updating _heroClip. The previous clip

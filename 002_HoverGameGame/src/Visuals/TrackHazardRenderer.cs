@@ -60,7 +60,7 @@ public sealed partial class TrackHazardRenderer : Node3D
             var hazard = visual.Hazard;
             switch (hazard.Type)
             {
-                case TrackHazardType.SteamVent:
+                case TrackHazardType.Geyser:
                 {
                     bool active = hazard.ActiveAt(worldTick, dt),
                          warning = hazard.TelegraphingAt(worldTick, dt);
@@ -78,7 +78,7 @@ public sealed partial class TrackHazardRenderer : Node3D
                     visual.PadMat.Emission = Warn;
                     break;
                 }
-                case TrackHazardType.CrumblingPlatform:
+                case TrackHazardType.Crumble:
                 {
                     bool collapsed = hazard.ActiveAt(worldTick, dt), warning = hazard.TelegraphingAt(worldTick, dt);
                     visual.Pad.Position = new Vector3(hazard.At.X, visual.PadBaseY - (collapsed ? 2.2f : 0f), hazard.At.Z);
@@ -97,7 +97,7 @@ public sealed partial class TrackHazardRenderer : Node3D
                     visual.PadMat.Emission = Warn;
                     break;
                 }
-                case TrackHazardType.Magnetar:
+                case TrackHazardType.Magnet:
                     if (visual.Coil != null)
                         visual.Coil.Rotation = new Vector3(0f, worldTick * dt * 0.9f, 0f);
                     break;
@@ -111,14 +111,14 @@ public sealed partial class TrackHazardRenderer : Node3D
         for (int i = 0; i < hazards.Count; i++)
         {
             var hazard = hazards[i];
-            if (hazard.Type is TrackHazardType.PhysicsGate or TrackHazardType.ChargePittas)
+            if (hazard.Type is TrackHazardType.Rockfall or TrackHazardType.Volcano)
                 continue;
             var visual = new Visual { Hazard = hazard, PadBaseY = hazard.At.Y };
             var basePosition = new Vector3(hazard.At.X, hazard.At.Y, hazard.At.Z);
 
             switch (hazard.Type)
             {
-                case TrackHazardType.SurfacePatch:
+                case TrackHazardType.IcePatch:
                     visual.PadMat = new StandardMaterial3D
                     {
                         AlbedoColor = new Color(Ice, 0.55f), Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
@@ -127,7 +127,7 @@ public sealed partial class TrackHazardRenderer : Node3D
                     visual.Pad = Disc(hazard.Radius, 0.12f, visual.PadMat);
                     visual.Pad.Position = basePosition + new Vector3(0f, 0.06f, 0f);
                     break;
-                case TrackHazardType.SteamVent:
+                case TrackHazardType.Geyser:
                     visual.PadMat = new StandardMaterial3D { AlbedoColor = Vent, Roughness = 1f };
                     visual.Pad = Disc(hazard.Radius * 0.6f, 0.1f, visual.PadMat);
                     visual.Pad.Position = basePosition + new Vector3(0f, 0.05f, 0f);
@@ -149,12 +149,12 @@ public sealed partial class TrackHazardRenderer : Node3D
                     };
                     AddChild(visual.Plume);
                     break;
-                case TrackHazardType.CrumblingPlatform:
+                case TrackHazardType.Crumble:
                     visual.PadMat = new StandardMaterial3D { AlbedoColor = Deck, Roughness = 0.9f };
                     visual.Pad = Disc(hazard.Radius, 0.5f, visual.PadMat);
                     visual.Pad.Position = basePosition;
                     break;
-                case TrackHazardType.LavaPit:
+                case TrackHazardType.LavaZone:
                     visual.LavaMat = new ShaderMaterial { Shader = LavaPoolShader };
                     visual.Pad = new MeshInstance3D
                     {
@@ -218,7 +218,7 @@ public sealed partial class TrackHazardRenderer : Node3D
                     };
                     AddChild(visual.Gust);
                     break;
-                case TrackHazardType.Magnetar:
+                case TrackHazardType.Magnet:
                     // The magnetic field: a shader disc on the ground, a dark metal
                     // coil, a glowing orb on top and two crossed halo rings that
                     // spin in Sync.

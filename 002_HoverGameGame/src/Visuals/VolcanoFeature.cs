@@ -8,7 +8,7 @@ using HoverGame.Core.Simulation;
 namespace HoverGame.Game.Visuals;
 
 /// <summary>
-/// Volcanoes for lava-pit hazards: a rock cone notched toward the lava foot, a glowing crater,
+/// Volcanoes for volcano hazards: a rock cone notched toward the lava foot, a glowing crater,
 /// and — where there is a lava foot — a lava ribbon running down to a glowing pond with steam wisps.
 /// </summary>
 public sealed class VolcanoFeature : IWorldFeature
@@ -18,7 +18,7 @@ public sealed class VolcanoFeature : IWorldFeature
 
     public bool AppliesTo(TrackData track)
     {
-        foreach (TrackHazard h in track.TrackHazards) if (h.Type == TrackHazardType.LavaPit) return true;
+        foreach (TrackHazard h in track.TrackHazards) if (h.Type == TrackHazardType.Volcano) return true;
         return false;
     }
 
@@ -30,7 +30,7 @@ public sealed class VolcanoFeature : IWorldFeature
 
         bool any = false;
         foreach (TrackHazard h in track.TrackHazards)
-            if (h.Type == TrackHazardType.LavaPit) { any = true; break; }
+            if (h.Type == TrackHazardType.Volcano) { any = true; break; }
         if (!any) return;
 
         var field = new HeightField(track.Terrain);
@@ -72,7 +72,7 @@ public sealed class VolcanoFeature : IWorldFeature
 
         foreach (TrackHazard h in track.TrackHazards)
         {
-            if (h.Type != TrackHazardType.LavaPit) continue;
+            if (h.Type != TrackHazardType.Volcano) continue;
 
             var anchor = new Vector3(h.Spawn.X, h.Spawn.Y, h.Spawn.Z);
             float baseY = field.Height(anchor.X, anchor.Z);
