@@ -133,6 +133,7 @@ public sealed class GameClient
         _predicted.DistractionAmmo = loadout.Distraction?.Ammo ?? -1;
         _predicted.WeaponAmmo = loadout.Weapon?.Ammo ?? loadout.Projectile?.Ammo ?? -1;
         _predicted.WeaponAmmo2 = loadout.Weapon2?.Ammo ?? loadout.Projectile2?.Ammo ?? -1;
+        _predicted.PerkAmmo = loadout.Perk?.Ammo ?? -1;
         _equipResendTicks = 120;
     }
     /// <summary>This client's predicted copy of its own craft.</summary>

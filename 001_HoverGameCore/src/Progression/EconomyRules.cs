@@ -113,7 +113,7 @@ namespace HoverGame.Core.Progression
             var today = Challenges.ActiveForDay(o.DayId);
             if (today != null)
                 dailyCoins = PayPeriodChallenges(new[] { today }, o.DayId, Challenges.DailyKeyFor,
-                    _ => BaseEntryFee, o, profile, dailyEarned);
+                    _ => Challenges.DailyReward, o, profile, dailyEarned);
 
             int purse = withheld + bounties + weeklyCoins + dailyCoins;
             profile.AddCoins(purse);

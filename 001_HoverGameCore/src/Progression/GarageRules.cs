@@ -127,7 +127,7 @@ public static class GarageRules
     }
 
     private static readonly string[] Slots =
-        { "weapon", "shield", "distraction", "decoration", "launcher", "paint", "underglow", "decal", "weapon2" };
+        { "weapon", "shield", "distraction", "decoration", "launcher", "paint", "underglow", "decal", "weapon2", "perk" };
 
     private static void RemoveFrom(PlayerProfile profile, string craftId, string upgradeId)
     {

@@ -28,7 +28,7 @@ public static class BalanceProbe
         CraftTuning refCraft, DriverProfile refProfile, int refCount, int maxTicks)
     {
         var (race, ai) = RaceFactory.CreateStandard(
-            track, refCraft, world, refCount, new[] { refProfile }, craft, randomBoost: false, loadout: loadout);
+            track, refCraft, world, refCount, new[] { refProfile }, craft, rubberBanding: false, loadout: loadout);
         var driver = new WaypointDriver(track, refProfile);
 
         int ticks = 0;

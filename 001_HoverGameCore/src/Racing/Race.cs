@@ -291,6 +291,7 @@ public sealed class Race
             start.DistractionAmmo = e.Loadout.Distraction?.Ammo ?? -1;
             start.WeaponAmmo = e.Loadout.Weapon?.Ammo ?? e.Loadout.Projectile?.Ammo ?? -1;
             start.WeaponAmmo2 = e.Loadout.Weapon2?.Ammo ?? e.Loadout.Projectile2?.Ammo ?? -1;
+            start.PerkAmmo = e.Loadout.Perk?.Ammo ?? -1;
             // Shield charges up to full at the race start.
             start.ShieldCharge = e.ShieldCapacity;
             e.State = start;
@@ -378,6 +379,8 @@ public sealed class Race
             e.State.WeaponAmmo = loadout.Weapon?.Ammo ?? loadout.Projectile?.Ammo ?? -1;
         if (!Equals(e.Loadout.Weapon2, loadout.Weapon2) || !Equals(e.Loadout.Projectile2, loadout.Projectile2))
             e.State.WeaponAmmo2 = loadout.Weapon2?.Ammo ?? loadout.Projectile2?.Ammo ?? -1;
+        if (!Equals(e.Loadout.Perk, loadout.Perk))
+            e.State.PerkAmmo = loadout.Perk?.Ammo ?? -1;
         e.Loadout = loadout;
         _sims[entrantId] = new HoverGame.Core.Simulation.HoverCraftSimulation(e.Tuning.WithPerf(loadout.Perf), _world);
         var old = e.EffectiveSurvival;
@@ -1412,6 +1415,7 @@ public sealed class Race
         state.DistractionAmmo = e.State.DistractionAmmo;
         state.WeaponAmmo = e.State.WeaponAmmo;
         state.WeaponAmmo2 = e.State.WeaponAmmo2;
+        state.PerkAmmo = e.State.PerkAmmo;
         state.ShieldCharge = e.ShieldCapacity;
         return state;
     }
