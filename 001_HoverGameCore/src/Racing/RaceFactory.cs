@@ -10,7 +10,7 @@ namespace HoverGame.Core.Racing;
 /// Builds the fields a race is run with: the player's standard race against bots, the escort
 /// with its ward, a net-driven human seat for the server, and a ghost run beside the player.
 /// Everyone starts on a two-wide grid that stands behind the track's start position, facing its
-/// start yaw (or the first waypoint when the track gives none).
+/// start yaw (or the first gate or waypoint ahead when the track gives none).
 /// </summary>
 public static class RaceFactory
 {
@@ -112,8 +112,10 @@ public static class RaceFactory
         if (track.StartYawDeg is { } deg) yaw = deg * MathF.PI / 180f;
         else
         {
-            var toward = track.Waypoints.Count > 0 ? track.Waypoints[0] - start : Vector3.UnitZ;
-            yaw = toward.X * toward.X + toward.Z * toward.Z > 1e-4f ? MathF.Atan2(toward.X, toward.Z) : 0f;
+            // Toward the first gate or waypoint that lies ahead of the start line, not on it.
+            var ahead = track.Checkpoints.Concat(track.Waypoints)
+                .FirstOrDefault(p => (p.X - start.X) * (p.X - start.X) + (p.Z - start.Z) * (p.Z - start.Z) > 1f, start + Vector3.UnitZ);
+            yaw = MathF.Atan2(ahead.X - start.X, ahead.Z - start.Z);
         }
         var forward = new Vector3(MathF.Sin(yaw), 0f, MathF.Cos(yaw));
         var right = new Vector3(forward.Z, 0f, -forward.X);

@@ -1,0 +1,70 @@
+using System.Collections.Concurrent;
+using HoverGame.Core.Content;
+using HoverGame.Core.Net;
+using HoverGame.Core.Ports;
+using HoverGame.Core.Racing;
+using HoverGame.Core.Simulation;
+
+namespace HoverGame.Tests;
+
+/// <summary>One end of an in-memory datagram link.</summary>
+internal sealed class MemoryLink : INetTransport
+{
+    private readonly ConcurrentQueue<byte[]> _inbox = new();
+    private MemoryLink? _peer;
+
+    public static (MemoryLink A, MemoryLink B) Pair()
+    {
+        var a = new MemoryLink();
+        var b = new MemoryLink { _peer = a };
+        a._peer = b;
+        return (a, b);
+    }
+
+    public bool IsConnected => _peer is not null;
+    public void Send(ReadOnlySpan<byte> payload) => _peer!._inbox.Enqueue(payload.ToArray());
+    public bool TryReceive(out byte[] payload) => _inbox.TryDequeue(out payload!);
+}
+
+public class SessionTests
+{
+    private const float Dt = 1f / 60f;
+
+    [Fact]
+    public void ClientJoinsReadiesAndRacesOnTheServersWord()
+    {
+        var track = RaceTests.Square(laps: 1);
+        var world = new HeightFieldWorld(new HeightField(track.Terrain));
+        var tuning = new CraftTuning();
+        var race = RaceFactory.CreateStandard(track, tuning, world, 1, null, tuning).Race;
+        var server = new GameServer(race, new RacePhaseTimings(Lobby: 30f, Countdown: 0.5f), requireReadyStart: true);
+
+        // What the dedicated server does for a connecting peer.
+        var (serverEnd, clientEnd) = MemoryLink.Pair();
+        var human = RaceFactory.CreateHuman(track, world, tuning, 7, 2, "P7");
+        server.Race.AddEntrant(human);
+        server.AddClient(serverEnd, human.Id);
+        serverEnd.Send(NetProtocol.WriteWelcome(new WelcomeMessage(human.Id, track.Id)));
+        serverEnd.Send(NetProtocol.WriteRoster(server.BuildRoster()));
+
+        Assert.True(clientEnd.TryReceive(out var first));
+        Assert.True(NetProtocol.TryReadWelcome(first, out var welcome));
+        var client = new GameClient(welcome.EntrantId, clientEnd, tuning, world, track, human.State);
+        client.SendJoin("Ada", "default");
+        client.SendReady(true);
+        for (int i = 0; i < 5; i++) { server.Step(Dt); client.ReceiveSnapshots(Dt); }
+        Assert.Contains(client.Roster.Entries, e => e.Id == 7);
+        Assert.Equal(RacePhase.Countdown, client.Phase);
+
+        for (int i = 0; i < 120; i++)
+        {
+            client.SendInput(new InputIntent(5f, float.NaN), Dt);   // out of range: the server clamps it
+            server.Step(Dt);
+            client.ReceiveSnapshots(Dt);
+        }
+        Assert.Equal(RacePhase.Racing, client.Phase);
+        Assert.Equal(new InputIntent(1f, 0f), human.LastIntent);
+        Assert.True(human.State.Position.Z > -10f, $"{human.State.Position}");   // it drove off the grid
+        Assert.InRange(System.Numerics.Vector3.Distance(client.LocalState.Position, human.State.Position), 0f, 2f);
+    }
+}
