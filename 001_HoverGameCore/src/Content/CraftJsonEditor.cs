@@ -85,5 +85,5 @@ public static class CraftJsonEditor
         return -1;
     }
 
-    private static string Num(float f) => MathF.Round(f, 3).ToString("0.0###", CultureInfo.InvariantCulture);
+    internal static string Num(float f) => MathF.Round(f, 3).ToString("0.0###", CultureInfo.InvariantCulture);
 }
