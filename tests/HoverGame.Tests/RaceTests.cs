@@ -24,6 +24,7 @@ public class RaceTests
             Id = "square", Laps = laps, Width = 14f, Waypoints = wps,
             Checkpoints = new[] { new Vector3(0, 0, 120), new Vector3(120, 0, 240), new Vector3(240, 0, 120), new Vector3(120, 0, 0), new Vector3(0, 0, 0) },
             StartPosition = new Vector3(0, 1.5f, -20), StartYawDeg = 0,
+            ReverseStartPosition = new Vector3(20, 1.5f, 0), ReverseStartYawDeg = 90,
             Branches = branch
                 ? new[] { new BranchData { Id = "cut", Waypoints = new[] { new Vector3(0, 0, 180), new Vector3(60, 0, 150), new Vector3(120, 0, 150), new Vector3(180, 0, 180), new Vector3(240, 0, 180) }, BotShare = 1f } }
                 : Array.Empty<BranchData>(),
@@ -103,5 +104,24 @@ public class RaceTests
         Cross(race, e, track.Checkpoints[2], -Vector3.UnitZ);
         Assert.Equal(2, e.Progress.CurrentGate);
         Assert.Equal(3, e.Progress.CheckpointsPassed);
+    }
+
+    [Fact]
+    public void ReversedRouteIsRacedBackwardsFromItsOwnStart()
+    {
+        var reversed = TrackRoutes.Apply(Square(laps: 1), TrackDirection.Reverse);
+        Assert.Equal("square-reverse", TrackRoutes.EffectiveId("square", TrackDirection.Reverse));
+        var bot = Entrant(1, reversed, new WaypointDriver(reversed, DriverProfile.Ace), false, reversed.StartPosition);
+        bot.State = CraftState.AtRest(reversed.StartPosition, MathF.PI / 2f);
+        var race = NewRace(reversed, bot);
+        int firstGate = -1;
+        for (int i = 0; i < 60 * 90 && !bot.Progress.Finished; i++)
+        {
+            race.Step(Dt);
+            if (firstGate < 0 && bot.Progress.CurrentGate >= 0) firstGate = bot.Progress.CurrentGate;
+        }
+        Assert.True(bot.Progress.Finished);
+        Assert.Equal(0, firstGate);
+        Assert.Equal(new Vector3(120, 0, 0), race.Route.Position(0));   // the forward route's last side comes first
     }
 }
