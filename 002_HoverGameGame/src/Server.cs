@@ -1,12 +1,16 @@
 using System.Diagnostics;
 using System.Text;
 using Godot;
+using HoverGame.Core.AI;
 using HoverGame.Core.Content;
 using HoverGame.Core.Discovery;
 using HoverGame.Core.Net;
 using HoverGame.Core.Ports;
+using HoverGame.Core.Progression;
 using HoverGame.Game.Net;
 using HoverGame.Core.Racing;
+using HoverGame.Core.Settings;
+using HoverGame.Core.Simulation;
 using NetProtocol = HoverGame.Core.Net.NetProtocol;
 
 namespace HoverGame.Game;
@@ -28,6 +32,7 @@ public partial class Server : Node
     private CraftTuning? _tuning;
     private int _nextHumanId = 0;                                   // entrant ids == net connection ids (entrant order convention)
     private int _nextSlot = 0;
+    private const int FieldFirstId = 1000;                          // the bot crew's and the ward's ids start here
     private int _wardId = -1;                                        // warden entrant sent in the welcome (-1 = none)
     private readonly Dictionary<EnetServer.PeerLink, int> _assigned = new();
 
@@ -76,6 +81,53 @@ public partial class Server : Node
     private readonly Stopwatch _stepWatch = new();
     private System.Text.StringBuilder? _csv;
     private uint _hostTick;
+
+    /// <summary>
+    /// Brings the host up: the arguments (handed in when hosting, else the command line), the track
+    /// and stock craft, the world as the single-player race builds it, the bot crew and the ward the
+    /// mode asks for, the authoritative session, the ENet port, and the optional discovery
+    /// heartbeat, LAN beacon and load CSV.
+    /// </summary>
+    public override void _Ready()
+    {
+        string[] cmdline = OS.GetCmdlineUserArgs();
+        _args = PendingArgs ?? ServerBoot.ParseArgs(cmdline);
+        LogCsv |= Array.IndexOf(cmdline, "--log-csv") >= 0;
+        if (!string.IsNullOrWhiteSpace(_args.Name)) _serverName = _args.Name.Trim();
+        _trackId = _args.Track;
+        _track = GameContent.LoadTrack(_trackId);
+        _tuning = GameContent.LoadCraft("default");
+        _world = TrackColliders.For(_track, new HeightFieldWorld(new HeightField(_track.Terrain)));
+
+        // Humans take ids and grid slots from 0 as they join; the bots and the ward are numbered past any
+        // human id and stand behind the human places.
+        var race = RaceFactory.CreateServerField(_track, _tuning, _world, _args.Bots, DriverProfile.FieldFor(_args.Difficulty),
+            FieldFirstId, _args.Players, _args.Mode == RaceMode.Expedition, out _wardId);
+        var upgrades = GameContent.LoadUpgrades();
+        _game = new GameServer(race, RacePhaseTimings.Default, LoadoutRules.Bounds(upgrades),
+            LoadoutRules.KindStrengthBounds(upgrades), _wardId, LoadoutRules.PerkMagnitudeBounds(upgrades));
+
+        _net = new EnetServer();
+        var err = _net.Listen(_args.Port, _args.Players);
+        if (err != Error.Ok)
+        {
+            Godot.GD.PrintErr($"[server] could not listen on UDP {_args.Port}: {err}");
+            SetPhysicsProcess(false);
+            if (PendingArgs is null) GetTree().Quit(1);   // a dedicated server has nothing else to do
+            return;
+        }
+        _net.PeerConnected += OnClientConnected;
+        _net.PeerDisconnected += OnClientDisconnected;
+
+        if (!string.IsNullOrWhiteSpace(_args.Discovery)) _discovery = new DiscoveryClient(_args.Discovery);
+        if (BroadcastLan) _beacon = new LanBeacon();
+        if (LogCsv) _csv = new StringBuilder(HostLoadMeter.CsvHeader()).Append('\n');
+        Godot.GD.Print($"[server] '{_serverName}' listening on UDP {_args.Port}: track '{_trackId}', {_args.Mode}, " +
+            $"{_args.Difficulty}, up to {_args.Players} player(s), {_args.Bots} bot(s)" +
+            (_wardId >= 0 ? $", ward {_wardId}" : "") +
+            (_discovery != null ? $", registering with {_args.Discovery}" : "") +
+            (_beacon != null ? ", LAN beacon on" : "") + (LogCsv ? ", load CSV at user://host-load.csv" : "") + ".");
+    }
 
     /// <summary>
     /// Keeps every connected client current with the whole field — authority stays host-side.

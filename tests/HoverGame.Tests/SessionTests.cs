@@ -3,6 +3,7 @@ using HoverGame.Core.Content;
 using HoverGame.Core.Net;
 using HoverGame.Core.Ports;
 using HoverGame.Core.Racing;
+using HoverGame.Core.Settings;
 using HoverGame.Core.Simulation;
 
 namespace HoverGame.Tests;
@@ -36,15 +37,16 @@ public class SessionTests
         var track = RaceTests.Square(laps: 1);
         var world = new HeightFieldWorld(new HeightField(track.Terrain));
         var tuning = new CraftTuning();
-        var race = RaceFactory.CreateStandard(track, tuning, world, 1, null, tuning).Race;
-        var server = new GameServer(race, new RacePhaseTimings(Lobby: 30f, Countdown: 0.5f), requireReadyStart: true);
+        // The field as the dedicated server builds it: a bot and the expedition's ward, numbered past the humans.
+        var race = RaceFactory.CreateServerField(track, tuning, world, 1, null, 1000, 8, withWard: true, out int wardId);
+        var server = new GameServer(race, new RacePhaseTimings(Lobby: 30f, Countdown: 0.5f), wardId: wardId, requireReadyStart: true);
 
         // What the dedicated server does for a connecting peer.
         var (serverEnd, clientEnd) = MemoryLink.Pair();
-        var human = RaceFactory.CreateHuman(track, world, tuning, 7, 2, "P7");
+        var human = RaceFactory.CreateHuman(track, world, tuning, 0, 0, "P0");
         server.Race.AddEntrant(human);
         server.AddClient(serverEnd, human.Id);
-        serverEnd.Send(NetProtocol.WriteWelcome(new WelcomeMessage(human.Id, track.Id)));
+        serverEnd.Send(NetProtocol.WriteWelcome(new WelcomeMessage(human.Id, track.Id, RaceMode.Expedition, wardId)));
         serverEnd.Send(NetProtocol.WriteRoster(server.BuildRoster()));
 
         Assert.True(clientEnd.TryReceive(out var first));
@@ -53,7 +55,8 @@ public class SessionTests
         client.SendJoin("Ada", "default");
         client.SendReady(true);
         for (int i = 0; i < 5; i++) { server.Step(Dt); client.ReceiveSnapshots(Dt); }
-        Assert.Contains(client.Roster.Entries, e => e.Id == 7);
+        Assert.Equal(new[] { (1000, true), (1001, true), (0, false) }, client.Roster.Entries.Select(e => (e.Id, e.IsBot)));
+        Assert.Equal(1001, welcome.WardId);
         Assert.Equal(RacePhase.Countdown, client.Phase);
 
         for (int i = 0; i < 120; i++)

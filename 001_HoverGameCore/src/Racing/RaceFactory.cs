@@ -17,6 +17,9 @@ public static class RaceFactory
     /// <summary>The player's entrant id; bots and the ward follow from 1.</summary>
     public const int PlayerId = 0;
 
+    /// <summary>The escorted ward, as the expedition's lines call her.</summary>
+    private const string WardName = "Fledge";
+
     private const float GridColumnOffset = 3.5f;
     private const float GridRowSpacing = 8f;
     /// <summary>The rubber band a bot drives with when rubber banding is on and its profile has none.</summary>
@@ -66,7 +69,7 @@ public static class RaceFactory
     {
         var player = new HumanDriver();
         var tuning = wardTuning ?? playerTuning;
-        var ward = Entrant(track, world, PlayerId + 1, "Ward",
+        var ward = Entrant(track, world, PlayerId + 1, WardName,
             new FollowerDriver(track, PlayerId, wardProfile, tuning.NavRadius), tuning, slot: 1, isPlayer: false,
             isWard: true);
         var entrants = new List<RaceEntrant>
@@ -75,6 +78,32 @@ public static class RaceFactory
             ward,
         };
         return new EscortRace(Start(track, world, entrants, false), player, ward);
+    }
+
+    /// <summary>
+    /// A server's field before anyone joins: <paramref name="botCount"/> bots driving
+    /// <paramref name="profiles"/> (the ladder when null) and, for an expedition, the ward following
+    /// the first human (entrant 0). They are numbered from <paramref name="firstId"/> and gridded from
+    /// <paramref name="firstSlot"/>, clear of the ids and places the joining humans take.
+    /// <paramref name="wardId"/> is −1 without a ward.
+    /// </summary>
+    public static Race CreateServerField(TrackData track, CraftTuning tuning, IPhysicsWorld world, int botCount,
+        IReadOnlyList<DriverProfile>? profiles, int firstId, int firstSlot, bool withWard, out int wardId)
+    {
+        var ladder = profiles is { Count: > 0 } ? profiles : DriverProfile.Ladder;
+        var entrants = new List<RaceEntrant>();
+        for (int i = 0; i < botCount; i++)
+        {
+            var profile = ladder[i % ladder.Count];
+            var driver = new WaypointDriver(track, profile, craftRadius: tuning.NavRadius,
+                branches: track.Branches, botIndex: i, botCount: botCount);
+            entrants.Add(Entrant(track, world, firstId + i, profile.Name, driver, tuning, firstSlot + i, isPlayer: false));
+        }
+        wardId = withWard ? firstId + botCount : -1;
+        if (withWard)
+            entrants.Add(Entrant(track, world, wardId, WardName, new FollowerDriver(track, PlayerId, null, tuning.NavRadius),
+                tuning, firstSlot + botCount, isPlayer: false, isWard: true));
+        return Start(track, world, entrants, craftCollisions: true);
     }
 
     /// <summary>A net-driven human at grid <paramref name="slot"/>, for the server to add as a client joins.</summary>
