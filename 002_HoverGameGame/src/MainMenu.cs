@@ -24,7 +24,7 @@ public partial class MainMenu : Control
     private CraftStage? _craftStage;
     private Minimap? _map;
     private RaceSettingsDialog? _raceSettings;
-    private string _capMenuDir = "";
+    private string? _capMenuDir;
     private int _capMenuFrames;
     private VBoxContainer? _settingsBox;
     private Button? _raceButton;

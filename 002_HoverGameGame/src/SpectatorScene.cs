@@ -14,7 +14,7 @@ namespace HoverGame.Game;
 /// VISUAL SPECTATOR. Builds the track scene exactly as a race does and flies a free camera
 /// over it — no vehicle, no HUD, no race. For evaluating how a track looks and feels.
 ///
-///   godot "res://Spectator.tscn" -- [--track NN] [--quit-after-capture]
+///   godot "res://scenes/Spectator.tscn" -- [--track NN] [--quit-after-capture]
 ///
 /// Controls: W/A/S/D move · R/F up/down · right-drag mouse look · Shift = fast · Esc/Q quit.
 /// Shows the camera position as a --capture-cam line, ready to paste.
