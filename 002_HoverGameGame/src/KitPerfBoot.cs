@@ -118,7 +118,7 @@ public static class KitPerfBoot
     }
 
     private static WeaponEffect Wpn() => new(Range: 35f, ConeDegrees: 3f, Impulse: 0f,
-        Cooldown: 20f, Damage: -14f, Ammo: -1);
+        Cooldown: 20f, Damage: 14f, Ammo: -1);
 
     private static ProjectileEffect Proj(float turn, float blast) => new(40f, 3f, 2f, 16f, 3f, 6f, turn, blast, -1);
 

@@ -8,6 +8,6 @@ namespace HoverGame.Core.Content;
 /// <param name="ConeDegrees">Forward cone; ignored when <paramref name="Range"/> is 0.</param>
 /// <param name="Impulse">Velocity impulse along the shooter's facing on hit.</param>
 /// <param name="Cooldown">Seconds between successive fires.</param>
-/// <param name="Damage">Integrity damage dealt on hit, always negative; 0 for non-damaging weapons.</param>
+/// <param name="Damage">Integrity damage dealt on hit (positive); 0 for non-damaging weapons.</param>
 /// <param name="Ammo">Finite-magazine shots before reload, or -1 for infinite.</param>
 public sealed record WeaponEffect(float Range, float ConeDegrees, float Impulse, float Cooldown, float Damage, int Ammo = -1);
