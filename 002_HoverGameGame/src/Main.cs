@@ -189,7 +189,7 @@ public partial class Main : Node3D
         _track = RaceConfig.ApplyTo(routed, settings.RaceLaps, weatherResolved, settings.FuelMode, settings.DamageMode);
         _track = RaceConfig.MaybeDramaticArrival(_track, settings.Weather, weatherResolved, seed);
         bool forceCollisions = settings.OpponentCollisions || _track.CraftCollisions;
-        _customConfig = !ReferenceEquals(_track, routed) || settings.Opponents != OpponentCraft.Matched ||
+        _customConfig = !ReferenceEquals(_track, routed) || settings.Opponents != OpponentCraft.Default ||
             forceCollisions || SpeedClassRules.IsNonStandard(settings.SpeedClass);
 
         var materials = new MaterialLibrary(GameContent.LoadMaterials(), settings.VfxQuality);
@@ -205,19 +205,19 @@ public partial class Main : Node3D
         CraftTuning playerTuning = GameContent.LoadCraft(Session.SelectedCraftId).WithPerf(SpeedClassRules.Mods(settings.SpeedClass));
         CraftTuning[]? opponentTunings = settings.Opponents switch
         {
-            OpponentCraft.Mirror => new[] { playerTuning },
-            OpponentCraft.Mixed => GameContent.ListCraft().Select(id => GameContent.LoadCraft(id)).ToArray(),
+            OpponentCraft.SameAsPlayer => new[] { playerTuning },
+            OpponentCraft.Random => GameContent.ListCraft().Select(id => GameContent.LoadCraft(id)).ToArray(),
             _ => null,
         };
         _heightField = new HeightField(_track.Terrain);
         IPhysicsWorld world = TrackColliders.For(_track, new HeightFieldWorld(_heightField));
         _roadDeck = LayeredWorld.FindIn(world);
         RaceMode mode = Session.Settings.Mode;
-        bool soloMode = mode == RaceMode.SparkCoil;
+        bool soloMode = mode == RaceMode.TimeTrial;
         var loadout = Session.PlayerLoadout();
         if (_armWeapon)
             loadout = loadout with {
-                Weapon = new WeaponEffect(DamagePerSecond: 18f, RangeClearM: 40f, BlindPeak: 22f, HeatPerSecond: 0.6f, OverheatCooldownSeconds: 6f, Ammo: -1),
+                Weapon = new WeaponEffect(Range: 18f, ConeDegrees: 40f, Impulse: 22f, Cooldown: 0.6f, Damage: 6f, Ammo: -1),
             };
         if (_armProjectile)
             loadout = loadout with {
@@ -230,11 +230,11 @@ public partial class Main : Node3D
             loadout = loadout with
             {
                 Distraction = new DistractionEffect(
-                    Window: _armHazard == "vortex" ? 14f : 8f,
-                    Cooldown: 12f,
-                    KnockbackMPerS: _armHazard == "mine" ? 2.2f : _armHazard == "emp" ? 2f : _armHazard == "vortex" ? 45f : 2.5f,
-                    Slow01: 2.5f,
-                    ThreatRangeM: -12f,
+                    Radius: _armHazard == "vortex" ? 14f : 8f,
+                    Lifetime: 12f,
+                    SlowFactor: _armHazard == "mine" ? 2.2f : _armHazard == "emp" ? 2f : _armHazard == "vortex" ? 45f : 2.5f,
+                    Cooldown: 2.5f,
+                    SpawnOffset: -12f,
                     Ammo: -1,
                     Kind: hk),
             };
@@ -245,8 +245,8 @@ public partial class Main : Node3D
             loadout = loadout with
             {
                 Perk = new PerkEffect(
-                    DashMPerS: _armPerk == "overdrive" ? 2.2f : _armPerk == "cleanse" ? 0f : 35f,
-                    Seconds: 2.5f,
+                    Magnitude: _armPerk == "overdrive" ? 2.2f : _armPerk == "cleanse" ? 0f : 35f,
+                    Cooldown: 2.5f,
                     Ammo: -1,
                     Kind: pk),
             };
@@ -269,13 +269,13 @@ public partial class Main : Node3D
                 Weapon = new WeaponEffect(18f, 40f, 22f, 0.6f, 6f, Ammo: 8),
                 Projectile = new ProjectileEffect(60f, 1f, 4f, 20f, 0.5f, 15f, 2.5f, Ammo: -1),
                 Weapon2 = new WeaponEffect(18f, 40f, 22f, 1.2f, 6f),
-                Shield = new ShieldEffect(SpawnImmunity: 0.6f),
+                Shield = new ShieldEffect(DamageScale: 0.6f),
                 Distraction = new DistractionEffect(8f, 12f, 2.2f, 2.5f, -12f, Ammo: -1, Kind: HazardKind.Mine),
                 Perk = new PerkEffect(35f, 2.5f),
                 Perf = new PerfMods(1.2f, 1.18f, 1.15f, 1.2f),
             };
         if (_armPart.Length > 0) loadout = ApplyArmPart(loadout, _armPart);
-        if (mode == RaceMode.Escort)
+        if (mode == RaceMode.Expedition)
         {
             var escort = RaceFactory.CreateEscort(_track, playerTuning, world, loadout, null, null);
             _race = escort.Race;
@@ -313,7 +313,7 @@ public partial class Main : Node3D
         _distractionAmmoBaseline = loadout.Distraction?.Ammo ?? -1;
         _autoDrive = Array.IndexOf(GodotEnv.GetCmdlineUserArgs(), "--autodrive") >= 0;
         if (_autoDrive)
-            _autoDriver = new WaypointDriver(_track, profile: null, includeBranches: true);
+            _autoDriver = new WaypointDriver(_track, profile: null, branches: _track.Branches, botIndex: 0, botCount: 1);
 
         RaceSceneBuilder.BuildTrack(this, _track, Session.Settings.VfxQuality, materials);
         RaceSceneBuilder.BuildBranches(this, _track, Session.Settings.VfxQuality);
@@ -416,7 +416,7 @@ public partial class Main : Node3D
         var ambient = new List<AmbientLoop>();
         foreach (var h in _track.TrackHazards)
             // Lava pools use the hazard's own radius.
-            if (h.Type == TrackHazardType.Lava) ambient.Add(new AmbientLoop("lava", h.At, h.Radius));
+            if (h.Type == TrackHazardType.LavaZone) ambient.Add(new AmbientLoop("lava", h.At, h.Radius));
         foreach (var f in _track.Waterfalls)
             ambient.Add(new AmbientLoop("waterfall", f.Position, System.MathF.Max(f.Width, f.Height) * GoHoldSeconds));
         foreach (var p in RaceSceneBuilder.ShorePoints(_track, 10))

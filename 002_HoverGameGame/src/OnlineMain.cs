@@ -1082,15 +1082,15 @@ public partial class OnlineMain : Node3D
         }
     }
 
-    private static bool WithinXZ(Vector3 a, Vector3 b, float r)
+    internal static bool WithinXZ(Vector3 a, Vector3 b, float r)
     {
         float dx = a.X - b.X;
         float dz = a.Z - b.Z;
         return dx * dx + dz * dz <= r * r;
     }
 
-    private static readonly Color TeratornToast = new(1f, 0.45f, 0.18f);
-    private static readonly Color SafeToast = new(0.55f, 0.9f, 1f);
+    internal static readonly Color TeratornToast = new(1f, 0.45f, 0.18f);
+    internal static readonly Color SafeToast = new(0.55f, 0.9f, 1f);
 
     /// <summary>
     /// An edge-of-screen marker pointing at the off-screen teratorn whose
