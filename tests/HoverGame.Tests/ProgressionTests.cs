@@ -71,6 +71,29 @@ public class ProgressionTests
     }
 
     [Fact]
+    public void AnArtifactFoundInARaceOpensTheTrackThatNeedsIt()
+    {
+        var track = new TrackData { Id = "roost", Unlock = new UnlockData { RequiredArtifacts = ["bonefield-resonator"] } };
+        var profile = new PlayerProfile();
+        Assert.Equal(UnlockState.Locked, UnlockRules.Evaluate(track, profile));
+        Assert.True(profile.DiscoverArtifact("bonefield-resonator"));
+        Assert.False(profile.DiscoverArtifact("bonefield-resonator"));   // only the first find counts
+        Assert.Equal(UnlockState.Unlocked, UnlockRules.Evaluate(track, profile));
+    }
+
+    [Theory]
+    [InlineData(true, false, false, new[] { "first-finish", "first-win", "first-cry" })]
+    [InlineData(true, true, true, new[] { "first-finish", "first-win", "first-cry", "first-sighting", "survived-the-roost" })]
+    public void TheCreatureHeardAndSeenInARaceEarnsItsAchievements(bool heard, bool saw, bool survived, string[] earned)
+    {
+        var outcome = new RaceOutcome("t", 1, 1, false, FieldDifficulty.Easy, 1)
+        {
+            HeardCreature = heard, SawCreature = saw, SurvivedRoost = survived,
+        };
+        Assert.Equal(earned, EconomyRules.ApplyResult(new PlayerProfile(), outcome).NewAchievements.Select(a => a.Id));
+    }
+
+    [Fact]
     public void CraftIsVisibleUntilAffordableThenPurchasable()
     {
         var craft = new CraftTuning { Id = "dart", Unlock = new UnlockData { Cost = 300 } };
