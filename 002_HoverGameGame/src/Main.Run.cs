@@ -348,18 +348,25 @@ public partial class Main : Node3D
     }
 
     /// <summary>Time Trial, and Standard with the ghost overlay on, race the run the menu cached
-    /// under the route's rival key, driven through its own race from the player's grid pose.</summary>
+    /// under the route's rival key — or, with "Personal best" chosen (the menu caches no rival then),
+    /// the run kept here — driven through its own race from the player's grid pose.</summary>
     private void SetupGhost(IPhysicsWorld world, bool soloMode)
     {
         var s = Session.Settings;
         if (!soloMode && !(s.Mode == RaceMode.Standard && s.GhostInStandard)) return;
-        if (GhostClient.LoadRival(_trackKey) is not { Frames.Count: > 0 } rival) return;
-        var tuning = Session.LoadCraftOrDefault(rival.CraftId);
-        _ghost = RaceFactory.CreateGhost(_track, world, tuning, rival.Frames, _race.Player.State);
+        IReadOnlyList<InputIntent> frames;
+        string craftId, name;
+        if (GhostClient.LoadRival(_trackKey) is { Frames.Count: > 0 } rival)
+            (frames, craftId, name) = (rival.Frames, rival.CraftId, rival.Name);
+        else if (s.GhostRival == RaceGhostRival.PersonalBest && GhostStore.Load(Session.Storage, _trackKey) is { FrameCount: > 0 } own)
+            (frames, craftId, name) = (own.Frames, own.CraftId, "Personal best");
+        else return;
+        var tuning = Session.LoadCraftOrDefault(craftId);
+        _ghost = RaceFactory.CreateGhost(_track, world, tuning, frames, _race.Player.State);
         var accents = Palette.Current;
         _ghostVisual = CraftVisual.Build(accents.Ghost, tuning, s.VfxQuality);
         _ghostVisual.MakeGhost(Palette.PaceGhost(accents));
-        _ghostVisual.AddNameplate(rival.Name, s.TextScale);
+        _ghostVisual.AddNameplate(name, s.TextScale);
         AddChild(_ghostVisual);
     }
 
