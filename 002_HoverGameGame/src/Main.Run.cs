@@ -310,18 +310,7 @@ public partial class Main : Node3D
         SettleConsumables();
         ProfilePublisher.Publish(this, (ok, msg) => GD.Print("[profile] auto-publish: " + msg));
 
-        var lines = new List<string>();
-        if (escorted)
-            lines.Add("EXPEDITION COMPLETE — Fledge is safe.");
-        if (newRecord)
-            lines.Add("NEW RECORD!");
-        lines.Add($"+{reward.TotalCoins} coins  (wallet {Session.Profile.Coins})");
-        foreach (var achievement in reward.NewAchievements)
-            lines.Add("★ " + achievement.Name);
-        foreach (var challenge in reward.Challenges)
-            lines.Add($"◈ Challenge: {challenge.Name} (+{challenge.Reward})");
-        foreach (var daily in reward.DailyChallenges)
-            lines.Add($"◈ Daily: {daily.Name} (+{Challenges.DailyReward})");
+        var lines = OnlineMain.RewardLines(escorted, newRecord, reward);
         _resultNote = string.Join("\n", lines);
         _hud.ShowResults(_race.Standings(), _race.AllFinished, _resultNote);
         GD.Print("[result] " + (escorted ? "expedition" : $"place {place}/{fieldSize}") + "  " + string.Join("  ", lines));

@@ -497,29 +497,7 @@ public partial class Main : Node3D
                 _hud.MinimapDot(bird.Position, new Color(0.95f, 0.25f, 0.2f), 6f);
         _hud.MinimapDot(self.Position, accents.Player, 4.5f);
 
-        var survival = player.EffectiveSurvival;
-        if (survival != null)
-            _hud.SetSurvival(true,
-                survival.FuelCapacity > 0f ? self.Fuel / survival.FuelCapacity : 0f,
-                survival.MaxIntegrity > 0f ? self.Integrity / survival.MaxIntegrity : 0f,
-                self.Disabled);
-        else
-            _hud.SetSurvival(false, 0f, 0f, false);
-
-        var loadout = player.Loadout;
-        bool primary = loadout.Weapon != null || loadout.Projectile != null;
-        bool secondary = loadout.Weapon2 != null || loadout.Projectile2 != null;
-        _hud.SetAbilities(primary, self.WeaponCooldown,
-            loadout.Distraction != null, self.DistractionCooldown, self.DistractionAmmo,
-            Hud.HazardLabel(loadout.Distraction),
-            loadout.Weapon?.Cooldown ?? loadout.Projectile?.Cooldown ?? 0f,
-            loadout.Distraction?.Cooldown ?? 0f,
-            self.WeaponAmmo,
-            secondary, self.WeaponCooldown2, self.WeaponAmmo2,
-            loadout.Weapon2?.Cooldown ?? loadout.Projectile2?.Cooldown ?? 0f,
-            loadout.Perk != null, self.PerkCooldown, self.PerkAmmo, Hud.PerkLabel(loadout.Perk),
-            loadout.Perk?.Cooldown ?? 0f);
-        _hud.SetBoostCharge(self.BoostCharge, player.Tuning.BoostCapacity);
+        _hud.SetCraftGauges(player.EffectiveSurvival, self, player.Loadout, player.Tuning.BoostCapacity);
         UpdateTeratornMarker();
         UpdateLockReticle();
 

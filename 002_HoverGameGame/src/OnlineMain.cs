@@ -883,6 +883,15 @@ public partial class OnlineMain : Node3D
         SettleConsumables(client);
         ProfilePublisher.Publish(this, (ok, msg) => GD.Print("[profile] auto-publish: " + msg));
 
+        var lines = RewardLines(escorted, newRecord, reward);
+        _awardNote = string.Join("\n", lines);
+        GD.Print("[result] online " + (escorted ? "expedition" : $"place {place}/{fieldSize}")
+            + "  " + string.Join("  ", lines));
+    }
+
+    /// <summary>The results lines of a finished run: the escort, a record, the coins and what was earned.</summary>
+    internal static List<string> RewardLines(bool escorted, bool newRecord, RewardSummary reward)
+    {
         var lines = new List<string>();
         if (escorted)
             lines.Add("EXPEDITION COMPLETE — Fledge is safe.");
@@ -894,10 +903,8 @@ public partial class OnlineMain : Node3D
         foreach (var challenge in reward.Challenges)
             lines.Add($"◈ Challenge: {challenge.Name} (+{challenge.Reward})");
         foreach (var daily in reward.DailyChallenges)
-            lines.Add($"◈ Daily: {daily.Name} (+25)");
-        _awardNote = string.Join("\n", lines);
-        GD.Print("[result] online " + (escorted ? "expedition" : $"place {place}/{fieldSize}")
-            + "  " + string.Join("  ", lines));
+            lines.Add($"◈ Daily: {daily.Name} (+{Challenges.DailyReward})");
+        return lines;
     }
 
     private void AwardExpeditionFailed(GameClient client)
@@ -1237,29 +1244,7 @@ public partial class OnlineMain : Node3D
                 _hud.MinimapDot(bird.Position, new Color(0.95f, 0.25f, 0.2f), 6f);
         _hud.MinimapDot(client.LocalState.Position, Palette[client.LocalEntrantId % Palette.Length], 4.5f);
 
-        var survival = _track.Survival;
-        if (survival != null)
-            _hud.SetSurvival(true,
-                survival.FuelCapacity > 0f ? self.Fuel / survival.FuelCapacity : 0f,
-                survival.MaxIntegrity > 0f ? self.Integrity / survival.MaxIntegrity : 0f,
-                self.Disabled);
-        else
-            _hud.SetSurvival(false, 0f, 0f, false);
-
-        var loadout = Session.PlayerLoadout();
-        bool primary = loadout.Weapon != null || loadout.Projectile != null;
-        bool secondary = loadout.Weapon2 != null || loadout.Projectile2 != null;
-        _hud.SetAbilities(primary, self.WeaponCooldown,
-            loadout.Distraction != null, self.DistractionCooldown, self.DistractionAmmo,
-            Hud.HazardLabel(loadout.Distraction),
-            loadout.Weapon?.Cooldown ?? loadout.Projectile?.Cooldown ?? 0f,
-            loadout.Distraction?.Cooldown ?? 0f,
-            self.WeaponAmmo,
-            secondary, self.WeaponCooldown2, self.WeaponAmmo2,
-            loadout.Weapon2?.Cooldown ?? loadout.Projectile2?.Cooldown ?? 0f,
-            loadout.Perk != null, self.PerkCooldown, self.PerkAmmo, Hud.PerkLabel(loadout.Perk),
-            loadout.Perk?.Cooldown ?? 0f);
-        _hud.SetBoostCharge(self.BoostCharge, _playerCraft.BoostCapacity);
+        _hud.SetCraftGauges(_track.Survival, self, Session.PlayerLoadout(), _playerCraft.BoostCapacity);
 
         var weather = _track.Weather;
         if (weather != null

@@ -514,6 +514,34 @@ public partial class Hud : CanvasLayer
         _timer.Text = FormatTime(seconds);
     }
 
+    /// <summary>The craft's own gauges in one go: survival (fuel, integrity) when the race has it, the
+    /// loadout's abilities with their cooldowns and ammo, and the boost charge.</summary>
+    public void SetCraftGauges(SurvivalData? survival, in HoverGame.Core.Simulation.CraftState self, CraftLoadout loadout,
+        float boostCapacity)
+    {
+        if (survival != null)
+            SetSurvival(true,
+                survival.FuelCapacity > 0f ? self.Fuel / survival.FuelCapacity : 0f,
+                survival.MaxIntegrity > 0f ? self.Integrity / survival.MaxIntegrity : 0f,
+                self.Disabled);
+        else
+            SetSurvival(false, 0f, 0f, false);
+
+        bool primary = loadout.Weapon != null || loadout.Projectile != null;
+        bool secondary = loadout.Weapon2 != null || loadout.Projectile2 != null;
+        SetAbilities(primary, self.WeaponCooldown,
+            loadout.Distraction != null, self.DistractionCooldown, self.DistractionAmmo,
+            HazardLabel(loadout.Distraction),
+            loadout.Weapon?.Cooldown ?? loadout.Projectile?.Cooldown ?? 0f,
+            loadout.Distraction?.Cooldown ?? 0f,
+            self.WeaponAmmo,
+            secondary, self.WeaponCooldown2, self.WeaponAmmo2,
+            loadout.Weapon2?.Cooldown ?? loadout.Projectile2?.Cooldown ?? 0f,
+            loadout.Perk != null, self.PerkCooldown, self.PerkAmmo, PerkLabel(loadout.Perk),
+            loadout.Perk?.Cooldown ?? 0f);
+        SetBoostCharge(self.BoostCharge, boostCapacity);
+    }
+
     public void SetSurvival(bool show, float fuel01, float integrity01, bool disabled)
     {
         _gauges.Visible = show;
