@@ -35,28 +35,17 @@ public static class RaceFactory
 
     /// <summary>
     /// One standard race: the player's craft and loadout at the back of the grid, and
-    /// <paramref name="botCount"/> bots ahead of it. Bot i drives profile i (cycling through
-    /// <paramref name="profiles"/>, the ladder when null), given character i when
-    /// <paramref name="characters"/> are named, on opponent tuning i when given (else
-    /// <paramref name="botTuning"/>).
+    /// <paramref name="botCount"/> bots ahead of it on opponent tuning i when given (else
+    /// <paramref name="botTuning"/>), rubber-banded when asked.
     /// </summary>
     public static StandardRace CreateStandard(TrackData track, CraftTuning botTuning, IPhysicsWorld world, int botCount,
         IReadOnlyList<DriverProfile>? profiles, CraftTuning playerTuning, bool rubberBanding = false,
         CraftLoadout? loadout = null, IReadOnlyList<BotCharacter>? characters = null,
         IReadOnlyList<CraftTuning>? opponentTunings = null, bool craftCollisions = false)
     {
-        var ladder = profiles is { Count: > 0 } ? profiles : DriverProfile.Ladder;
-        var entrants = new List<RaceEntrant>();
-        for (int i = 0; i < botCount; i++)
-        {
-            var profile = ladder[i % ladder.Count];
-            if (characters is { Count: > 0 }) profile = profile.WithCharacter(characters[i % characters.Count]);
-            if (rubberBanding && profile.RubberBand <= 0f) profile = profile with { RubberBand = RubberBandRate };
-            var tuning = opponentTunings is { Count: > 0 } ? opponentTunings[i % opponentTunings.Count] : botTuning;
-            var driver = new WaypointDriver(track, profile, craftRadius: tuning.NavRadius,
-                branches: track.Branches, botIndex: i, botCount: botCount);
-            entrants.Add(Entrant(track, world, i + 1, profile.Name, driver, tuning, slot: i, isPlayer: false));
-        }
+        var entrants = Bots(track, world, botCount, profiles, firstId: PlayerId + 1, firstSlot: 0,
+            i => opponentTunings is { Count: > 0 } ? opponentTunings[i % opponentTunings.Count] : botTuning,
+            characters, rubberBanding);
         var player = new HumanDriver();
         entrants.Add(Entrant(track, world, PlayerId, "You", player, playerTuning, botCount, isPlayer: true, loadout));
         return new StandardRace(Start(track, world, entrants, craftCollisions), player);
@@ -90,15 +79,7 @@ public static class RaceFactory
     public static Race CreateServerField(TrackData track, CraftTuning tuning, IPhysicsWorld world, int botCount,
         IReadOnlyList<DriverProfile>? profiles, int firstId, int firstSlot, bool withWard, out int wardId)
     {
-        var ladder = profiles is { Count: > 0 } ? profiles : DriverProfile.Ladder;
-        var entrants = new List<RaceEntrant>();
-        for (int i = 0; i < botCount; i++)
-        {
-            var profile = ladder[i % ladder.Count];
-            var driver = new WaypointDriver(track, profile, craftRadius: tuning.NavRadius,
-                branches: track.Branches, botIndex: i, botCount: botCount);
-            entrants.Add(Entrant(track, world, firstId + i, profile.Name, driver, tuning, firstSlot + i, isPlayer: false));
-        }
+        var entrants = Bots(track, world, botCount, profiles, firstId, firstSlot, _ => tuning);
         wardId = withWard ? firstId + botCount : -1;
         if (withWard)
             entrants.Add(Entrant(track, world, wardId, WardName, new FollowerDriver(track, PlayerId, null, tuning.NavRadius),
@@ -119,6 +100,30 @@ public static class RaceFactory
         var ghost = new RaceEntrant(PlayerId, "Ghost", driver, tuning, start,
             new RaceState(track.Laps, track.Checkpoints.Count), isPlayer: false);
         return new GhostRace(Start(track, world, new List<RaceEntrant> { ghost }, false), ghost, driver);
+    }
+
+    /// <summary>
+    /// <paramref name="botCount"/> bots on the line, bot i numbered firstId + i at grid slot firstSlot + i:
+    /// it drives profile i (cycling through <paramref name="profiles"/>, the ladder when null), with
+    /// character i when <paramref name="characters"/> are named, on tuning i.
+    /// </summary>
+    private static List<RaceEntrant> Bots(TrackData track, IPhysicsWorld world, int botCount,
+        IReadOnlyList<DriverProfile>? profiles, int firstId, int firstSlot, Func<int, CraftTuning> tuningFor,
+        IReadOnlyList<BotCharacter>? characters = null, bool rubberBanding = false)
+    {
+        var ladder = profiles is { Count: > 0 } ? profiles : DriverProfile.Ladder;
+        var bots = new List<RaceEntrant>();
+        for (int i = 0; i < botCount; i++)
+        {
+            var profile = ladder[i % ladder.Count];
+            if (characters is { Count: > 0 }) profile = profile.WithCharacter(characters[i % characters.Count]);
+            if (rubberBanding && profile.RubberBand <= 0f) profile = profile with { RubberBand = RubberBandRate };
+            var tuning = tuningFor(i);
+            var driver = new WaypointDriver(track, profile, craftRadius: tuning.NavRadius,
+                branches: track.Branches, botIndex: i, botCount: botCount);
+            bots.Add(Entrant(track, world, firstId + i, profile.Name, driver, tuning, firstSlot + i, isPlayer: false));
+        }
+        return bots;
     }
 
     private static Race Start(TrackData track, IPhysicsWorld world, List<RaceEntrant> entrants, bool craftCollisions)
