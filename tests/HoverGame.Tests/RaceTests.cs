@@ -1,6 +1,7 @@
 using System.Numerics;
 using HoverGame.Core.AI;
 using HoverGame.Core.Content;
+using HoverGame.Core.Ports;
 using HoverGame.Core.Racing;
 using HoverGame.Core.Simulation;
 
@@ -104,6 +105,68 @@ public class RaceTests
         Cross(race, e, track.Checkpoints[2], -Vector3.UnitZ);
         Assert.Equal(2, e.Progress.CurrentGate);
         Assert.Equal(3, e.Progress.CheckpointsPassed);
+    }
+
+    /// <summary>Forked squares that once held the field: the lap line on a corner with the shortcut;
+    /// the lap line moved off the corner and a fork hugging the main line that nobody takes; the
+    /// shortcut with a fork off it that everyone takes.</summary>
+    private static TrackData Forked(string name)
+    {
+        var square = Square(laps: 1, branch: true);
+        var offCorner = square with
+        {
+            Checkpoints = [.. square.Checkpoints.SkipLast(1), new Vector3(60, 0, 0)],
+            StartPosition = new Vector3(80, 1.5f, 0), StartYawDeg = 270,
+        };
+        return name switch
+        {
+            "untaken" => offCorner with { Branches = [new BranchData { Id = "cornercut", Waypoints = [new(0, 0, 180), new(15, 0, 215), new(25, 0, 225), new(60, 0, 240)] }] },
+            "nested" => square with { Branches = [new BranchData { Id = "dip", ParentBranch = "cut", BotShare = 1f, Waypoints = [new(60, 0, 150), new(90, 0, 110), new(120, 0, 150)] }, .. square.Branches] },
+            _ => square,
+        };
+    }
+
+    internal static IPhysicsWorld World(TrackData track) => TrackColliders.For(track, new HeightFieldWorld(new HeightField(track.Terrain)));
+
+    /// <summary>Steps <paramref name="race"/> to its end, <paramref name="human"/> flown by a waypoint pilot
+    /// that takes the forks its bots would; returns the gates the human held.</summary>
+    private static HashSet<Vector3> RunToTheEnd(Race race, TrackData track, RaceEntrant human)
+    {
+        var pilot = new WaypointDriver(track, DriverProfile.Pro, branches: track.Branches, botCount: 1);
+        var held = new HashSet<Vector3>();
+        for (int i = 0; i < 60 * 200 && !race.AllFinished; i++)
+        {
+            ((HumanDriver)human.Driver).SetIntent(pilot.Drive(in human.State, DriverContext.None, Dt));
+            race.Step(Dt);
+            if (human.Progress.CurrentGate >= 0) held.Add(race.Route.Position(human.Progress.CurrentGate));
+        }
+        return held;
+    }
+
+    [Theory]
+    [InlineData("corner", 60, 150, true)]
+    [InlineData("untaken", 15, 215, false)]
+    [InlineData("nested", 90, 110, true)]
+    public void EveryEntrantFinishesATrackWithForks(string name, float x, float z, bool branchGateHeld)
+    {
+        var track = Forked(name);
+        var (race, _) = RaceFactory.CreateStandard(track, new CraftTuning(), World(track), 2, [DriverProfile.Pro], new CraftTuning());
+        var held = RunToTheEnd(race, track, race.Player);
+        Assert.True(race.AllFinished);
+        Assert.Equal([1, 2, 3], race.Entrants.Select(e => e.Progress.FinishPlace).Order());
+        Assert.Equal(branchGateHeld, held.Contains(new Vector3(x, 0, z)));
+    }
+
+    [Fact]
+    public void AnEntrantJoiningTheServersFieldRacesTheFork()
+    {
+        var track = Forked("corner");
+        var race = RaceFactory.CreateServerField(track, new CraftTuning(), World(track), 2, null, 1000, 1, false, out _);
+        var human = RaceFactory.CreateHuman(track, World(track), new CraftTuning(), 0, 0, "P0");
+        race.AddEntrant(human);
+        var held = RunToTheEnd(race, track, human);
+        Assert.True(human.Progress.Finished);
+        Assert.Contains(new Vector3(60, 0, 150), held);
     }
 
     [Fact]

@@ -1,6 +1,7 @@
 using System.Numerics;
 using HoverGame.Core.Content;
 using HoverGame.Core.Racing;
+using HoverGame.Core.Simulation;
 
 namespace HoverGame.Tests;
 
@@ -84,5 +85,16 @@ public class TrackGeometryTests
             TrackDirection.Reverse);
         Assert.Equal(W[9], open.StartPosition);                     // starts on the old finish...
         Assert.Equal([W[6], W[3], W[0]], open.Checkpoints);          // ...and finishes on the old start
+    }
+
+    [Fact]
+    public void TheRoofProbeFindsTheDeckOverheadAndTheDownwardProbeItsTop()
+    {
+        var bridge = new TrackData { RoadIsCollider = true, Loop = false, Width = 14f, Waypoints = [new(0, 10, 0), new(0, 10, 100)] };
+        var deck = LayeredWorld.FindIn(RaceTests.World(bridge))!;
+        Assert.True(deck.Raycast(new Vector3(0, 2, 50), Vector3.UnitY, 12f, out var under));
+        Assert.Equal((8f, -1f), (under.Distance, under.Normal.Y));
+        Assert.True(deck.Raycast(new Vector3(0, 12, 50), -Vector3.UnitY, 12f, out var top));
+        Assert.Equal((2f, 1f), (top.Distance, top.Normal.Y));
     }
 }

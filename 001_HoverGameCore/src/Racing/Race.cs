@@ -357,6 +357,7 @@ public sealed class Race
         _startStates[entrant.Id] = entrant.State;
         _sims[entrant.Id] = new HoverGame.Core.Simulation.HoverCraftSimulation(entrant.Tuning.WithPerf(entrant.Loadout.Perf), _world);
         entrant.ResolveSurvival(_track.Survival);
+        entrant.Progress.UseGraph(_route);
     }
 
     public bool RemoveEntrant(int entrantId)
@@ -1502,7 +1503,8 @@ public sealed class Race
             bool backwardsOpening = e.Progress.CheckpointsPassed == 0;
             foreach (var node in _route.Successors(e.Progress.CurrentGate))
             {
-                if (CrossedNode(prevPos, e.State.Position, node, backwardsOpening))
+                if (CrossedNode(prevPos, e.State.Position, node, backwardsOpening)
+                    && _route.OnLineOf(e.Progress.CurrentGate, node, e.State.Position))
                 {
                     if (e.Progress.CrossGate(node))
                         e.Progress.SetFinishPlace(++_finishers);

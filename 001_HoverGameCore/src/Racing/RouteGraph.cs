@@ -24,6 +24,8 @@ public sealed class RouteGraph
     private readonly List<int>[] _successors;
     private readonly List<int> _start = new();
     private readonly RouteBranch[] _branches;
+    private readonly int[] _branchOf;
+    private Vector3[] _mainLine = Array.Empty<Vector3>();
 
     public int NodeCount => _positions.Length;
     public int MainGateCount { get; }
@@ -45,6 +47,7 @@ public sealed class RouteGraph
         _normals = new List<Vector3>[nodes];
         _progress = new float[nodes];
         _successors = new List<int>[nodes];
+        _branchOf = Enumerable.Repeat(-1, nodes).ToArray();
         for (int i = 0; i < nodes; i++)
         {
             _normals[i] = new List<Vector3>();
@@ -76,6 +79,7 @@ public sealed class RouteGraph
         var graph = new RouteGraph(m, nodes, track.Loop, firstNormal,
             branches.Select(b => new RouteBranch(b.Id, b.Waypoints)).ToArray());
         if (m == 0) return graph;
+        graph._mainLine = (track.Loop && line.Count > 1 ? line.Append(line[0]) : line).ToArray();
 
         for (int g = 0; g < m; g++)
         {
@@ -86,9 +90,10 @@ public sealed class RouteGraph
                                                   : Flat(after - before, firstNormal));
         }
 
-        // Each branch: its interior waypoints become gates chained from the last main gate at or
-        // before its fork to the first main gate at or after its rejoin (the merge gate, which then
-        // also accepts the branch's approach).
+        // Each branch: its interior waypoints become gates chained from the last gate of its host line
+        // at or before its fork to the first one at or after its rejoin (the merge gate, which then
+        // also accepts the branch's approach). The host is the main line, or for a nested fork its
+        // parent branch, whose ends are the gates the parent leaves and rejoins.
         float lapLength = LineLength(line, track.Loop);
         float lapLine = ArcPosition(line, track.Loop, gates[m - 1]);
         // Along-line position from the start of the lap: on a loop, measured on from the lap line.
@@ -99,15 +104,38 @@ public sealed class RouteGraph
         }
         var gateAt = gates.Select(Along).ToArray();
         if (track.Loop) gateAt[m - 1] = lapLength;
-        int next = m;
-        foreach (var branch in branches)
+        var byId = new Dictionary<string, BranchData>(StringComparer.Ordinal);
+        foreach (var branch in branches) byId[branch.Id] = branch;
+        int Depth(int b)
         {
-            var points = branch.Waypoints;
-            float forkAt = Along(points[0]), rejoinAt = Along(points[^1]);
+            int depth = 0;
+            for (var id = branches[b].ParentBranch; id is not null && byId.TryGetValue(id, out var parent) && depth < branches.Count; id = parent.ParentBranch) depth++;
+            return depth;
+        }
+        var chains = new Dictionary<string, int[]>(StringComparer.Ordinal);   // a built branch's gate at each waypoint
+        int next = m;
+        foreach (int b in Enumerable.Range(0, branches.Count).OrderBy(Depth))
+        {
+            var points = branches[b].Waypoints;
             int from = -1, to = m - 1;
-            for (int g = 0; g < m; g++) if (gateAt[g] <= forkAt) from = g;
-            for (int g = m - 1; g >= 0; g--) if (gateAt[g] >= rejoinAt && g > from) to = g;
-            if (to <= from || rejoinAt < forkAt) to = m - 1;   // a fork across the lap line rejoins at it
+            if (branches[b].ParentBranch is { } parentId && chains.TryGetValue(parentId, out var hostGates))
+            {
+                var host = byId[parentId].Waypoints;
+                float forkAt = ArcPosition(host, false, points[0]), rejoinAt = ArcPosition(host, false, points[^1]);
+                int f = 0, t = host.Count - 1;
+                for (int k = 0; k < host.Count; k++) if (ArcPosition(host, false, host[k]) <= forkAt) f = k;
+                for (int k = host.Count - 1; k > f; k--) if (ArcPosition(host, false, host[k]) >= rejoinAt) t = k;
+                (from, to) = (hostGates[f], hostGates[t]);
+            }
+            else
+            {
+                float forkAt = Along(points[0]), rejoinAt = Along(points[^1]);
+                for (int g = 0; g < m; g++) if (gateAt[g] <= forkAt) from = g;
+                for (int g = m - 1; g >= 0; g--) if (gateAt[g] >= rejoinAt && g > from) to = g;
+                if (to <= from || rejoinAt < forkAt) to = m - 1;   // a fork across the lap line rejoins at it
+            }
+            var gatesOnBranch = new int[points.Count];
+            (gatesOnBranch[0], gatesOnBranch[^1]) = (from, to);
 
             float fromProgress = graph.ContProgressAt(from), toProgress = graph.ContProgressAt(to);
             float length = 0f, total = PathLength(points);
@@ -118,9 +146,11 @@ public sealed class RouteGraph
                 graph._positions[next] = points[k];
                 graph._normals[next].Add(Flat(points[k + 1] - points[k - 1], firstNormal));
                 graph._progress[next] = fromProgress + (toProgress - fromProgress) * (total > 0f ? length / total : 0f);
+                graph._branchOf[next] = b;
                 graph.Edge(prev, next);
-                prev = next;
+                prev = gatesOnBranch[k] = next;
             }
+            chains[branches[b].Id] = gatesOnBranch;
             graph.Edge(prev, to);
             var approach = Flat(points[^1] - points[^2], firstNormal);
             if (!graph._normals[to].Any(n => Vector3.Dot(n, approach) > 0.999f)) graph._normals[to].Add(approach);
@@ -135,6 +165,20 @@ public sealed class RouteGraph
 
     /// <summary>The XZ unit normals whose forward crossing counts; a merge gate accepts each approach.</summary>
     public IEnumerable<Vector3> AcceptedNormals(int node) => _normals[node];
+
+    /// <summary>Whether a craft at <paramref name="p"/> holding <paramref name="held"/> keeps to the line of
+    /// its successor <paramref name="node"/> (the main line for a main gate, its branch for a branch gate):
+    /// no other successor's line is nearer, so a craft is never moved onto a fork it did not take.</summary>
+    public bool OnLineOf(int held, int node, Vector3 p)
+    {
+        float own = LineDistanceSq(node, p);
+        foreach (int other in Successors(held))
+            if (other != node && LineDistanceSq(other, p) < own) return false;
+        return true;
+    }
+
+    private float LineDistanceSq(int node, Vector3 p)
+        => TrackBranches.CorridorDistanceSq(p, _branchOf[node] < 0 ? _mainLine : _branches[_branchOf[node]].Corridor);
 
     public IReadOnlyList<int> Successors(int node) => node < 0 ? _start : _successors[node];
 
@@ -172,7 +216,7 @@ public sealed class RouteGraph
     private static float LineLength(IReadOnlyList<Vector3> line, bool loop)
         => line.Count < 2 ? 0f : PathLength(line) + (loop ? Vector3.Distance(Flat3(line[^1]), Flat3(line[0])) : 0f);
 
-    // The racing line's direction at the segment nearest p, turned to agree with the gate-to-gate hint.
+    // The racing line's direction at the segment (or the vertex between two) nearest p, turned to agree with the gate-to-gate hint.
     private static Vector3 LineTangent(IReadOnlyList<Vector3> line, bool loop, Vector3 p, Vector3 hint)
     {
         int segments = loop ? line.Count : line.Count - 1;
@@ -185,7 +229,10 @@ public sealed class RouteGraph
             if (lenSq < 1e-6f) continue;
             float t = Math.Clamp(Vector3.Dot(Flat3(p) - a, ab) / lenSq, 0f, 1f);
             float d = Vector3.DistanceSquared(Flat3(p), a + ab * t);
-            if (d < best) { best = d; tangent = ab; }
+            // On a vertex both legs are nearest: the gate faces their bisector, so a craft coming
+            // round the corner crosses it.
+            if (d < best - 1e-3f) { best = d; tangent = Vector3.Normalize(ab); }
+            else if (d <= best + 1e-3f) tangent += Vector3.Normalize(ab);
         }
         var dir = Flat(tangent, Flat(hint, Vector3.UnitZ));
         return Vector3.Dot(dir, Flat3(hint)) < 0f ? -dir : dir;

@@ -63,7 +63,9 @@ public sealed class LayeredWorld : IPhysicsWorld
             MathF.Max(origin.Z, origin.Z + direction.Z * maxDistance) + 0.001f, _cand, _seen);
         for (int i = 0; i < _cand.Count; i++)
         {
-            if (!_surfaces[_cand[i]].RaycastDown(origin, direction, maxDistance, out var h))
+            var surface = _surfaces[_cand[i]];
+            if (!(direction.Y > 0f ? surface.RaycastUp(origin, direction, maxDistance, out var h)
+                                   : surface.RaycastDown(origin, direction, maxDistance, out h)))
                 continue;
             if (h.Distance < best)
             {
