@@ -95,7 +95,16 @@ public partial class Server : Node
         LogCsv |= Array.IndexOf(cmdline, "--log-csv") >= 0;
         if (!string.IsNullOrWhiteSpace(_args.Name)) _serverName = _args.Name.Trim();
         _trackId = _args.Track;
-        _track = GameContent.LoadTrack(_trackId);
+        try
+        {
+            _track = GameContent.LoadTrack(_trackId);
+        }
+        catch (ContentLoadException)
+        {
+            Godot.GD.Print($"[server] track '{_trackId}' did not load — hosting track-01 instead.");
+            _trackId = "track-01";
+            _track = GameContent.LoadTrack(_trackId);
+        }
         _tuning = GameContent.LoadCraft("default");
         _world = TrackColliders.For(_track, new HeightFieldWorld(new HeightField(_track.Terrain)));
 

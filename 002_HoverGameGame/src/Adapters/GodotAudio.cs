@@ -122,7 +122,7 @@ public sealed partial class GodotAudio : Node, IAudio
 
         foreach (var id in new[] { "boost", "checkpoint", "finish", "respawn", "hazard", "ui", "weapon", "crash", "idle",
                   "thunder", "bolt", "seeker", "blast", "perk", "smash", "impact", "scrape", "eruption", "rock-impact", "splash", "herd",
-                  "wormhole-warp", "geyser", "cross-jet", "magnet", "smash-tree", "impact-heavy", "rock-impact-heavy" })
+                  "wormhole-warp", "geyser", "cross-jet", "magnet", "smash-tree", "impact-heavy", "rock-impact-heavy", "quake" })
         {
             var s = TryGet(id);
             if (s != null) { _cues[id] = s; }
