@@ -13,7 +13,7 @@ public class BundledContentTests
         return Path.Combine(dir.FullName, "content");
     }
 
-    private static string Read(string relative) => File.ReadAllText(Path.Combine(ContentDir(), relative));
+    internal static string Read(string relative) => File.ReadAllText(Path.Combine(ContentDir(), relative));
 
     [Fact]
     public void EveryBundledFileLoadsAndHoldsTheIdsTheCodeNames()

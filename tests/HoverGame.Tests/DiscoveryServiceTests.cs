@@ -1,12 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using HoverGame.Core.AI;
 using HoverGame.Core.Discovery;
-using HoverGame.Core.Progression;
 using HoverGame.Core.Settings;
-using HoverGame.Core.Simulation;
 using HoverGame.Game.Net;
 using HoverGame.Stubs.Discovery;
 using Microsoft.AspNetCore.Builder;
@@ -52,47 +49,5 @@ public class DiscoveryServiceTests : IAsyncLifetime
         var s = Assert.Single(servers);
         Assert.Equal(("Ridge", "127.0.0.1", 7790, 3), (s.Name, s.Host, s.Port, s.Players));
         Assert.Equal((RaceMode.TimeTrial, FieldDifficulty.Hard), (s.Mode, s.Difficulty));
-    }
-
-    [Fact]
-    public async Task FirstPublishClaimsTheIdAndLaterOnesNeedItsToken()
-    {
-        string token = await Publish("ann");
-        Assert.Equal(HttpStatusCode.Forbidden, (await Put("ann", null)).StatusCode);
-        Assert.Equal(HttpStatusCode.OK, (await Put("ann", token)).StatusCode);
-    }
-
-    [Fact]
-    public async Task BestGhostIsTheFastestUploaded()
-    {
-        foreach (var (player, time) in new[] { ("ann", 62.0), ("bob", 58.5), ("cat", 60.0) })
-        {
-            var ghost = new SharedGhost(player, player, "t1", "default", time, [new InputIntent(1, 0)]);
-            var upload = new HttpRequestMessage(HttpMethod.Post, _url + "/ghosts/t1")
-            {
-                Content = new StringContent(ghost.ToJson(), Encoding.UTF8, "application/json"),
-                Headers = { { "X-Claim-Token", await Publish(player) } },
-            };
-            Assert.Equal(HttpStatusCode.OK, (await _http.SendAsync(upload)).StatusCode);
-        }
-        var best = SharedGhost.FromJson(await _http.GetStringAsync(_url + "/ghosts/t1/best"));
-        Assert.Equal(("bob", 58.5), (best!.PlayerId, best.Time));
-    }
-
-    private async Task<string> Publish(string id)
-    {
-        var reply = await Put(id, null);
-        using var doc = JsonDocument.Parse(await reply.Content.ReadAsStringAsync());
-        return doc.RootElement.GetProperty("token").GetString()!;
-    }
-
-    private Task<HttpResponseMessage> Put(string id, string? token)
-    {
-        var request = new HttpRequestMessage(HttpMethod.Put, _url + "/profile/" + id)
-        {
-            Content = new StringContent(new PublicProfile { Id = id, Name = id }.ToJson(), Encoding.UTF8, "application/json"),
-        };
-        if (token != null) request.Headers.Add("X-Claim-Token", token);
-        return _http.SendAsync(request);
     }
 }

@@ -23,15 +23,21 @@ public class NetProtocolTests
         Assert.True(NetProtocol.TryReadRoster(NetProtocol.WriteRoster(roster), out var r));
         Assert.Equal(roster.Entries, r.Entries);
 
-        var state = CraftState.AtRest(new Vector3(1, 2, 3), 0.5f);
-        state.Velocity = new Vector3(4, 0, -4);
+        // Every field the wire carries, each with its own value, so a reader that swaps two shows.
+        var state = new CraftState
+        {
+            Position = new(1, 2, 3), Orientation = new(0.1f, 0.2f, 0.3f, 0.9f), Velocity = new(4, 5, 6), AngularVelocity = new(7, 8, 9),
+            HoverHeight = 10, Grounded = true, BoostRemaining = 11, Bank = 12, Fuel = 13, Integrity = 14, WeaponCooldown = 15,
+            DistractionCooldown = 16, DistractionAmmo = 17, BlindTimer = 18, EmpTimer = 19, WreckTimer = 20, WeaponAmmo = 21,
+            WeaponCooldown2 = 22, WeaponAmmo2 = 23, PerkCooldown = 24, PerkAmmo = 25, InvulnTimer = 26, BoostCharge = 27,
+            Boosting = false, GrabTimer = 28, ShieldCharge = 29, PickupCooldown = 30, PhantomTimer = 31,
+        };
         var snap = new WorldSnapshot(100, 42, new[] { new EntrantSnapshot(1, state, new ProgressSnapshot(1, 2, 7, false, 0, 12.5)) },
             RacePhase.Racing, 0f, Escort: EscortStatus.Failed, DestroyedObstacles: new[] { 4 });
         Assert.True(NetProtocol.TryReadSnapshot(NetProtocol.WriteSnapshot(snap), out var s));
         Assert.Equal((100u, 42u, EscortStatus.Failed), (s.ServerTick, s.AckInputTick, s.Escort));
         Assert.Equal(snap.Entrants[0].Progress, s.Entrants[0].Progress);
-        Assert.Equal(state.Position, s.Entrants[0].State.Position);
-        Assert.Equal(state.Velocity, s.Entrants[0].State.Velocity);
+        Assert.Equal(state, s.Entrants[0].State);
         Assert.Equal(new[] { 4 }, s.DestroyedObstacles);
     }
 

@@ -132,7 +132,8 @@ public class ProgressionTests
     [Fact]
     public void GarageChargesToMoveAPartBetweenCraftAndRefundsHalfOnSale()
     {
-        var catalog = Catalog(new UpgradeNode { Id = "gun", Cost = 200, Category = "weapon", Manufacturer = "Acme" });
+        var catalog = Catalog(new UpgradeNode { Id = "gun", Cost = 200, Category = "weapon", Manufacturer = "Acme" },
+            new UpgradeNode { Id = "overdrive", Cost = 100, Category = "perk" });
         var stock = new CraftTuning { Id = "default", Manufacturer = "Acme" };
         var dart = new CraftTuning { Id = "dart", Manufacturer = "Zed" };
         var profile = Holding(200);
@@ -144,6 +145,14 @@ public class ProgressionTests
         Assert.Equal((0, "", "gun"), (profile.Coins, profile.GetEquipped("default", "weapon"), profile.GetEquipped("dart", "weapon")));
         Assert.Equal(100, GarageRules.Sell(profile, catalog, "gun"));
         Assert.Equal(("", 100), (profile.GetEquipped("dart", "weapon"), profile.Coins));
+
+        // A perk moves off the craft that held it too, for 12 to move.
+        profile.AddCoins(12);
+        Assert.True(UpgradeRules.TryPurchase(catalog, "overdrive", profile));
+        Assert.True(GarageRules.Equip(profile, catalog, stock, PlayerProfile.SlotPerk, "overdrive"));
+        Assert.True(GarageRules.Equip(profile, catalog, dart, PlayerProfile.SlotPerk, "overdrive"));
+        Assert.Equal((0, "", "overdrive"),
+            (profile.Coins, profile.GetEquipped("default", PlayerProfile.SlotPerk), profile.GetEquipped("dart", PlayerProfile.SlotPerk)));
     }
 
     [Fact]

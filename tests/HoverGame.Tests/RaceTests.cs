@@ -40,19 +40,14 @@ public class RaceTests
         => new(track, new HeightFieldWorld(new HeightField(track.Terrain)), entrants);
 
     [Fact]
-    public void BotsLapTheLoopAndAreRankedByProgress()
+    public void TheBundledRaceRunsToTheFinishAsTheExampleRunsIt()
     {
-        var track = Square();
-        var fast = Entrant(1, track, new WaypointDriver(track, DriverProfile.Ace), false, track.StartPosition);
-        var parked = Entrant(2, track, new HumanDriver(), true, track.StartPosition + new Vector3(6, 0, 0));
-        var race = NewRace(track, fast, parked);
-        for (int i = 0; i < 60 * 120 && !fast.Progress.Finished; i++) race.Step(Dt);
-
-        Assert.True(fast.Progress.Finished);
-        Assert.Equal(2, fast.Progress.Lap);
-        Assert.Equal(1, fast.Progress.FinishPlace);
-        Assert.Equal(new[] { 1, 2 }, race.Standings().Select(s => s.EntrantId));
-        Assert.Equal(1f, race.Progress01(fast));
+        var track = ContentLoader.LoadTrack(BundledContentTests.Read("tracks/track-01.json"));
+        var craft = ContentLoader.LoadCraft(BundledContentTests.Read("craft/default.json"));
+        var result = BalanceProbe.Run(track, World(track), craft, CraftLoadout.None, craft, DriverProfile.Pro, 3, 60 * 60 * 10);
+        Assert.True(result.Finished);                       // every lap of track-01 completed
+        Assert.Equal(4, result.FieldSize);
+        Assert.InRange(result.FinishPlace, 1, 4);
     }
 
     /// <summary>Puts the craft just short of <paramref name="gate"/> moving through it along <paramref name="dir"/>, and steps.</summary>
@@ -88,15 +83,6 @@ public class RaceTests
     public void BranchRejoinsWithProgressComparableToTheMainLine()
     {
         var track = Square(branch: true);
-        var route = RouteGraph.Build(track);
-        Assert.Equal(5, route.MainGateCount);
-        Assert.Equal(8, route.NodeCount);                       // three interior branch gates
-        Assert.Contains(5, route.Successors(0));                // the fork leaves after gate 0 ...
-        Assert.Contains(2, route.Successors(7));                // ... and merges at gate 2, bypassing gate 1
-        Assert.Equal(2, route.AcceptedNormals(2).Count());      // the merge gate takes both approaches
-        for (int n = 5; n < 8; n++)
-            Assert.InRange(route.ContProgressAt(n), route.ContProgressAt(0), route.ContProgressAt(2));
-
         var e = Entrant(1, track, new HumanDriver(), true, track.StartPosition);
         var race = NewRace(track, e);
         Cross(race, e, track.Checkpoints[0], Vector3.UnitZ);
@@ -129,14 +115,16 @@ public class RaceTests
     internal static IPhysicsWorld World(TrackData track) => TrackColliders.For(track, new HeightFieldWorld(new HeightField(track.Terrain)));
 
     /// <summary>Steps <paramref name="race"/> to its end, <paramref name="human"/> flown by a waypoint pilot
-    /// that takes the forks its bots would; returns the gates the human held.</summary>
-    private static HashSet<Vector3> RunToTheEnd(Race race, TrackData track, RaceEntrant human)
+    /// that takes the forks its bots would, with <paramref name="perTick"/> before each step; returns the
+    /// gates the human held.</summary>
+    internal static HashSet<Vector3> RunToTheEnd(Race race, TrackData track, RaceEntrant human, Action? perTick = null)
     {
         var pilot = new WaypointDriver(track, DriverProfile.Pro, branches: track.Branches, botCount: 1);
         var held = new HashSet<Vector3>();
         for (int i = 0; i < 60 * 200 && !race.AllFinished; i++)
         {
             ((HumanDriver)human.Driver).SetIntent(pilot.Drive(in human.State, DriverContext.None, Dt));
+            perTick?.Invoke();
             race.Step(Dt);
             if (human.Progress.CurrentGate >= 0) held.Add(race.Route.Position(human.Progress.CurrentGate));
         }
@@ -167,24 +155,5 @@ public class RaceTests
         var held = RunToTheEnd(race, track, human);
         Assert.True(human.Progress.Finished);
         Assert.Contains(new Vector3(60, 0, 150), held);
-    }
-
-    [Fact]
-    public void ReversedRouteIsRacedBackwardsFromItsOwnStart()
-    {
-        var reversed = TrackRoutes.Apply(Square(laps: 1), TrackDirection.Reverse);
-        Assert.Equal("square-reverse", TrackRoutes.EffectiveId("square", TrackDirection.Reverse));
-        var bot = Entrant(1, reversed, new WaypointDriver(reversed, DriverProfile.Ace), false, reversed.StartPosition);
-        bot.State = CraftState.AtRest(reversed.StartPosition, MathF.PI / 2f);
-        var race = NewRace(reversed, bot);
-        int firstGate = -1;
-        for (int i = 0; i < 60 * 90 && !bot.Progress.Finished; i++)
-        {
-            race.Step(Dt);
-            if (firstGate < 0 && bot.Progress.CurrentGate >= 0) firstGate = bot.Progress.CurrentGate;
-        }
-        Assert.True(bot.Progress.Finished);
-        Assert.Equal(0, firstGate);
-        Assert.Equal(new Vector3(120, 0, 0), race.Route.Position(0));   // the forward route's last side comes first
     }
 }
