@@ -287,23 +287,8 @@ public partial class Main : Node3D
         }
         Session.SaveStats();
 
-        var research = Session.Research;
-        var researched = ResearchRules.TickResearch(research, Session.Profile,
+        OnlineMain.TickWorkshop(_toast, Session.Research, () => Session.Upgrades,
             new ResearchTick(elapsed, _playerDistance, escorted ? 0 : 1));
-        if (researched.Count > 0)
-        {
-            Session.SaveProfile();
-            foreach (string id in researched)
-                _toast.Show("Researched: " + (research.ById(id)?.DisplayName ?? id), UiTheme.Accent);
-        }
-
-        var engineered = Session.Profile.TickEngineering();
-        if (engineered.Count > 0)
-        {
-            Session.SaveProfile();
-            foreach (string id in engineered)
-                _toast.Show("Engineered: " + (Session.Upgrades.ById(id)?.DisplayName ?? id), new Color(0.7f, 0.85f, 1f));
-        }
 
         if (!escorted && !_customConfig)
             KeepGhost(elapsed);

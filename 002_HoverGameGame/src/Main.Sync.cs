@@ -430,23 +430,7 @@ public partial class Main : Node3D
     private void UpdateCamera(bool snap = false)
     {
         var state = _race.Player.State;
-        var pos = GodotConvert.ToGodot(state.Position);
-        var fwd = GodotConvert.ToGodot(System.Numerics.Vector3.Transform(System.Numerics.Vector3.UnitZ, state.Orientation));
-        fwd = new Vector3(fwd.X, 0f, fwd.Z).Normalized();
-        if (fwd.LengthSquared() < 0.01f)
-            fwd = Vector3.Forward;
-
-        var lookAt = pos + Vector3.Up * 1.5f;
-        var eye = pos - fwd * 9f + Vector3.Up * 4.5f;
-        // While grabbed, pull back and up to show the bird.
-        bool grabCam = state.GrabTimer > 0f && OS.GetEnvironment("HOVERGAME_NO_GRABCAM").Length == 0;
-        _grabCamBlend = Mathf.MoveToward(_grabCamBlend, grabCam ? 1f : 0f, Dt * 1.6f);
-        if (_grabCamBlend > 0.001f)
-        {
-            eye = eye.Lerp(pos - fwd * 26f + Vector3.Up * 13f, _grabCamBlend);
-            lookAt = lookAt.Lerp(pos + Vector3.Up * 6f, _grabCamBlend);
-        }
-
+        var (eye, lookAt) = OnlineMain.ChaseFrame(state, ref _grabCamBlend, Dt * 1.6f);
         _trauma = Mathf.Max(0f, _trauma - Dt * 1.2f);
         float shake = _trauma * _trauma * _shakeScale;
         var jitter = new Vector3(GD.Randf() - 0.5f, GD.Randf() - 0.5f, GD.Randf() - 0.5f) * shake;

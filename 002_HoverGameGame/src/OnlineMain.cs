@@ -853,32 +853,17 @@ public partial class OnlineMain : Node3D
             WeekId.FromUnixSeconds(System.DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
         Session.SaveStats();
 
-        var research = GameContent.LoadResearch();
-        var researched = ResearchRules.TickResearch(research, Session.Profile,
-            new ResearchTick(elapsed, _onlineDistance, escorted ? 0 : 1));
-        if (researched.Count > 0)
+        TickWorkshop(_toast, GameContent.LoadResearch(), () =>
         {
-            Session.SaveProfile();
-            foreach (string id in researched)
-                _toast.Show("Researched: " + (research.ById(id)?.DisplayName ?? id), UiTheme.Accent);
-        }
-
-        var engineered = Session.Profile.TickEngineering();
-        if (engineered.Count > 0)
-        {
-            Session.SaveProfile();
-            UpgradeCatalog upgrades;
             try
             {
-                upgrades = GameContent.LoadUpgrades();
+                return GameContent.LoadUpgrades();
             }
             catch (ContentLoadException)
             {
-                upgrades = new UpgradeCatalog();
+                return new UpgradeCatalog();
             }
-            foreach (string id in engineered)
-                _toast.Show("Engineered: " + (upgrades.ById(id)?.DisplayName ?? id), new Color(0.7f, 0.85f, 1f));
-        }
+        }, new ResearchTick(elapsed, _onlineDistance, escorted ? 0 : 1));
 
         SettleConsumables(client);
         ProfilePublisher.Publish(this, (ok, msg) => GD.Print("[profile] auto-publish: " + msg));
@@ -887,6 +872,28 @@ public partial class OnlineMain : Node3D
         _awardNote = string.Join("\n", lines);
         GD.Print("[result] online " + (escorted ? "expedition" : $"place {place}/{fieldSize}")
             + "  " + string.Join("  ", lines));
+    }
+
+    /// <summary>Ticks research and engineering on a finished run and toasts each that completes;
+    /// <paramref name="upgrades"/> is read only when a part was engineered.</summary>
+    internal static void TickWorkshop(Toast toast, ResearchCatalog research, System.Func<UpgradeCatalog> upgrades, ResearchTick tick)
+    {
+        var researched = ResearchRules.TickResearch(research, Session.Profile, tick);
+        if (researched.Count > 0)
+        {
+            Session.SaveProfile();
+            foreach (string id in researched)
+                toast.Show("Researched: " + (research.ById(id)?.DisplayName ?? id), UiTheme.Accent);
+        }
+
+        var engineered = Session.Profile.TickEngineering();
+        if (engineered.Count > 0)
+        {
+            Session.SaveProfile();
+            var catalog = upgrades();
+            foreach (string id in engineered)
+                toast.Show("Engineered: " + (catalog.ById(id)?.DisplayName ?? id), new Color(0.7f, 0.85f, 1f));
+        }
     }
 
     /// <summary>The results lines of a finished run: the escort, a record, the coins and what was earned.</summary>
@@ -1188,7 +1195,19 @@ public partial class OnlineMain : Node3D
 
     private void UpdateCamera()
     {
-        var state = _client!.LocalRenderState;
+        var (eye, lookAt) = ChaseFrame(_client!.LocalRenderState, ref _grabCamBlend, 0.02666667f);
+        bool snap = !_cameraPlaced;
+        _cameraPlaced = true;
+        _camera.GlobalPosition = _camera.GlobalPosition.Lerp(eye, snap ? 1f : 0.18f);
+        _camera.LookAt(lookAt, Vector3.Up);
+        if (snap)
+            _camera.ResetPhysicsInterpolation();
+    }
+
+    /// <summary>The chase camera's eye and look-at behind the craft; while it is grabbed the camera
+    /// pulls back and up to show the bird, <paramref name="grabBlend"/> easing by <paramref name="step"/>.</summary>
+    internal static (Vector3 Eye, Vector3 LookAt) ChaseFrame(in CraftState state, ref float grabBlend, float step)
+    {
         var pos = GodotConvert.ToGodot(state.Position);
         var fwd = GodotConvert.ToGodot(System.Numerics.Vector3.Transform(System.Numerics.Vector3.UnitZ, state.Orientation));
         fwd = new Vector3(fwd.X, 0f, fwd.Z).Normalized();
@@ -1199,19 +1218,13 @@ public partial class OnlineMain : Node3D
         var eye = pos - fwd * 9f + Vector3.Up * 4.5f;
         // While grabbed, pull back and up to show the bird.
         bool grabCam = state.GrabTimer > 0f && OS.GetEnvironment("HOVERGAME_NO_GRABCAM").Length == 0;
-        _grabCamBlend = Mathf.MoveToward(_grabCamBlend, grabCam ? 1f : 0f, 0.02666667f);
-        if (_grabCamBlend > 0.001f)
+        grabBlend = Mathf.MoveToward(grabBlend, grabCam ? 1f : 0f, step);
+        if (grabBlend > 0.001f)
         {
-            eye = eye.Lerp(pos - fwd * 26f + Vector3.Up * 13f, _grabCamBlend);
-            lookAt = lookAt.Lerp(pos + Vector3.Up * 6f, _grabCamBlend);
+            eye = eye.Lerp(pos - fwd * 26f + Vector3.Up * 13f, grabBlend);
+            lookAt = lookAt.Lerp(pos + Vector3.Up * 6f, grabBlend);
         }
-
-        bool snap = !_cameraPlaced;
-        _cameraPlaced = true;
-        _camera.GlobalPosition = _camera.GlobalPosition.Lerp(eye, snap ? 1f : 0.18f);
-        _camera.LookAt(lookAt, Vector3.Up);
-        if (snap)
-            _camera.ResetPhysicsInterpolation();
+        return (eye, lookAt);
     }
 
     private void UpdateHud()
