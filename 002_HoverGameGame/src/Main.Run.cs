@@ -266,13 +266,7 @@ public partial class Main : Node3D
             IsFreeTier = _track.Unlock == null,
         };
 
-        var reachableBefore = RewardToasts.ReachableTracks(Session.Profile);
-        var reward = EconomyRules.ApplyResult(Session.Profile, outcome);
-        Session.SaveProfile();
-        var newlyReachable = RewardToasts.ReachableTracks(Session.Profile);
-        newlyReachable.ExceptWith(reachableBefore);
-        RewardToasts.Announce(_toast, reward, newlyReachable);
-        _hud.ShowRewards("EARNED", RewardToasts.PanelRows(reward, newlyReachable, Session.Profile.Coins, null));
+        var reward = OnlineMain.PayOut(_toast, _hud, outcome);
 
         Session.Stats.RecordFinish(outcome, _playerDistance, elapsed, WeekId.FromUnixSeconds(now));
         // The easy-win streak tunes the next field; an escort has no field and a scripted run doesn't count.

@@ -567,15 +567,6 @@ public partial class Main : Node3D
 
         // The mid-run nudges: halfway once and the home stretch once.
         float journey = _race.Progress01(ward);
-        if (_wardMilestone < 1 && journey >= 0.5f)
-        {
-            _wardMilestone = 1;
-            _toast.Show("Halfway — keep her moving.", new Color(0.8f, 0.95f, 0.8f));
-        }
-        else if (_wardMilestone < 2 && journey >= 0.85f)
-        {
-            _wardMilestone = 2;
-            _toast.Show("Almost home — stay close to Fledge.", new Color(0.8f, 0.95f, 0.8f));
-        }
+        OnlineMain.NudgeEscort(_toast, ref _wardMilestone, journey);
     }
 }

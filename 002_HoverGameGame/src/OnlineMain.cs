@@ -841,13 +841,7 @@ public partial class OnlineMain : Node3D
             IsFreeTier = _track.Unlock == null,
         };
 
-        var reachableBefore = RewardToasts.ReachableTracks(Session.Profile);
-        var reward = EconomyRules.ApplyResult(Session.Profile, outcome);
-        Session.SaveProfile();
-        var newlyReachable = RewardToasts.ReachableTracks(Session.Profile);
-        newlyReachable.ExceptWith(reachableBefore);
-        RewardToasts.Announce(_toast, reward, newlyReachable);
-        _hud.ShowRewards("EARNED", RewardToasts.PanelRows(reward, newlyReachable, Session.Profile.Coins, null));
+        var reward = PayOut(_toast, _hud, outcome);
 
         Session.Stats.RecordFinish(outcome, _onlineDistance, elapsed,
             WeekId.FromUnixSeconds(System.DateTimeOffset.UtcNow.ToUnixTimeSeconds()));
@@ -872,6 +866,36 @@ public partial class OnlineMain : Node3D
         _awardNote = string.Join("\n", lines);
         GD.Print("[result] online " + (escorted ? "expedition" : $"place {place}/{fieldSize}")
             + "  " + string.Join("  ", lines));
+    }
+
+    /// <summary>Pays <paramref name="outcome"/> into the profile and announces it: the toasts for the
+    /// reward and for the tracks it brought in reach, and the results panel.</summary>
+    internal static RewardSummary PayOut(Toast toast, Hud hud, RaceOutcome outcome)
+    {
+        var reachableBefore = RewardToasts.ReachableTracks(Session.Profile);
+        var reward = EconomyRules.ApplyResult(Session.Profile, outcome);
+        Session.SaveProfile();
+        var newlyReachable = RewardToasts.ReachableTracks(Session.Profile);
+        newlyReachable.ExceptWith(reachableBefore);
+        RewardToasts.Announce(toast, reward, newlyReachable);
+        hud.ShowRewards("EARNED", RewardToasts.PanelRows(reward, newlyReachable, Session.Profile.Coins, null));
+        return reward;
+    }
+
+    /// <summary>The escort's mid-run nudges at <paramref name="journey"/> (0..1) of the ward's run:
+    /// halfway once and the home stretch once.</summary>
+    internal static void NudgeEscort(Toast toast, ref int milestone, float journey)
+    {
+        if (milestone < 1 && journey >= 0.5f)
+        {
+            milestone = 1;
+            toast.Show("Halfway — keep her moving.", new Color(0.8f, 0.95f, 0.8f));
+        }
+        else if (milestone < 2 && journey >= 0.85f)
+        {
+            milestone = 2;
+            toast.Show("Almost home — stay close to Fledge.", new Color(0.8f, 0.95f, 0.8f));
+        }
     }
 
     /// <summary>Ticks research and engineering on a finished run and toasts each that completes;
@@ -983,16 +1007,7 @@ public partial class OnlineMain : Node3D
         // The mid-run nudges: halfway once and the home stretch once.
         int gateTotal = System.Math.Max(1, _track.Laps * _track.Checkpoints.Count);
         float journey = client.ProgressOf(_wardId).CheckpointsPassed / (float)gateTotal;
-        if (_wardMilestone < 1 && journey >= 0.5f)
-        {
-            _wardMilestone = 1;
-            _toast.Show("Halfway — keep her moving.", new Color(0.8f, 0.95f, 0.8f));
-        }
-        else if (_wardMilestone < 2 && journey >= 0.85f)
-        {
-            _wardMilestone = 2;
-            _toast.Show("Almost home — stay close to Fledge.", new Color(0.8f, 0.95f, 0.8f));
-        }
+        NudgeEscort(_toast, ref _wardMilestone, journey);
     }
 
     private TeratornRenderer NewTeratornRenderer()
