@@ -109,7 +109,9 @@ public sealed class RouteGraph
         int Depth(int b)
         {
             int depth = 0;
-            for (var id = branches[b].ParentBranch; id is not null && byId.TryGetValue(id, out var parent) && depth < branches.Count; id = parent.ParentBranch) depth++;
+            for (var id = branches[b].ParentBranch; id is not null && byId.TryGetValue(id, out var parent)
+                 && depth < branches.Count; id = parent.ParentBranch)
+                depth++;
             return depth;
         }
         var chains = new Dictionary<string, int[]>(StringComparer.Ordinal);   // a built branch's gate at each waypoint
@@ -216,7 +218,8 @@ public sealed class RouteGraph
     private static float LineLength(IReadOnlyList<Vector3> line, bool loop)
         => line.Count < 2 ? 0f : PathLength(line) + (loop ? Vector3.Distance(Flat3(line[^1]), Flat3(line[0])) : 0f);
 
-    // The racing line's direction at the segment (or the vertex between two) nearest p, turned to agree with the gate-to-gate hint.
+    // The racing line's direction at the segment (or the vertex between two) nearest p, turned to
+    // agree with the gate-to-gate hint.
     private static Vector3 LineTangent(IReadOnlyList<Vector3> line, bool loop, Vector3 p, Vector3 hint)
     {
         int segments = loop ? line.Count : line.Count - 1;
