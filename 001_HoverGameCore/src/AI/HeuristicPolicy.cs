@@ -48,7 +48,7 @@ public sealed class HeuristicPolicy : IDrivingPolicy
         // rival ahead: steer toward its side, as hard as the profile's aggression says
         if (obs.HasRivalAhead && _profile.Aggression > 0f)
         {
-            float aim = (obs.RivalAhead.Y >= 0f ? 1f : -1f) * _profile.Aggression * 0.4f;
+            float aim = (obs.RivalAhead.Y >= 0f ? -1f : 1f) * _profile.Aggression * 0.4f;
             steer = Math.Clamp(steer + aim, -1f, 1f);
         }
 
