@@ -24,7 +24,7 @@ public static class EngineVoiceFit
         var mag = MagnitudeSpectrum(x, n);
         float centroid = SpectralCentroid(mag, sampleRate);
         float noise = NoiseRatio(mag, sampleRate, f0);
-        var (pulse, depth) = EstimateAm(x, sampleRate);
+        var (pulse, depth) = EstimateAm(reference, sampleRate);
         return new AudioFeatures(f0, centroid, noise, pulse, depth);
     }
 
@@ -263,6 +263,8 @@ public static class EngineVoiceFit
         var env = new float[buf.Length];
         float attack = 1f - MathF.Exp(-1f / (0.005f * sampleRate)); // 5 ms follower
         float e = 0f;
+        for (int i = 0; i < buf.Length; i++) e += MathF.Abs(buf[i]);
+        e /= Math.Max(1, buf.Length); // start at the average rectified level
         for (int i = 0; i < buf.Length; i++)
         {
             float x = MathF.Abs(buf[i]);
