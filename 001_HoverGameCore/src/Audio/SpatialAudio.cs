@@ -34,6 +34,7 @@ public static class SpatialAudio
         Vector3 dir = toSource / dist;
         // Relative velocity projected onto the listener→source line.
         float vApproach = Vector3.Dot(sourceVel - listenerVel, dir);
+        if (SpeedOfSound + vApproach <= 0f) return max;
         float raw = SpeedOfSound / (SpeedOfSound + vApproach);
         return System.Math.Clamp(raw, min, max);
     }
