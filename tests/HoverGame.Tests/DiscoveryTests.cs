@@ -21,6 +21,7 @@ public class DiscoveryTests
         Assert.Null(LanBeaconCodec.TryDecode(Beacon(0, (byte)'X')));   // wrong magic
         Assert.Null(LanBeaconCodec.TryDecode(Beacon(4, 2)));            // wrong version
         Assert.Null(LanBeaconCodec.TryDecode(LanBeaconCodec.Encode(new ServerInfo())[..^1]));   // truncated
+        Assert.Null(LanBeaconCodec.TryDecode([.. LanBeaconCodec.Encode(new ServerInfo())[..5], 0xFF, 0xFF, 0xFF, 0xFF, 0xFF, 0xFF]));   // broken name length
     }
 
     static SharedGhost Ghost(string player, double time, string track = "t") =>

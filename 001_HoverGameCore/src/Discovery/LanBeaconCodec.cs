@@ -72,5 +72,9 @@ public static class LanBeaconCodec
         {
             return null;
         }
+        catch (FormatException)
+        {
+            return null;
+        }
     }
 }
