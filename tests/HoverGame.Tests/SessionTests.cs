@@ -70,4 +70,23 @@ public class SessionTests
         Assert.True(human.State.Position.Z > -10f, $"{human.State.Position}");   // it drove off the grid
         Assert.InRange(System.Numerics.Vector3.Distance(client.LocalState.Position, human.State.Position), 0f, 2f);
     }
+
+    [Fact]
+    public void ALoadoutAnnouncedBetweenRacesPredictsAsOneGivenAtJoin()
+    {
+        var track = RaceTests.Square(laps: 1);
+        var world = new HeightFieldWorld(new HeightField(track.Terrain));
+        var tuning = new CraftTuning();
+        var start = RaceFactory.CreateHuman(track, world, tuning, 0, 0, "P0").State;
+        var loadout = CraftLoadout.None with { Perf = new PerfMods(1.5f, 1.5f, 1f, 1f) };
+        var joined = new GameClient(0, MemoryLink.Pair().A, tuning, world, track, start, loadout);
+        var announced = new GameClient(0, MemoryLink.Pair().A, tuning, world, track, start);
+        announced.AnnounceLoadout(loadout);
+        for (int i = 0; i < 90; i++)
+        {
+            joined.SendInput(new InputIntent(1f, 0.2f), Dt);
+            announced.SendInput(new InputIntent(1f, 0.2f), Dt);
+        }
+        Assert.Equal(joined.LocalState.Position, announced.LocalState.Position);
+    }
 }

@@ -38,7 +38,9 @@ public sealed class GameClient
 {
     private readonly int _localId;
     private readonly INetTransport _transport;
-    private readonly HoverCraftSimulation _sim;
+    private HoverCraftSimulation _sim;
+    private readonly CraftTuning _tuning;
+    private readonly IPhysicsWorld _world;
     private readonly TrackData _track;
     private readonly HeightField _field;
     private readonly WaterWorld? _waterWorld;
@@ -56,8 +58,8 @@ public sealed class GameClient
     private readonly float _mass;
     private readonly bool _craftCollisions;
     private CraftLoadout _loadout;
-    private readonly SurvivalData? _survival;
-    private readonly float _damageScale;
+    private SurvivalData? _survival;
+    private float _damageScale;
 
     // Prediction
     private uint _clientTick;
@@ -101,6 +103,7 @@ public sealed class GameClient
     public GameClient(int localEntrantId, INetTransport transport, CraftTuning localTuning, IPhysicsWorld world, TrackData track, CraftState initialState, CraftLoadout? loadout = null, bool craftCollisions = false, bool isExpedition = false)
     {
         _localId = localEntrantId; _transport = transport;
+        _tuning = localTuning; _world = world;
         _craftCollisions = craftCollisions; _huntWard = isExpedition;
         _loadout = loadout ?? CraftLoadout.None;
         _sim = new HoverCraftSimulation(localTuning.WithPerf(_loadout.Perf), world); _track = track; _field = new HeightField(track.Terrain);
@@ -130,6 +133,9 @@ public sealed class GameClient
     public void AnnounceLoadout(CraftLoadout loadout)
     {
         _loadout = loadout;
+        _sim = new HoverCraftSimulation(_tuning.WithPerf(loadout.Perf), _world);
+        _survival = _track.Survival?.WithCraft(_tuning.Survival, loadout.Survival);
+        _damageScale = (_tuning.Survival?.DamageScale ?? 1f) * loadout.Survival.DamageScaleMul * (loadout.Shield?.DamageScale ?? 1f);
         _predicted.DistractionAmmo = loadout.Distraction?.Ammo ?? -1;
         _predicted.WeaponAmmo = loadout.Weapon?.Ammo ?? loadout.Projectile?.Ammo ?? -1;
         _predicted.WeaponAmmo2 = loadout.Weapon2?.Ammo ?? loadout.Projectile2?.Ammo ?? -1;
