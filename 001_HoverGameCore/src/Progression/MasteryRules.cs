@@ -34,7 +34,7 @@ public static class MasteryRules
 
     /// <summary>Races still needed before the next tier unlocks — the lock hint (0 if already unlocked/maxed).</summary>
     public static int RacesToUnlock(PlayerProfile p, string trackId)
-        => Math.Max(0, RacesRequired(NextTier(p, trackId)) - p.TrackRaces(trackId));
+        => IsMaxed(p, trackId) ? 0 : Math.Max(0, RacesRequired(NextTier(p, trackId)) - p.TrackRaces(trackId));
 
     /// <summary>True if the next tier is unlocked AND the player can afford it.</summary>
     public static bool CanClaim(PlayerProfile p, string trackId)
