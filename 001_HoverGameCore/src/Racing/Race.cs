@@ -140,7 +140,7 @@ public sealed class Race
 
     public bool WormholePresent =>
         _track.Wormhole is { } wormhole
-        && Player is { } player
+        && Entrants.FirstOrDefault(e => e.IsPlayer) is { } player
         && wormhole.Present(player.Progress.Lap, _track.Laps, IsSuperstorm);
 
     public System.Collections.Generic.IReadOnlyList<System.Numerics.Vector3> WormholeWarpsThisTick => _wormholeWarpsThisTick;
@@ -357,6 +357,7 @@ public sealed class Race
         _startStates[entrant.Id] = entrant.State;
         _sims[entrant.Id] = new HoverGame.Core.Simulation.HoverCraftSimulation(entrant.Tuning.WithPerf(entrant.Loadout.Perf), _world);
         entrant.ResolveSurvival(_track.Survival);
+        entrant.State.ShieldCharge = entrant.ShieldCapacity;
         entrant.Progress.UseGraph(_route);
     }
 
