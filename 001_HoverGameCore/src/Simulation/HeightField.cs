@@ -82,7 +82,7 @@ public sealed class HeightField
 
     private float ParametricUndulation(float x, float z)
     {
-        if (_t.Amplitude <= 0f) return 0f;
+        if (_t.Amplitude <= 0f || _t.Octaves <= 0) return 0f;
         float sum = 0f;
         for (int o = 0; o < _freq.Length; o++)
         {
