@@ -112,7 +112,7 @@ public static partial class TeratornEncounter
             swoop = ScheduleTimeline(track, cfg, cfg.SwoopPeriod, t,
                 SwoopTelegraph, grabHold, cfg.SwoopRadius, 0xC2B2L ^ salt, targets, huntWard, birdIndex);
         }
-        if (swoop.Zone.Live && Deterred(swoop.Zone.Center, deterrents)) swoop = default;
+        if (swoop.PoseLive && Deterred(swoop.PoseCenter, deterrents)) swoop = default;
 
         // Priority: a swoop in its window wins; else a screech; else a sweep; else
         // the bird is circling.
