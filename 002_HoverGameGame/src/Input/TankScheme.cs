@@ -7,8 +7,9 @@ namespace HoverGame.Game.Input;
 /// straight, a difference turns in place, dragging a pad down reverses that track, both dragged well down brakes, and
 /// pushing both nearly fully forward boosts.
 ///
-/// The screen is halved, and whichever finger first lands on a half owns that pad until it lifts (Godot gives every
-/// finger the same index between press and release, which is what makes "first down owns it" workable).
+/// The screen is halved, and whichever finger first lands on a half, level with its pad, owns that pad until it
+/// lifts (Godot gives every finger the same index between press and release, which is what makes "first down owns
+/// it" workable).
 /// </summary>
 public partial class TankScheme : TouchInputScheme
 {
@@ -54,15 +55,16 @@ public partial class TankScheme : TouchInputScheme
 	private void HandleTouch(InputEventScreenTouch touch)
 	{
 		var onLeft = touch.Position.X < Area.X * 0.5f;
+		var inPad = Mathf.Abs(touch.Position.Y - PadCentre(onLeft).Y) <= PadHalfHeight;
 
 		if (touch.Pressed)
 		{
-			if (onLeft && _leftFinger == -1)
+			if (onLeft && inPad && _leftFinger == -1)
 			{
 				_leftFinger = touch.Index;
 				SetTrack(left: true, touch.Position);
 			}
-			else if (!onLeft && _rightFinger == -1)
+			else if (!onLeft && inPad && _rightFinger == -1)
 			{
 				_rightFinger = touch.Index;
 				SetTrack(left: false, touch.Position);
