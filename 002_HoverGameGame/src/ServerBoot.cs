@@ -28,14 +28,14 @@ public static class ServerBoot
         {
             switch (args[i])
             {
-                case "--port" when i + 1 < args.Length: int.TryParse(args[++i], out port); break;
+                case "--port" when i + 1 < args.Length: if (int.TryParse(args[++i], out var parsedPort)) port = parsedPort; break;
                 case "--track" when i + 1 < args.Length: track = args[++i]; break;
-                case "--players" when i + 1 < args.Length: int.TryParse(args[++i], out players); break;
+                case "--players" when i + 1 < args.Length: if (int.TryParse(args[++i], out var parsedPlayers)) players = parsedPlayers; break;
                 case "--bots" when i + 1 < args.Length: int.TryParse(args[++i], out bots); break;
                 case "--discovery" when i + 1 < args.Length: discovery = args[++i]; break;
                 case "--name" when i + 1 < args.Length: name = args[++i]; break;
                 case "--mode" when i + 1 < args.Length: Enum.TryParse(args[++i], true, out mode); break;
-                case "--difficulty" when i + 1 < args.Length: Enum.TryParse(args[++i], true, out difficulty); break;
+                case "--difficulty" when i + 1 < args.Length: if (Enum.TryParse(args[++i], true, out FieldDifficulty parsedDifficulty)) difficulty = parsedDifficulty; break;
             }
         }
 

@@ -18,6 +18,7 @@ public class GameTests
     [InlineData("--port 70000 --players 0 --bots -2", 65535, "track-01", 1, 0, RaceMode.Standard, FieldDifficulty.Medium, "", "")]
     [InlineData("--mode PurePvP --bots 5", 7777, "track-01", 8, 0, RaceMode.PurePvP, FieldDifficulty.Medium, "", "")]
     [InlineData("--server --warp 9 --mode Sideways --port", 7777, "track-01", 8, 0, RaceMode.Standard, FieldDifficulty.Medium, "", "")]
+    [InlineData("--port 77o7 --players eight --difficulty tough", 7777, "track-01", 8, 0, RaceMode.Standard, FieldDifficulty.Medium, "", "")]
     public void ServerArgsParseWithDefaultsAndClamps(string line, int port, string track, int players, int bots,
         RaceMode mode, FieldDifficulty difficulty, string discovery, string name)
     {
