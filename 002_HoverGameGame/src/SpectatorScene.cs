@@ -300,6 +300,7 @@ public partial class SpectatorScene : Node3D
         {
             if (_quitAfter) GetTree().Quit();
             _capturing = false;
+            _uiPanel!.Visible = _readout!.Visible = true;
             return;
         }
         if (_frame == 0)
@@ -377,7 +378,7 @@ public partial class SpectatorScene : Node3D
         return i >= 0 && i + 1 < a.Length ? a[i + 1] : null;
     }
     private static float ArgF(string[] a, string flag, float def)
-        => (Arg(a, flag) is { } s && float.TryParse(s, out float v)) ? v : def;
+        => (Arg(a, flag) is { } s && float.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out float v)) ? v : def;
     private static bool TryVec3(string? s, out Vector3 v)
     {
         v = Vector3.Zero;
