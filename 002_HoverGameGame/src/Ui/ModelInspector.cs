@@ -208,6 +208,11 @@ public partial class ModelInspector : Control
         {
             Load(initial);
         }
+        if (_capStep >= 0 && _model == null)
+        {
+            GD.PrintErr("[modelcap] no model loaded, nothing to capture");
+            GetTree().Quit(1);
+        }
     }
 
     // Every .glb under assets/ right now, so the list is live — drop in a new sketch and it
@@ -278,7 +283,10 @@ public partial class ModelInspector : Control
             total = first ? total.Merge(box) : box;
             first = true;
             surfaces += mi.Mesh.GetSurfaceCount();
-            verts += mi.Mesh.GetFaces().Length;
+            for (int si = 0; si < mi.Mesh.GetSurfaceCount(); si++)
+            {
+                verts += mi.Mesh.SurfaceGetArrays(si)[(int)Mesh.ArrayType.Vertex].AsVector3Array().Length;
+            }
             tris += mi.Mesh.GetFaces().Length / 3;
         }
         if (first)
