@@ -476,16 +476,16 @@ public partial class ProfileScreen : Control
     {
         string? baseUrl = DiscoveryBase();
         if (baseUrl == null) { _boardResult.Text = "Set a discovery URL in Settings."; return; }
-        // The board kind is recorded before the request so `OnBoard` labels and renders the reply
-        // as a win board.
-        _boardIsTrack = false;
-        _boardWeekly = weekly;
         ClearBoardRows();
         _boardResult.Text = "Loading…";
         // The weekly board adds the query, e.g. "{base}/leaderboards?period=week"; all-time uses
         // the bare path.
         Error err = _board.Request($"{baseUrl}/leaderboards{(weekly ? "?period=week" : "")}");
-        if (err != Error.Ok) _boardResult.Text = $"Request failed ({err}).";
+        if (err != Error.Ok) { _boardResult.Text = $"Request failed ({err})."; return; }
+        // The board kind is recorded once the request is under way, so `OnBoard` labels and
+        // renders the reply as a win board.
+        _boardIsTrack = false;
+        _boardWeekly = weekly;
     }
 
     private static string TrackName(string id)
@@ -505,17 +505,17 @@ public partial class ProfileScreen : Control
         // checked before use.
         if (i < 0 || i >= _boardTrackIds.Length) { _boardResult.Text = "No track selected."; return; }
         string trackId = _boardTrackIds[i];
-        _boardIsTrack = true;
-        _boardWeekly = weekly;
-        // Kept so a tapped row can name this track in `RaceGhostRequested`.
-        _boardTrackId = trackId;
         ClearBoardRows();
         _boardResult.Text = "Loading…";
         // The track id is escaped as a path segment; the weekly query is appended as for the win
         // board.
         string url = $"{baseUrl}/leaderboards/{Uri.EscapeDataString(trackId)}{(weekly ? "?period=week" : "")}";
         Error err = _board.Request(url);
-        if (err != Error.Ok) _boardResult.Text = $"Request failed ({err}).";
+        if (err != Error.Ok) { _boardResult.Text = $"Request failed ({err})."; return; }
+        _boardIsTrack = true;
+        _boardWeekly = weekly;
+        // Kept so a tapped row can name this track in `RaceGhostRequested`.
+        _boardTrackId = trackId;
     }
 
     private void OnBoard(long result, long code, string[] headers, byte[] body)
