@@ -44,7 +44,7 @@ public partial class RaceSettingsDialog : Control
         };
         AddChild(dim);
 
-        var center = new CenterContainer();
+        var center = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
         center.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         AddChild(center);
 
