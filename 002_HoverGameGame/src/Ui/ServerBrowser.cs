@@ -26,6 +26,7 @@ public partial class ServerBrowser : Control
     private Label? _lanStatus;
     private LanBrowser? _lan;
     private double _lanPollTimer;
+    private string? _lanKey;
 
     public override void _Ready()
     {
@@ -108,9 +109,12 @@ public partial class ServerBrowser : Control
         if ((_lanPollTimer -= delta) > 0) return;
         _lanPollTimer = 0.5;
 
-        foreach (Node child in _lanList!.GetChildren()) child.QueueFree();
         List<ServerInfo> found = _lan.Active(now, 6000);
         _lanStatus!.Text = found.Count > 0 ? $"{found.Count} on your network:" : "No LAN games found yet…";
+        string key = string.Join("\n", found.ConvertAll(s => $"{s.Name}|{s.Track}|{s.Players}|{s.MaxPlayers}|{s.Difficulty}|{s.Host}|{s.Port}"));
+        if (key == _lanKey) return;
+        _lanKey = key;
+        foreach (Node child in _lanList!.GetChildren()) child.QueueFree();
 
         foreach (ServerInfo s in found)
         {
