@@ -41,6 +41,9 @@ public partial class TrackEditMap : Godot.Control
         _wps.Clear(); _wps.AddRange(track.Waypoints);
         _field = new HeightField(track.Terrain);
         _waterY = track.Water?.Level ?? float.NegativeInfinity;
+        _volcano = null;
+        _lavaZone = null;
+        _terrain = null;
         foreach (var h in track.TrackHazards)
         {
             if (h.Type == TrackHazardType.Volcano)
@@ -256,10 +259,10 @@ public partial class TrackEditMap : Godot.Control
         if (_field is null) return;
         if (e is InputEventMouseButton b && b.ButtonIndex == MouseButton.Left)
         {
-            if (b.Pressed) Pick(b.Position); else _drag = -1;
+            if (b.Pressed) Pick(b.Position);
             QueueRedraw();
         }
-        else if (e is InputEventMouseMotion m && _drag >= 0)
+        else if (e is InputEventMouseMotion m && _drag >= 0 && (m.ButtonMask & MouseButtonMask.Left) != 0)
         {
             var (wx, wz) = Inv(m.Position);
             switch (_dragKind)
