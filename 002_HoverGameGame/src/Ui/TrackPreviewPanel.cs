@@ -55,7 +55,7 @@ public partial class TrackPreviewPanel : Control
         dim.GuiInput += e => { if (e is InputEventMouseButton mb && mb.Pressed && mb.ButtonIndex == MouseButton.Left) EmitSignal(SignalName.CloseRequested); };
         AddChild(dim);
 
-        var center = new CenterContainer();
+        var center = new CenterContainer { MouseFilter = MouseFilterEnum.Ignore };
         center.SetAnchorsAndOffsetsPreset(LayoutPreset.FullRect);
         AddChild(center);
 
