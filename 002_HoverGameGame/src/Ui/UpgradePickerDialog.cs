@@ -83,7 +83,11 @@ public partial class UpgradePickerDialog : ConfirmationDialog
         _slot = slot;
         Title = header;
         _rows.Clear();
-        foreach (Node child in _list.GetChildren()) child.QueueFree();
+        foreach (Node child in _list.GetChildren())
+        {
+            if (child is Button old) old.ButtonGroup = null;
+            child.QueueFree();
+        }
         Option current = default;
         foreach (var opt in options)
         {
