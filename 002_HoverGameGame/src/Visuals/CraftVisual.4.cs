@@ -245,7 +245,7 @@ public partial class CraftVisual : Node3D
         };
         var kit = blast ? "launcher-cluster" : homing ? "launcher-seeker" : "launcher-bolt";
         if (!TryPart(kit, slot + new Vector3(0f, 0.12f, 0f),
-            new Vector3(0.6f, 0.5f, EngineHostRadius), rail, body))
+            new Vector3(0.6f, 0.5f, 0.7f), rail, body))
         {
             rail.AddChild(new MeshInstance3D
             {
