@@ -166,7 +166,7 @@ namespace HoverGame.Game.Visuals
             {
                 host.AddChild(new MeshInstance3D
                 {
-                    Mesh = Cyl(0.1f, 0.13f, EngineHostRadius),
+                    Mesh = Cyl(0.1f, 0.13f, 1.1f),
                     MaterialOverride = dark,
                     RotationDegrees = new Vector3(90f, 0f, 0f),
                     Position = s,
