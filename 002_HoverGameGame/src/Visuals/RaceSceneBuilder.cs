@@ -382,7 +382,7 @@ public static class RaceSceneBuilder
         float p0 = (x + z) * scale + t;
         float p1 = (x * 1.3f - z * 0.7f) * scale * 1.7f + t * 1.3f;
         float p2 = (x * 0.4f + z * 1.6f) * scale * 2.6f + t * 0.7f;
-        float Q = GerstnerSteep / MathF.Max(scale, 0.0001f) * DrapeClearance;
+        float Q = GerstnerSteep / MathF.Max(scale, 0.0001f) * water.WaveAmplitude;
         var d0 = N(1f, 1f) * (Q * 1.00f * MathF.Cos(p0));
         var d1 = N(1.3f, -0.7f) * (Q * 0.60f * MathF.Cos(p1));
         var d2 = N(0.4f, 1.6f) * (Q * 0.35f * MathF.Cos(p2));
