@@ -152,7 +152,7 @@ public sealed class TunnelFeature : IWorldFeature
 
             void OuterMound(int variant, float along, float lateral, float baseY, Vector3 scale, float extraYaw)
             {
-                var xf = new Transform3D(new Basis(Vector3.Up, yaw + extraYaw).Scaled(scale), origin + axis * along + Vector3.Up * baseY + across * lateral);
+                var xf = new Transform3D(oriented * new Basis(Vector3.Up, extraYaw) * Basis.FromScale(scale), origin + axis * along + Vector3.Up * baseY + across * lateral);
                 parent.AddChild(RaceSceneBuilder.TrimmedMound(moundVariants[variant], xf, yaw, origin, tubeHz, tubeTop, tubeFloor, tubeALo, tubeAHi, massifMat));
             }
             float wide = sec.Length * 0.5f + 14f, narrow = sec.Length * 0.5f - 6f;
