@@ -48,10 +48,13 @@ public sealed class WaterfallFeature : IWorldFeature
             parent.AddChild(RaceSceneBuilder.Cull(mi, quality));
 
             // 2. Flat sheet at the foot of the fall.
+            var footMat = (ShaderMaterial)sheetMat.Duplicate();
+            footMat.SetShaderParameter("foot_uv", 1f);
+
             var backMi = new MeshInstance3D
             {
                 Mesh = new PlaneMesh { Size = new Vector2(wf.Width, wf.Thickness * 2.5f) },
-                MaterialOverride = sheetMat,
+                MaterialOverride = footMat,
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
                 Position = new Vector3(wf.Position.X, baseY + 0.3f, wf.Position.Z),
                 Basis = new Basis(Vector3.Up, yaw)
