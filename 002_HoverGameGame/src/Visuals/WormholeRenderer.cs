@@ -76,7 +76,7 @@ public sealed partial class WormholeRenderer : Node3D
                 Rings = 24,
             },
             Position = new Vector3(wh.Exit.X, wh.Exit.Y + 0.5f, wh.Exit.Z),
-            RotationDegrees = new Vector3(90, 0, 0),
+            RotationDegrees = new Vector3(0, 0, 0),
             MaterialOverride = new StandardMaterial3D
             {
                 AlbedoColor = Violet,
