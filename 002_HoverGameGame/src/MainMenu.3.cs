@@ -326,7 +326,8 @@ public partial class MainMenu : Control
         var args = OS.GetCmdlineUserArgs();
         var idx = System.Array.IndexOf(args, "--garage-scroll");
         if (idx < 0) return;
-        var frac = idx + 1 < args.Length && float.TryParse(args[idx + 1], out var f) ? f : 0f;
+        var frac = idx + 1 < args.Length && float.TryParse(args[idx + 1], System.Globalization.NumberStyles.Float,
+            System.Globalization.CultureInfo.InvariantCulture, out var f) ? f : 0f;
         GetTree().CreateTimer(0.3).Timeout += () => _garageScreen.ScrollToForTesting(frac);
     }
 
