@@ -5,7 +5,7 @@ using HoverGame.Core.Content;
 namespace HoverGame.Game;
 
 /// <summary>
-/// Headless ROAD↔GROUND FIT check (P931, the RoadGroundProfile walker): for every course,
+/// Headless ROAD↔GROUND FIT check (the RoadGroundProfile walker): for every course,
 /// measure how far the heightmap sits from the road's played ribbon in both senses —
 /// <b>FLOAT</b> (terrain dips away: the hump a craft flies OVER) and
 /// <b>BURY</b> (terrain rises through the ribbon and pokes through the road) — plus the

@@ -45,7 +45,7 @@ public partial class Server : Node
     private float _heartbeatTimer = 0f;
 
     /// <summary>
-    /// LAN beacon (P855): when on, the server broadcasts its offer on the LAN so a client's
+    /// LAN beacon: when on, the server broadcasts its offer on the LAN so a client's
     /// BROWSE SERVERS menu can see it.
     /// </summary>
     public bool BroadcastLan { get; set; }
@@ -61,11 +61,11 @@ public partial class Server : Node
         Mode = _args.Mode, Difficulty = _args.Difficulty,
     };
 
-    /// <summary>--log-csv (P820): write the host-load measurement to a CSV instead of only the console.</summary>
+    /// <summary>--log-csv: write the host-load measurement to a CSV instead of only the console.</summary>
     public bool LogCsv { get; set; }
 
     /// <summary>
-    /// P820 — the host's OWN load, measured for real: what one whole physics step costs in
+    /// The host's OWN load, measured for real: what one whole physics step costs in
     /// milliseconds and the snapshot bytes it sends.
     /// </summary>
     public HostLoadMeter Load => _meter;
@@ -194,7 +194,7 @@ public partial class Server : Node
             foreach (var link in _assigned.Keys) link.Send(bytes);
         }
 
-        // LAN beacon (P855): emitted to the LAN on a short tick so a client's BROWSE SERVERS sees it.
+        // LAN beacon: emitted to the LAN on a short tick so a client's BROWSE SERVERS sees it.
         if (_beacon != null)
         {
             _beaconTimer -= (float)delta;
@@ -214,7 +214,7 @@ public partial class Server : Node
     }
 
     /// <summary>Append this window's load row to the csv and flush it — a killed host keeps its data
-    /// up to the last window either way (P869: the Godot app lifecycle may never run _ExitTree).</summary>
+    /// up to the last window either way (the Godot app lifecycle may never run _ExitTree).</summary>
     private void FlushCsv()
     {
         _csv!.Append(_meter.CsvLine(_hostTick)).Append('\n');

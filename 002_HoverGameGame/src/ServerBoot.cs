@@ -40,7 +40,7 @@ public static class ServerBoot
         }
 
         if (mode == RaceMode.PurePvP)
-            bots = 0; // no bot crew in Pure PvP (task 226).
+            bots = 0; // no bot crew in Pure PvP.
 
         return new ServerArgs(Math.Clamp(port, 1, 65535),
             track, Math.Clamp(players, 1, 32), Math.Max(0, bots), discovery, name, mode, difficulty);

@@ -23,7 +23,7 @@ public static class Session
     public static string SelectedTrackId { get; set; } = "track-01";
     public static string SelectedCraftId { get; set; } = "default";
 
-    /// <summary>Session-only coaching (task 205 §D6) seeding the unranked speed class.</summary>
+    /// <summary>Session-only coaching seeding the unranked speed class.</summary>
     public static SpeedClass? SuggestedSpeedClass { get; set; }
 
     /// <summary>True while a singleplayer race should be bracketed with coaching callouts.</summary>
@@ -34,10 +34,10 @@ public static class Session
 
     public static IStorage Storage => _storage ??= new GodotStorage();
 
-    /// <summary>Upgrades seam (task 201) — bundled data; content that fails to load falls back to an empty catalog.</summary>
+    /// <summary>Upgrades seam — bundled data; content that fails to load falls back to an empty catalog.</summary>
     private static UpgradeCatalog? _upgrades;
 
-    /// <summary>Research content (task 212) — hand-authored bundled data; playtest re-pricing = data PR only.</summary>
+    /// <summary>Research content — hand-authored bundled data; playtest re-pricing = data PR only.</summary>
     private static ResearchCatalog? _research;
 
     public static UpgradeCatalog Upgrades
@@ -54,10 +54,10 @@ public static class Session
     }
     public static ResearchCatalog Research => _research ??= GameContent.LoadResearch();
 
-    /// <summary>The fixed grand-prix field paints the player's equipped shell (task 203 binds the rules).</summary>
+    /// <summary>The fixed grand-prix field paints the player's equipped shell.</summary>
     public static CraftLoadout PlayerLoadout() => PlayerLoadout(SelectedCraftId);
 
-    /// <summary>The paint shows for the craft being flown, not the roster default — the shop (task 212) lets the
+    /// <summary>The paint shows for the craft being flown, not the roster default — the shop lets the
     /// player inspect any craft's parts regardless of which one is active.</summary>
     public static CraftLoadout PlayerLoadout(string craftId)
         => LoadoutRules.Resolve(Profile, Upgrades, craftId, LoadCraftOrDefault(craftId), Research);
@@ -65,7 +65,7 @@ public static class Session
     /// <summary>The owned decoration for the given craft, gated on the full craft impact set — see LoadoutRules.</summary>
     public static string PlayerDecoration() => LoadoutRules.DecorationVisual(Profile, Upgrades, SelectedCraftId);
 
-    /// <summary>Logic-core loader (task 201) shared by the menus and the fixed field — falls back to the bundled
+    /// <summary>Logic-core loader shared by the menus and the fixed field — falls back to the bundled
     /// default when a file fails strict validation, so a bad edit can never brick the game.</summary>
     public static CraftTuning LoadCraftOrDefault(string craftId)
     {
@@ -80,7 +80,7 @@ public static class Session
         Records = PlayerRecords.Load(Storage);
         Profile = PlayerProfile.Load(Storage);
         Stats = PlayerStats.Load(Storage);
-        // Task 217 §F10: credit the consumables the pre-feature field actually flew before the force-normalise
+        // Credit the consumables the pre-feature field actually flew before the force-normalise
         // below can empty those slots; persist only when something changed.
         if (UpgradeRules.GrandfatherConsumables(Upgrades, Profile)) SaveProfile();
         SelectedTrackId = Settings.TrackId;
@@ -88,7 +88,7 @@ public static class Session
         _loaded = true;
     }
 
-    /// <summary>Task 217 §F10: settle field consumables (race-lounge-only purchases) once, after a race leaves the
+    /// <summary>Settle field consumables (race-lounge-only purchases) once, after a race leaves the
     /// field. Counts are read AT THE SOURCE by the caller — the starting allocation and ammo left in the pool — so
     /// this stays model-local and savegame-trust safe; wreck abandonments settle the flag while this finishing path
     /// runs before the post-race menu. `-1`s mean an unknown (stubbed/missing) field node: nothing consumed.</summary>
@@ -97,7 +97,7 @@ public static class Session
         if (startingAmmo < 0 || remainingAmmo < 0) return;
         int fired = startingAmmo - remainingAmmo;
         string equipped = Profile.GetEquipped(craftId, "distraction");
-        // Mid-race equips are live (task 213): settle against the CURRENT equip, so a crate swap consumes the
+        // Mid-race equips are live: settle against the CURRENT equip, so a crate swap consumes the
         // stock the pilot actually fired (ConsumeStock clamps; any legacy locked stock takes the firing before
         // purchased stock).
         if (fired <= 0 || equipped.Length == 0) return;

@@ -11,7 +11,7 @@ using HoverGame.Core.Content;
 namespace HoverGame.Game;
 
 /// <summary>
-/// P195 — in-app track linter. Launch with <c>Godot --headless -- --tracklint</c> to lint the
+/// In-app track linter. Launch with <c>Godot --headless -- --tracklint</c> to lint the
 /// compiled tracks through the SAME Core as the desktop <c>track-lint</c> tool (no second
 /// implementation), print a report, and quit.
 /// </summary>

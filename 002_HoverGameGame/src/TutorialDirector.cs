@@ -10,7 +10,7 @@ using HoverGame.Core.Simulation;
 namespace HoverGame.Game;
 
 /// <summary>
-/// Authored tutorial (concept doc §2.3 + P179/P180): walks the rider through the
+/// Authored tutorial: walks the rider through the
 /// fundamentals in order on the first Novice track — steer → boost → brake → gate →
 /// weapon → perk → survive. The track IS the level (no chamber, no tutor NPCs). Each step
 /// waits for its ONE goal (<see cref="TutorialRules"/>), highlights its UI element

@@ -41,7 +41,7 @@ public sealed record CraftTuning
     /// <summary>Wing-slot gun/tool motif ids (3); "" = free. The shown
     /// equipment is also its stat profile.</summary>
     public MountPoints Mounts { get; init; } = new();
-    /// <summary>Per-recipe passive bot perk (###.19); null → none.</summary>
+    /// <summary>Per-recipe passive bot perk; null → none.</summary>
     public BotPerkTuning? BotPerk { get; init; }
     /// <summary>STEP-016 hull-variant glb under Resources/; "" → seed.glb.</summary>
     public string ModelPath      { get; init; } = "";

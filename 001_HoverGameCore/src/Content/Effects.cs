@@ -36,7 +36,7 @@ public readonly record struct SurvivalMods(float FuelCapacityMul, float MaxInteg
 }
 
 /// <summary>
-/// The standing of the profile's <see cref="ResearchTrack.Visual"/> track (dev-plan Wave-4 "concrete"): the applied proof path. <see cref="TrailTier"/> indexes which applied tier of
+/// The standing of the profile's <see cref="ResearchTrack.Visual"/> track: the applied proof path. <see cref="TrailTier"/> indexes which applied tier of
 /// <c>equipment.trail</c> the research has bought, 900/600 s per tier like the other concrete tracks, where 0 is the plain (unresearched) chrono trail.
 /// </summary>
 public readonly record struct VisualResearch(int TrailTier)

@@ -9,10 +9,10 @@ namespace HoverGame.Core.Content;
 
 using System.Numerics;
 
-// Survival data types (REQ-077/REQ-078).
+// Survival data types.
 public sealed record SurvivalData
 {
-    /// <summary>REQ-077 starting and maximum tank charge.</summary>
+    /// <summary>Starting and maximum tank charge.</summary>
     public float FuelCapacity { get; init; } = 100;
     /// <summary>Per-second fuel burn: idle component.</summary>
     public float IdleBurn { get; init; } = 0.5f;
@@ -21,15 +21,14 @@ public sealed record SurvivalData
     /// <summary>Per-second fuel burn: boost-thruster component.</summary>
     public float BoostBurn { get; init; } = 6;
 
-    /// <summary>REQ-078 starting and maximum integrity.</summary>
+    /// <summary>Starting and maximum integrity.</summary>
     public float MaxIntegrity { get; init; } = 100;
     /// <summary>Integrity lost per unit of impact speed.</summary>
     public float CollisionDamage { get; init; } = 6;
-    /// <summary>Wreck (out-of-game) presentation duration in seconds
-    /// (REQ-080).</summary>
+    /// <summary>Wreck (out-of-game) presentation duration in seconds.</summary>
     public float WreckDuration { get; init; }
 
-    // Opt-in explosion (REQ-078). Defaults are all inert: no blast
+    // Opt-in explosion. Defaults are all inert: no blast
     // radius means no pulse.
     public float BlastRadius { get; init; }
     /// <summary>
@@ -40,8 +39,8 @@ public sealed record SurvivalData
     public float BlastDamage { get; init; }
 
     /// <summary>
-    /// A copy with a craft's tank/integrity definition applied (REQ-090),
-    /// scaled by the active mission mods (REQ-089) around the craft's
+    /// A copy with a craft's tank/integrity definition applied,
+    /// scaled by the active mission mods around the craft's
     /// own authored base. Identity and a null craft reproduce the
     /// profile values exactly.
     /// </summary>

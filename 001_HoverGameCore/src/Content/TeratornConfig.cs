@@ -15,7 +15,7 @@ namespace HoverGame.Core.Content;
 /// </summary>
 public sealed record TeratornConfig
 {
-    /// <summary>Difficulty tier. -1 right now; 0…5 later (see teratorn.md §8).
+    /// <summary>Difficulty tier. -1 right now; 0…5 later.
     /// Tier ≥ 0 attaches the clinger instead of the orbiter.</summary>
     public int Tier { get; init; } = -1;
 
@@ -34,7 +34,7 @@ public sealed record TeratornConfig
     /// <summary>Whether the Talon Grab (the set-back) is active.</summary>
     public bool TalonGrab { get; init; }
 
-    // ---- orbiter tuning (Tier ≥ 0), per teratorn-tier3.md §T3.2 ----
+    // ---- orbiter tuning (Tier ≥ 0) ----
 
     /// <summary>How the orbiter aims its Swoop — pinned for now, fully honoured at Tier 3.</summary>
     public TeratornTargetMode TargetMode { get; init; } = TeratornTargetMode.Waypoints;

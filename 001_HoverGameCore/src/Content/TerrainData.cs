@@ -27,7 +27,7 @@ public sealed record TerrainData
     /// wavelength) matching the track-visibility recipe's "big and gentle".</summary>
     public float Frequency { get; init; } = 0.012f;
 
-    /// <summary>Octave count. Phase 0 ships 3 for both flat noise and ridged noise.</summary>
+    /// <summary>Octave count. 3 for both flat noise and ridged noise.</summary>
     public int Octaves { get; init; } = 3;
 
     /// <summary>Seed. <c>0</c> means the renderer derives it from the course

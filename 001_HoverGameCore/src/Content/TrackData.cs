@@ -163,13 +163,12 @@ public sealed record TrackData
     /// (classic, Nymbus, Megastar) have the lateral room for head-on bumping; narrow ready-track
     /// stock (Jump, Star Race, Medici Gauntlet) and most authored .world tracks don't, so their
     /// races are racers-only — no phantom walls. Default false; the _ready/_procedural_track paths
-    /// flip it on; an authored world track can also opt in via a `crafts="true"` world attribute
-    /// (prospectus tier 17.1).</summary>
+    /// flip it on; an authored world track can also opt in via a `crafts="true"` world attribute.</summary>
     public bool CraftCollisions { get; init; } = false;
     public WaterData? Water { get; init; }
     public WeatherData? Weather { get; init; }
     /// <summary>Authored per-track weather <i>schedule</i> (the world file's <c>weather
-    /// &lt;at&gt; stars_halo=1 rain=0.3 snow=0 …</c> keyframes, RENDER-PROSPECTUS-3 §Feature 2).
+    /// &lt;at&gt; stars_halo=1 rain=0.3 snow=0 …</c> keyframes).
     /// Each keyframe is a progress threshold switching the sky/precipitation setup; the LAST one
     /// at progress ≤ a lap's progress overrides <see cref="Weather"/> at the lap boundary. Empty
     /// (the pre-authored-timeline default) = the station holds <see cref="Weather"/> all race —
@@ -177,46 +176,46 @@ public sealed record TrackData
     public IReadOnlyList<WeatherKeyframe> WeatherTimeline { get; init; } = Array.Empty<WeatherKeyframe>();
     public EarthquakeData? Earthquake { get; init; }
     public WormholeData? Wormhole { get; init; }
-    /// <summary>Seconds between creature cries (0 = outdoor-day stock default, no wildlife). From
-    /// prospectus-tier editor features 3.1: each track from "Seeding Days" onward sets its own pulse
+    /// <summary>Seconds between creature cries (0 = outdoor-day stock default, no wildlife). Each
+    /// track from "Seeding Days" onward sets its own pulse
     /// as a world attribute — pulse 2–5s tight-and-cramped … calm 7–12s; the soundtrack goes quiet
     /// between pulses (only those ~400m). Outdoor tracks only (the creatures don't cry indoors).
     /// Separate from the Earthquake creature cries (different data, Earthquake.cs).</summary>
     public float CreatureCryPeriod { get; init; } = 0f;
-    /// <summary>Teratorn nesting-site config (prospectus tier 6.1 · PROSPECTUS-v2 §3): zero or
+    /// <summary>Teratorn nesting-site config : zero or
     /// more wingspan-kit nests placed anywhere the creatures roam. Each nest has its own local
     /// cry pitch; the server converts this to per-placement wire data when the track starts.</summary>
     public TeratornConfig? Teratorn { get; init; }
-    /// <summary>Fauna census config (BESTIARY-v1 §4.2): the authored per-herd members of each
+    /// <summary>Fauna census config: the authored per-herd members of each
     /// creature family on this track — gerenuks/gazelles/alpacas/ibexes/sheep, snow hares, drifter.
     /// null/empty = the pre-authoring rule-derived defaults (gerenuks+gazelles), persisted
     /// byte-identically. Wire-backward-compatible: old clients/tracks lack the field. The server
-    /// spawns the actual craftless bodies (prospectus tier 6 · fauna path A).</summary>
+    /// spawns the actual craftless bodies.</summary>
     public WildlifeConfig? Wildlife { get; init; }
 
-    /// <summary>Sky/horizon backdrop the track wants (prospectus SKYMECH-v1 §8) — Ring (the
+    /// <summary>Sky/horizon backdrop the track wants — Ring (the
     /// pre-skymech silhouette ring) or Sky (the spherical dome with gradient/stars/haze). Additive:
     /// absent in an old world file = Ring, rendering unchanged.</summary>
     public BackdropStyle Backdrop { get; init; } = BackdropStyle.Ring;
 
-    /// <summary>The track's static sky-mood (prospectus TOD-v1 §6.1): the TimeOfDay the baked
+    /// <summary>The track's static sky-mood: the TimeOfDay the baked
     /// decoration palette was authored for. Additive: absent in an old world file = Default.
     /// RenderClient's authored backdrop block may override it (the same seed can ship both a day
     /// and a night feel, like backdrop= the same rule).</summary>
     public TimeOfDay DefaultTimeOfDay { get; init; } = TimeOfDay.Default;
 
-    /// <summary>Ground material tag (prospectus MINEWORLD-v1 §6.2): the surface feel the ore haze
+    /// <summary>Ground material tag: the surface feel the ore haze
     /// reads — "basalt" (grey, P1 default), "sandstone" (cream/rose), "water" (Der Maze channels), "sky".
     /// An open string so one authored track can mint a tag an older RenderClient treats as the
     /// basalt default (the OreNodeVisualizer.HazeFor fallback). Read by RenderClient's haze dress.</summary>
     public string GroundMaterial { get; init; } = "";
 
-    /// <summary>Authored fuel-economy lifeline (ship-feels design/01-caretaking-loop.md §1.3): the
+    /// <summary>Authored fuel-economy lifeline: the
     /// awarded fuel of a lap / full finish on this map, and the optional fallback-corridor repair
     /// pickup. null/absent = the stock defaults (AwardedFuelDefaults + no fallback repair).
     /// Authored via TrackEdit: <c>SURVIVAL</c> sets it on the loaded track,
     /// <c>SURVIVAL SAVE</c> writes it for the current track, <c>SURVIVAL CLEAR</c> drops it back to
-    /// the defaults. Balance anchors: OPTIMAL-RACER-RESEARCH.md §4.6.</summary>
+    /// the defaults.</summary>
     public SurvivalData? Survival { get; init; }
 
     /// <summary>Authored stock event-unlock source controls for this track. Omitted from authored

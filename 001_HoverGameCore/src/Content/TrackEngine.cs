@@ -20,7 +20,7 @@ public sealed record TrackHazard
     public Vector3 At { get; init; }
     public float Radius { get; init; } = 7f;
     public float TelegraphLead { get; init; } = 1.2f;
-    /// <summary>§6.2 cycle; 0 = static.</summary>
+    /// <summary>Cycle length; 0 = static.</summary>
     public float Period { get; init; }
     public float PhaseOffset { get; init; }
     /// <summary>Seconds ON per cycle.</summary>
@@ -48,7 +48,7 @@ public sealed record TrackHazard
     /// <summary>Geyser footprint center.</summary>
     public Vector3 LavaFoot { get; init; }
 
-    /// <summary>Cycle position ∈[0, Period) per spec §7.1/§7.4.</summary>
+    /// <summary>Cycle position ∈[0, Period).</summary>
     public float CyclePos(long worldTick, float dt)
     {
         if (Period <= 0f) return 0f;  // static

@@ -7,7 +7,7 @@ namespace HoverGame.Core.Content;
 public readonly record struct TrackLintFinding(string Code, string Message);
 
 /// <summary>
-/// Track geometry linter (P195 + WDP1053): finds the authoring defects that break a race or a
+/// Track geometry linter: finds the authoring defects that break a race or a
 /// craft — a line too short to race, no gates, gates and junctions off the line they belong to, an
 /// open course not finishing at its end, corners tighter than the track is wide, and on a damage
 /// track obstacles standing on the racing line. Shared by the in-game lint run and the debug maps.

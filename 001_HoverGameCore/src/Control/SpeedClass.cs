@@ -7,7 +7,7 @@
 namespace HoverGame.Core.Content
 {
     /// <summary>
-    /// REQ-084/REQ-085: the pure mapping from a class to its
+    /// The pure mapping from a class to its
     /// <see cref="PerfMods"/>, plus the "non-standard class is a pilot
     /// action" predicate. Standard is bit-exact: every multiplier is 1.
     /// Cruise is a deliberate, readable trade — slower top speed and
@@ -28,7 +28,7 @@ namespace HoverGame.Core.Content
         };
 
         /// <summary>
-        /// True for any class other than Standard — the REQ-085
+        /// True for any class other than Standard — the
         /// "changing class is a pilot action" gate.
         /// </summary>
         public static bool IsNonStandard(SpeedClass cls) => cls != SpeedClass.Standard;

@@ -3,7 +3,7 @@ using System;
 namespace HoverGame.Core.Progression;
 
 /// <summary>
-/// A short, readable goal for one race, with a one-off GP bounty (banner spec §The Skill Badge and §Challenges):
+/// A short, readable goal for one race, with a one-off GP bounty:
 /// tiny in-run sparks, given a frame each, never numbers or leaderboards. A challenge is a pure, immutable
 /// definition; its <see cref="Earns"/> predicate is applied by <see cref="HoverGame.Core.Scoring.RaceScorer"/>,
 /// so the detectors themselves are unit-testable with no device and no official profile.

@@ -20,8 +20,8 @@ public readonly record struct RaceOutcome(
     FieldDifficulty Difficulty,
     int Laps)
 {
-    /// <summary>Track + sim conditions complexity that rewards scale from (spec
-    /// 2026-05-availability-and-circuit-edge §Shared model). Defaults to 1.</summary>
+    /// <summary>Track + sim conditions complexity that rewards scale from.
+    /// Defaults to 1.</summary>
     public float Complexity { get; init; } = 1f;
 
     // ---- Spec 2026-crew-death-tiers: end-of-race context the progression layer reads. All
@@ -31,8 +31,7 @@ public readonly record struct RaceOutcome(
     /// calls).</summary>
     public bool Escorted { get; init; }
 
-    /// <summary>Pilot-side heard-call summary: the race heard a nest call and left it alone
-    /// (spec 2026-sound-and-dangers).</summary>
+    /// <summary>Pilot-side heard-call summary: the race heard a nest call and left it alone.</summary>
     public bool HeardCreature { get; init; } = false;
 
     /// <summary>Pilot-side witnessed-encounter summary: the creature was seen during the

@@ -3,8 +3,7 @@ using System.Text.Json.Serialization;
 namespace HoverGame.Core.Progression;
 
 /// <summary>A circuit's personal best for one banked week — the unit of lifetime progress.
-/// Seconds are the race's sim time at finish (spec 2026-05-italian-circuit-as-template
-/// §Progression).</summary>
+/// Seconds are the race's sim time at finish.</summary>
 public sealed record TrackWeekBest(
     [property: JsonPropertyName("trackId")] string TrackId,
     [property: JsonPropertyName("week")] int Week,

@@ -48,7 +48,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// Touch-collect supply pickups (§3.8 *Scavenge*, §6.2). A craft within a pickup's radius gains its
+    /// Touch-collect supply pickups (*Scavenge*). A craft within a pickup's radius gains its
     /// reward — boost or shield charge — when the per-craft cooldown is clear. Empty list / off-footprint
     /// → no-op. Fuel/repair positions remain zone-kind features (rules-engine owned).
     /// </summary>
@@ -108,7 +108,7 @@ public static class CraftFeatures
                 case TrackHazardType.IcePatch:
                     if (WithinHorizontal(state.Position, h.At, h.Radius))
                     {
-                        // A hardened (EMP-invulnerable) craft is immune to the freeze (§3.5).
+                        // A hardened (EMP-invulnerable) craft is immune to the freeze.
                         if (state.InvulnTimer <= 0f) state.SlickTimer = MathF.Max(state.SlickTimer, SlickRefresh);
                         if (h.Drag > 0f) state.Velocity *= MathF.Max(0f, 1f - h.Drag * dt);
                     }
@@ -137,7 +137,7 @@ public static class CraftFeatures
                         && state.Position.Y <= h.At.Y + HazardVerticalReach
                         && WithinHorizontal(state.Position, h.At, h.Radius))
                     {
-                        // Directional cross-wind (§3.14 Block 9.5): push along the zone's fixed heading,
+                        // Directional cross-wind: push along the zone's fixed heading,
                         // or along the local line normal when the zone rides the track.
                         state.Velocity += CrossJetPushDir(track, h) * (h.Impulse * dt);
                         ApplyHazardDamage(ref state, h.Damage, dt, survival, damageScale);
@@ -152,7 +152,7 @@ public static class CraftFeatures
                     }
                     break;
                 case TrackHazardType.Magnet:
-                    // Fixed world magnet (§3.14 Block 9.6): horizontal pull toward its centre, strongest
+                    // Fixed world magnet: horizontal pull toward its centre, strongest
                     // at the core and falling to none at Radius; damages.
                     if (state.Position.Y <= h.At.Y + HazardVerticalReach
                         && WithinHorizontal(state.Position, h.At, h.Radius))
@@ -172,7 +172,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// The unit push direction of a cross-jet (§3.14 Block 9.5): its fixed <c>HeadingDeg</c> as a compass
+    /// The unit push direction of a cross-jet: its fixed <c>HeadingDeg</c> as a compass
     /// bearing (0° = +Z / north, 90° = +X / east), unless it rides the track with
     /// <see cref="HeadingDir.LineNormal"/> — then that bearing is taken relative to the nearest line
     /// segment's normal, falling back to the fixed heading when the track has no segments.
@@ -272,7 +272,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// Tornado / waterspout vortex columns (§3.14 Block 9.3). Each column roams deterministically and
+    /// Tornado / waterspout vortex columns. Each column roams deterministically and
     /// pulls the craft radially inward with a tangential swirl, both growing toward the core, and tosses
     /// it upward (<see cref="HoverGame.Core.Content.WeatherData.WaterspoutLift"/>). Inside the pull it bleeds
     /// integrity at a distance-scaled rate (0 at the edge → <see
@@ -331,7 +331,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// Earthquake (§3.14 Block 9.7): on a deterministic <c>Period</c>, a tremor phase (a growing shove in
+    /// Earthquake: on a deterministic <c>Period</c>, a tremor phase (a growing shove in
     /// a worldTick-keyed direction — deterministic, no RNG state) then an open phase where any craft
     /// overlapping a fissure <see cref="HoverGame.Core.Content.Chasm"/> is destroyed
     /// (<c>Integrity = 0</c>) and falls, while others survive. A no-op when absent.
@@ -365,7 +365,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// Wormhole (§3.14 Block 9.8): a craft within <paramref name="wh"/>'s entry ring is teleported to the
+    /// Wormhole: a craft within <paramref name="wh"/>'s entry ring is teleported to the
     /// exit mouth, re-seated at the exit heading with its horizontal speed preserved along it. Returns
     /// true when the craft was teleported (the caller owns any cooldown).
     /// </summary>
@@ -391,10 +391,10 @@ public static class CraftFeatures
         return (x >> 11) * 1.110223e-16f;
     }
 
-    // -------------------------- survival-tier disasters (§3.14 Block 9.11)
+    // -------------------------- survival-tier disasters
 
     /// <summary>
-    /// Teratorn disaster (§3.14 Block 9.11): while <paramref name="t"/> is out, applies its
+    /// Teratorn disaster: while <paramref name="t"/> is out, applies its
     /// sub-disasters in place — the sweep buffets a craft away from its centre, the screech stuns
     /// (EMP timer) a non-invulnerable craft inside it, the swoop kicks the craft away and either grabs it
     /// or flings it upward, with damage. Pure and deterministic: reads only the state + the caller's
@@ -411,7 +411,7 @@ public static class CraftFeatures
             state.EmpTimer = MathF.Max(state.EmpTimer, t.ScreechStun);
         if (t.Swoop.Active && WithinHorizontal(state.Position, t.Swoop.Center, t.Swoop.Radius))
         {
-            // §3.14 Block 9.11+: a grabbed craft is held (no re-grab) — no kick, no upward fling.
+            // A grabbed craft is held (no re-grab) — no kick, no upward fling.
             if (!(t.Grab && t.GrabHold > 0f && state.GrabTimer > 0f))
             {
                 // Kick away from the swoop centre; a grab either holds the craft or flings it upward.
@@ -427,7 +427,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// Teratorn grab release (§3.14 Block 9.11+): once the hold has run out (<c>state.GrabTimer</c> 0)
+    /// Teratorn grab release: once the hold has run out (<c>state.GrabTimer</c> 0)
     /// after a positive <paramref name="grabBefore"/>, drop the craft <paramref name="setbackMeters"/> of
     /// arc-length back along the waypoint path from its nearest point — hovering
     /// <paramref name="hoverHeight"/> above the centreline there, facing along the segment, at rest.
@@ -519,7 +519,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// §3.8 Hydro: tidal water drag. The water's height pulses slowly (<see cref="WorldFields.Tide"/>),
+    /// Hydro: tidal water drag. The water's height pulses slowly (<see cref="WorldFields.Tide"/>),
     /// and a craft over ground that lies below the water's current height is slowed — unless it is more
     /// than <see cref="WaterAirborneClearance"/> above the surface. Ground at or above the water means
     /// no drag. No-op when the water has no drag.
@@ -531,7 +531,7 @@ public static class CraftFeatures
         var seabed = field.Height(state.Position.X, state.Position.Z);
         if (seabed >= waterY) return;                      // ground above the water — not submerged
         if (state.Position.Y > waterY + WaterAirborneClearance) return;   // clear above the surface
-        // §3.8 Choppiness: a stormy, deterministic wave field scales the drag — the "watch the swell"
+        // Choppiness: a stormy, deterministic wave field scales the drag — the "watch the swell"
         // timing cue.
         var d = water.Drag;
         if (water.ChoppinessDrag > 0f)
@@ -540,7 +540,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// §3.8 couriers/Hydro: tidal water current. A field velocity is pushed into a craft drifting on the
+    /// Couriers/Hydro: tidal water current. A field velocity is pushed into a craft drifting on the
     /// water (beneath its surface, in its waterborne band — the same notion as <see cref="ApplyWater"/>);
     /// no-op when the water has no flow.
     /// </summary>
@@ -554,9 +554,9 @@ public static class CraftFeatures
         state.Velocity += field4 * dt;
     }
 
-    // ---------------------------------------------------------------- αR-12 survival (no-op when survival == null)
+    // ---------------------------------------------------------------- survival (no-op when survival == null)
 
-    /// <summary>Refuels and fully repairs the craft (§3.8). No-op when survival is off.</summary>
+    /// <summary>Refuels and fully repairs the craft. No-op when survival is off.</summary>
     public static void FillTanks(SurvivalData survival, ref CraftState state)
     {
         if (survival == null) return;
@@ -593,7 +593,7 @@ public static class CraftFeatures
             : intent;
     }
 
-    /// <summary>Fuel-zone features top the tank when the craft overlaps one (§3.8 Cracked Sanctuary).</summary>
+    /// <summary>Fuel-zone features top the tank when the craft overlaps one (Cracked Sanctuary).</summary>
     public static void ApplyFuelZones(TrackData track, SurvivalData survival, ref CraftState state, float dt)
     {
         foreach (var z in track.FuelZones)
@@ -603,7 +603,7 @@ public static class CraftFeatures
         }
     }
 
-    /// <summary>Repair-zone features mend integrity when the craft overlaps one (§3.8 Cracked Sanctuary).</summary>
+    /// <summary>Repair-zone features mend integrity when the craft overlaps one (Cracked Sanctuary).</summary>
     public static void ApplyRepairZones(TrackData track, SurvivalData survival, ref CraftState state, float dt)
     {
         foreach (var z in track.RepairZones)
@@ -621,7 +621,7 @@ public static class CraftFeatures
         => tuning.CanKnockObstacles && tuning.Mass >= KnockObstacleMinMass;
 
     /// <summary>
-    /// Hull obstacles (§3.8 Brawl / Siege). Each is a circular wall rising from the track surface to
+    /// Hull obstacles (Brawl / Siege). Each is a circular wall rising from the track surface to
     /// <c>Height</c>: a craft whose centre is below that top and within the combined radii is shoved back
     /// out to the rim and bounces off, losing integrity scaled by
     /// <see cref="SurvivalData.CollisionDamage"/> when survival is on. <see cref="CraftState.Collided"/>
@@ -692,7 +692,7 @@ public static class CraftFeatures
         var d2 = toC.LengthSquared();
         if (d2 >= r * r) return;                                   // outside the flat reach
 
-        // OBB guide (§3.14 Block 9.12): a craft carrying collision boxes only touches the obstacle where
+        // OBB guide: a craft carrying collision boxes only touches the obstacle where
         // at least one of its boxes overlaps the obstacle circle.
         if (!BoxesOverlapCircle(boxes, state.Position, cos, sin, obs.Position.X, obs.Position.Z, obs.Radius))
             return;
@@ -731,7 +731,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// Circle-on-circle craft collisions (§3.8 Brawl). Each contact (every craft's start-of-step snapshot,
+    /// Circle-on-circle craft collisions (Brawl). Each contact (every craft's start-of-step snapshot,
     /// this craft excluded by <paramref name="selfId"/>) within overlapping radii and a height band is
     /// resolved CENTRE-TO-CENTRE: push out along the normal — weighted by the OTHER craft's mass share
     /// (the heavy barge barely budges, the light one is bumped away) — bounce on the closing relative
@@ -754,7 +754,7 @@ public static class CraftFeatures
             var r = selfRadius + other.Radius;
             var d2 = toOther.LengthSquared();
             if (d2 >= r * r) continue;
-            // OBB pair guide (§3.14 Block 9.12): with collision boxes the bump only happens where one of
+            // OBB pair guide: with collision boxes the bump only happens where one of
             // this craft's boxes overlaps the other's circle. Without boxes the radius decision stands.
             if (!BoxesOverlapCircle(selfBoxes, state.Position, cos, sin, other.Position.X, other.Position.Z, other.Radius))
                 continue;
@@ -807,7 +807,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// Track walls (αR-7, §3.8 Canyon Gauntlet): a craft whose XZ centre drifts more than
+    /// Track walls (Canyon Gauntlet): a craft whose XZ centre drifts more than
     /// <c>Width/2</c> from its centreline is snapped back to the edge and bounces off, losing most of the
     /// outward velocity. Pure waypoint math. No-op when <see cref="TrackData.Walls"/> is false or the
     /// track has no segments.
@@ -837,7 +837,7 @@ public static class CraftFeatures
     }
 
     /// <summary>
-    /// Bridge & gateway underside (§3.14 Block 9.2). Casts straight up from the craft against the given
+    /// Bridge & gateway underside. Casts straight up from the craft against the given
     /// ceiling surfaces; when the nearest hit is closer than <paramref name="clearance"/>, the craft is
     /// pushed down until it sits exactly <paramref name="clearance"/> below it and loses any upward
     /// velocity. <paramref name="grid"/> is the surfaces' prebuilt index, or null for the brute force;

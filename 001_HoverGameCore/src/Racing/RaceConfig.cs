@@ -5,11 +5,11 @@ using HoverGame.Core.Content;
 
 namespace HoverGame.Core.Racing;
 
-/// <summary>A per-race off / default / on choice (§6.13).</summary>
+/// <summary>A per-race off / default / on choice.</summary>
 public enum RaceToggle { Default, Off, On }
 
 /// <summary>
-/// Pure §6.13 race-configuration overrides — split out of <c>RaceData</c> so the
+/// Pure race-configuration overrides — split out of <c>RaceData</c> so the
 /// numeric record stays a constructor. Derived presets (night / dusk, storm, the
 /// drive-dry fuel burns) live here once rather than being restated per track file.
 /// </summary>
@@ -29,7 +29,7 @@ public static class RaceConfig
 
         var surv = EffectiveSurvival(track.Survival, fuel, damage);
         if (!ReferenceEquals(surv, track.Survival)) t = t with { Survival = surv };
-        // Runner-forced burn-dry fuel (§6.13) with no authored fuel zones: synthesise
+        // Runner-forced burn-dry fuel with no authored fuel zones: synthesise
         // an evenly spaced pad row along the shared racing line.
         if (fuel == RaceToggle.On && surv is { ThrottleBurn: > 0f }
             && t.FuelZones.Count == 0 && t.Waypoints.Count > 0)
@@ -38,7 +38,7 @@ public static class RaceConfig
     }
 
     /// <summary>
-    /// §6.13: fold the per-race fuel / damage toggles into the track's survival rules.
+    /// Fold the per-race fuel / damage toggles into the track's survival rules.
     /// Both toggles at default keep the track's rules; both resolving off gives null.
     /// </summary>
     public static SurvivalData? EffectiveSurvival(SurvivalData? track, RaceToggle fuel, RaceToggle damage)
@@ -72,7 +72,7 @@ public static class RaceConfig
         };
     }
 
-    // Synthetic fuel pads (§6.13 drive-dry). Placement is deterministic from the
+    // Synthetic fuel pads (drive-dry). Placement is deterministic from the
     // shared racing line at a fixed arc-length spacing — geometry only, no
     // enumeration order or gameplay RNG, so two peers building the same race from
     // the same line produce bit-identical zones.

@@ -33,21 +33,21 @@ public sealed class RaceEntrant
     public int Respawns { get; internal set; }
 
     /// <summary>
-    /// The craft's intent this tick (§6.14) — for ghost playback. Set by
+    /// The craft's intent this tick — for ghost playback. Set by
     /// RaceRunner.Step; reset to neutral on respawn.
     /// </summary>
     public InputIntent LastIntent { get; internal set; } = InputIntent.Neutral;
 
     /// <summary>This frame's physics state.</summary>
     public CraftState State;
-    /// <summary>§6.13: survival rules resolved against this craft's tuning — null in a freeplay race.</summary>
+    /// <summary>Survival rules resolved against this craft's tuning — null in a freeplay race.</summary>
     public SurvivalData? EffectiveSurvival { get; private set; }
-    /// <summary>§6.14: consecutive time at your-fault standstill (resets on motion and on respawn).</summary>
+    /// <summary>Consecutive time at your-fault standstill (resets on motion and on respawn).</summary>
     internal float StuckSeconds;
 
-    /// <summary>§6.11: this craft's damage multiplier (tuning scale × loadout scale × shield scale). 1 until resolved.</summary>
+    /// <summary>This craft's damage multiplier (tuning scale × loadout scale × shield scale). 1 until resolved.</summary>
     public float DamageScale { get; private set; } = 1f;
-    /// <summary>§6.11: shield capacity — the shield module's pool, 0 without one.</summary>
+    /// <summary>Shield capacity — the shield module's pool, 0 without one.</summary>
     public float ShieldCapacity { get; private set; }
     public float ShieldRecharge { get; private set; }
 

@@ -6,7 +6,7 @@ using HoverGame.Core.Replay;
 namespace HoverGame.Game.Net;
 
 /// <summary>
-/// Global-leaderboard / ghost HTTP client (architecture.md §4.2): upload our best runs to the
+/// Global-leaderboard / ghost HTTP client: upload our best runs to the
 /// discovery service, pull a track's #1 run for rival overlay. Every call is fire-and-forget with
 /// a callback — a slow/absent server must never stall racing (offline = no rival, runs still
 /// save locally). Must be a child of a scene-tree Node (it uses its own HTTPRequest child).

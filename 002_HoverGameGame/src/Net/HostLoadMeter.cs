@@ -3,7 +3,7 @@ using System.Globalization;
 namespace HoverGame.Game.Net;
 
 /// <summary>
-/// Windowed server-load measurer for the free-for-all host (#92): wall-clock per host step, snapshot
+/// Windowed server-load measurer for the free-for-all host: wall-clock per host step, snapshot
 /// fan-out rate + bytes, live peer count. Fed once per physics tick; crossing a window boundary
 /// publishes one summary. The HUD line and the CSV line both come from this one meter, so the HUD
 /// never disagrees with the dataset. No timing or fan-out happens in here; the host hands over the
@@ -21,7 +21,7 @@ public sealed class HostLoadMeter
     public int SnapshotsPerSec { get; private set; }
     public long BytesPerSec { get; private set; }
     public int Peers { get; private set; }
-    /// <summary>Snapshot cadence — the adaptive-halving signal (#92): the host steps it when the
+    /// <summary>Snapshot cadence — the adaptive-halving signal: the host steps it when the
     /// window says the fan-out, not the games, is the bottleneck.</summary>
     public int SnapshotInterval { get; private set; } = 1;
     public bool HasSample { get; private set; }

@@ -124,7 +124,7 @@ public partial class NodeIcon : Control
             case Glyph.Armor: // a solid shield -- tougher hull (more seconds before crash-out)
                 DrawColoredPolygon(new[] { P(0f, -0.85f), P(0.72f, -0.5f), P(0.72f, 0.15f), P(0f, 0.9f), P(-0.72f, 0.15f), P(-0.72f, -0.5f) }, col);
                 break;
-            case Glyph.Shield: // a shield outline with a heading chevron -- the shield bubble (one-hit save, #388)
+            case Glyph.Shield: // a shield outline with a heading chevron -- the shield bubble (one-hit save)
                 Closed(P(0f, -0.85f), P(0.72f, -0.5f), P(0.72f, 0.15f), P(0f, 0.9f), P(-0.72f, 0.15f), P(-0.72f, -0.5f));
                 DrawArc(c + new Vector2(0f, r * 0.1f), r * 0.4f, 3.6128316f, 5.811947f, 16, col, w * 0.8f, true);
                 break;

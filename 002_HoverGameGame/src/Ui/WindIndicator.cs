@@ -3,7 +3,7 @@ using Godot;
 namespace HoverGame.Game.Ui;
 
 /// <summary>
-/// Ground-frame wind arrow on the HUD donut (#88 "fluid air"): shaft pointing the way the current
+/// Ground-frame wind arrow on the HUD donut: shaft pointing the way the current
 /// is blowing, length + colour blend from calm (short, cool) to a sustained/gusty gale (long, warm).
 /// </summary>
 public partial class WindIndicator : Control
