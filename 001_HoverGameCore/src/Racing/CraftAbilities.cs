@@ -146,9 +146,9 @@ public static class CraftAbilities
                     var rim = s.Position - z.Position; rim.Y = 0f;
                     if (rim.LengthSquared() < 1e-4f) rim = Vector3.UnitX;
                     rim = Vector3.Normalize(rim);
-                    var drag = new Vector3(rim.Z, 0f, -rim.X);        // Counter-clockwise; ride the ring to fight the pull.
-                    s.Velocity += (drag + rim * VortexOutwardFactor) * z.Strength * dt;
-                    s.Velocity.Y += z.Strength * 0.5f * dt;          // The uplift.
+                    var swirl = new Vector3(rim.Z, 0f, -rim.X);       // Counter-clockwise; ride the ring to fight the pull.
+                    s.Velocity += (swirl + rim * VortexOutwardFactor) * z.Strength * dt;
+                    s.Velocity.Y += z.Strength * VortexLiftFactor * dt; // The uplift.
                     break;
             }
         }

@@ -546,12 +546,12 @@ public static class CraftFeatures
     /// </summary>
     public static void ApplyCurrent(WaterData water, HeightField field, ref CraftState state, float dt, long worldTick)
     {
-        var field4 = WorldFields.Current(water, state.Position, worldTick, dt);
-        if (field4 == Vector3.Zero) return;
+        var current = WorldFields.Current(water, state.Position, worldTick, dt);
+        if (current == Vector3.Zero) return;
         var waterY = WorldFields.Tide(water, worldTick, dt);
         if (field.Height(state.Position.X, state.Position.Z) >= waterY) return;
         if (state.Position.Y > waterY + WaterAirborneClearance) return;   // clear above the surface
-        state.Velocity += field4 * dt;
+        state.Velocity += current * dt;
     }
 
     // ---------------------------------------------------------------- survival (no-op when survival == null)
@@ -708,9 +708,9 @@ public static class CraftFeatures
             state.Velocity -= n * (vn * 1.25f);
             if (survival != null && survival.CollisionDamage > 0f)
             {
-                var sharp = -(vn * survival.CollisionDamage * damageScale
-                              * ImpactDamageFactor(-vn));
-                state.Integrity = MathF.Max(0f, state.Integrity - AbsorbShield(ref state, sharp));
+                var damage = -(vn * survival.CollisionDamage * damageScale
+                               * ImpactDamageFactor(-vn));
+                state.Integrity = MathF.Max(0f, state.Integrity - AbsorbShield(ref state, damage));
             }
         }
         state.Collided = true;
@@ -766,25 +766,25 @@ public static class CraftFeatures
             // growing with the mass ratio up to BargeBoost; no effect at equal weight.
             var bargeMult = 1f + BargeBoost
                 * MathF.Min(1f, MathF.Max(0f, other.Mass / MathF.Max(selfMass, 1f) - 1f));
-            var mass = pushShare * bargeMult;                         // this craft's multiplied recoil weight
-            state.Position += n * ((r - dist) * mass);                // separate by that weighted share
+            var recoilShare = pushShare * bargeMult;                  // this craft's multiplied recoil weight
+            state.Position += n * ((r - dist) * recoilShare);         // separate by that weighted share
 
             var rel = state.Velocity - other.Velocity;                // closing test is RELATIVE
             var vn = Vector3.Dot(rel, n);
             if (vn < 0f)
             {
-                state.Velocity -= n * (vn * 1.2f * mass);             // bounce with CraftRestitution
+                state.Velocity -= n * (vn * 1.2f * recoilShare);      // bounce with CraftRestitution
                 if (survival != null && survival.CollisionDamage > 0f)
                 {
                     // Half the obstacle rate, ramped by the closing speed via the shared curve.
-                    var sharp = -(vn * survival.CollisionDamage * CraftCollisionDamageScale * damageScale
-                                  * ImpactDamageFactor(-vn));
-                    state.Integrity = MathF.Max(0f, state.Integrity - AbsorbShield(ref state, sharp));
+                    var damage = -(vn * survival.CollisionDamage * CraftCollisionDamageScale * damageScale
+                                   * ImpactDamageFactor(-vn));
+                    state.Integrity = MathF.Max(0f, state.Integrity - AbsorbShield(ref state, damage));
                 }
                 // Spin kick — the bumper-car read — from the TANGENTIAL rub of the relative velocity.
                 var tangential = rel - n * vn;
                 var rot = n.Z * tangential.X - n.X * tangential.Z;
-                state.SpinKick = Math.Clamp(state.SpinKick + CraftSpinFactor * mass * rot,
+                state.SpinKick = Math.Clamp(state.SpinKick + CraftSpinFactor * recoilShare * rot,
                     -CraftMaxSpin, CraftMaxSpin);
                 if (collisions != null && selfId < other.Id)          // one event per contact — lower id records it
                     collisions.Add(new CraftCollision((state.Position + other.Position) * 0.5f, -vn));

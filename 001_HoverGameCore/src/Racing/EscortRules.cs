@@ -1,5 +1,4 @@
 using HoverGame.Core.Simulation;
-using SystemMath = System.Math;
 
 namespace HoverGame.Core.Racing;
 
@@ -39,20 +38,20 @@ public static class EscortRules
         var threat = 0f;
         if (teratorn.Active)
         {
-            threat = SystemMath.Max(threat, ZoneThreat(teratorn.Swoop, wardPosition));
-            threat = SystemMath.Max(threat, ZoneThreat(teratorn.Screech, wardPosition));
-            threat = SystemMath.Max(threat, ZoneThreat(teratorn.Sweep, wardPosition));
+            threat = Math.Max(threat, ZoneThreat(teratorn.Swoop, wardPosition));
+            threat = Math.Max(threat, ZoneThreat(teratorn.Screech, wardPosition));
+            threat = Math.Max(threat, ZoneThreat(teratorn.Sweep, wardPosition));
         }
         if (wardMaxIntegrity > 0f)
         {
             var frac = wardIntegrity / wardMaxIntegrity;
-            if (frac < HelpIntegrityFraction) threat = SystemMath.Max(threat, 1f - (frac / HelpIntegrityFraction));
+            if (frac < HelpIntegrityFraction) threat = Math.Max(threat, 1f - (frac / HelpIntegrityFraction));
         }
         // A ward trailing far behind the leader adds threat.
         var d = leaderPosition - wardPosition;
         d.Y = 0f;
-        threat = SystemMath.Max(threat, SystemMath.Clamp((d.Length() - 55f) / 55f, 0f, 1f));
-        return SystemMath.Clamp(threat, 0f, 1f);
+        threat = Math.Max(threat, Math.Clamp((d.Length() - 55f) / 55f, 0f, 1f));
+        return Math.Clamp(threat, 0f, 1f);
     }
 
     private static float ZoneThreat(TeratornZone zone, System.Numerics.Vector3 point)
@@ -60,8 +59,8 @@ public static class EscortRules
         if (!zone.Live) return 0f;
         var d = zone.Center - point;
         d.Y = 0f;
-        var reach = SystemMath.Max(1f, zone.Radius * 2f);
-        return SystemMath.Clamp(1f - (d.Length() / reach), 0f, 1f);
+        var reach = Math.Max(1f, zone.Radius * 2f);
+        return Math.Clamp(1f - (d.Length() / reach), 0f, 1f);
     }
 
     /// <summary>v0.212 failure, victory, or continuation; checked wreck-first.</summary>

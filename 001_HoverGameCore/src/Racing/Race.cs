@@ -453,8 +453,8 @@ public sealed class Race
                 e.Id, e.IsWard, HoverGame.Core.Simulation.TeratornEncounter.InBore(_track, e.State.Position));
         }
         var deterrents = CollectDeterrents();
-        var twc = _track.Teratorn;
-        int need = twc is null ? 0 : HoverGame.Core.Simulation.TeratornEncounter.CountFor(twc, Entrants.Count);
+        var teratornConfig = _track.Teratorn;
+        int need = teratornConfig is null ? 0 : HoverGame.Core.Simulation.TeratornEncounter.CountFor(teratornConfig, Entrants.Count);
         if (_teratorns.Length != need) _teratorns = new HoverGame.Core.Simulation.TeratornState[need];
         for (int i = 0; i < need; i++)
             _teratorns[i] = HoverGame.Core.Simulation.TeratornEncounter.Evaluate(
@@ -778,9 +778,8 @@ public sealed class Race
         victim.State.Velocity += dir * impulse;
         if (damage > 0f && _track.Survival is not null && victim.State.InvulnTimer <= 0f)
         {
-            float s = victim.DamageScale;
             victim.State.Integrity = System.MathF.Max(0f,
-                victim.State.Integrity - CraftFeatures.AbsorbShield(ref victim.State, damage * s));
+                victim.State.Integrity - CraftFeatures.AbsorbShield(ref victim.State, damage * victim.DamageScale));
         }
     }
 
@@ -1163,9 +1162,8 @@ public sealed class Race
                 // The shield absorbs damage before integrity takes it.
                 if (hit.Damage > 0f && _track.Survival is not null && target.State.InvulnTimer <= 0f)
                 {
-                    float s = target.DamageScale;
                     target.State.Integrity = System.MathF.Max(0f,
-                        target.State.Integrity - CraftFeatures.AbsorbShield(ref target.State, hit.Damage * s));
+                        target.State.Integrity - CraftFeatures.AbsorbShield(ref target.State, hit.Damage * target.DamageScale));
                 }
                 var victimPos = target.State.Position;
                 float d2 = (victimPos - f.Pos).LengthSquared();
@@ -1242,13 +1240,13 @@ public sealed class Race
             }
         }
 
-        if (CurrentWeather is { WaterspoutCount: > 0 } danger)
+        if (CurrentWeather is { WaterspoutCount: > 0 } weather)
         {
             float dangerSeconds = _worldTick * dt;
-            for (int i = 0; i < danger.WaterspoutCount; i++)
+            for (int i = 0; i < weather.WaterspoutCount; i++)
                 _dangers.Add(new HoverGame.Core.AI.HazardDanger(
-                    CraftFeatures.WaterspoutPos(danger, i, dangerSeconds),
-                    danger.WaterspoutRadius, 0.8f));
+                    CraftFeatures.WaterspoutPos(weather, i, dangerSeconds),
+                    weather.WaterspoutRadius, 0.8f));
         }
         // without this the AI kept routing into chasms
         if (_track.Earthquake is { Period: > 0f } qd && qd.Chasms.Count > 0
@@ -1308,10 +1306,10 @@ public sealed class Race
     private float ContinuousProgress(RaceEntrant e)
     {
         if (_route.NodeCount == 0) return 0f;
-        var race = e.Progress;
-        int currentGate = race.CurrentGate;
+        var progress = e.Progress;
+        int currentGate = progress.CurrentGate;
         float baseFrac = _route.ContProgressAt(currentGate);
-        PrevGatePos(currentGate, race.Lap, out var prev);
+        PrevGatePos(currentGate, progress.Lap, out var prev);
         var delta = e.State.Position - prev; delta.Y = 0;
         float best = baseFrac;
         foreach (int node in _route.Successors(currentGate))
@@ -1323,7 +1321,7 @@ public sealed class Race
             float frac = baseFrac + t * (_route.ContProgressAt(node) - baseFrac);
             if (frac > best) best = frac;
         }
-        return race.Lap * _route.StagesPerLap + best;
+        return progress.Lap * _route.StagesPerLap + best;
     }
 
     /// <summary>The race's route graph, for hosts that need to reason about its shape.</summary>
@@ -1370,16 +1368,16 @@ public sealed class Race
 
         // Respawn when stalled too long, too far from the racing line, past the
         // next gate, or outside the world bounds. A craft out of fuel counts as stalled.
-        var v3 = e.State.Velocity; v3.Y = 0;
+        var flatVelocity = e.State.Velocity; flatVelocity.Y = 0;
         bool powerless = e.EffectiveSurvival is not null && e.State.Fuel <= 0f
             && e.State.Integrity > 0f;
-        e.StuckSeconds = powerless || v3.Length() < StuckSpeed
+        e.StuckSeconds = powerless || flatVelocity.Length() < StuckSpeed
             ? e.StuckSeconds + dt : 0f;
 
-        float maxLap = _track.Width * RespawnWidthFactor;
-        maxLap *= maxLap;
+        float maxOffLineSq = _track.Width * RespawnWidthFactor;
+        maxOffLineSq *= maxOffLineSq;
         bool tooLong = e.StuckSeconds >= StuckLimit;
-        bool offTrack = DistanceToRacingLineSq(e.State.Position) > maxLap;
+        bool offTrack = DistanceToRacingLineSq(e.State.Position) > maxOffLineSq;
         bool skippedGate = SkippedNextGate(e);
         bool outOfBounds = !InsideWorld(e.State.Position); // past the map edge
         if (!tooLong && !offTrack && !skippedGate && !outOfBounds) return false;
@@ -1444,9 +1442,9 @@ public sealed class Race
         foreach (int node in successors)
         {
             var toward = _route.Position(node) - prev; toward.Y = 0;
-            float length = toward.LengthSquared();
-            if (length < 1e-6f) return false;
-            float t = System.Numerics.Vector3.Dot(delta, toward) / length;
+            float lengthSq = toward.LengthSquared();
+            if (lengthSq < 1e-6f) return false;
+            float t = System.Numerics.Vector3.Dot(delta, toward) / lengthSq;
             if (t <= 1f + GateSkipMargin) return false;
         }
         return true;

@@ -80,34 +80,34 @@ public static class RaceConfig
     const float SynthFuelRadius = 12f;
     const float SynthFuelStrength = 40f;
 
-    internal static TrackFeature hx(Vector3 p)
+    internal static TrackFeature FuelPad(Vector3 p)
         => new() { Position = new Vector3(p.X, 0f, p.Z), Radius = SynthFuelRadius, Strength = SynthFuelStrength };
 
     public static IReadOnlyList<TrackFeature> SynthesiseFuelZones(
         IReadOnlyList<Vector3> waypoints, float spacing = SynthFuelSpacing, bool loop = true)
     {
-        var o = new List<TrackFeature>();
+        var pads = new List<TrackFeature>();
         int n = waypoints.Count;
-        if (n == 0) return o;
+        if (n == 0) return pads;
 
-        o.Add(hx(waypoints[0]));                              // pad at the start
+        pads.Add(FuelPad(waypoints[0]));                      // pad at the start
         float walked = 0f;                                    // arc since the last pad
         int segments = loop ? n : n - 1;
         for (int i = 0; i < segments; i++)
         {
-            Vector3 a = waypoints[i], bv = waypoints[(i + 1) % n];
-            Vector3 d = bv - a; d.Y = 0f;                     // plan-view arc only
+            Vector3 a = waypoints[i], b = waypoints[(i + 1) % n];
+            Vector3 d = b - a; d.Y = 0f;                      // plan-view arc only
             float len = d.Length();
             float placed = 0f;                                // distance into this segment
             while (walked + (len - placed) >= spacing)        // pad lands within it
             {
                 placed += spacing - walked;
                 walked = 0f;
-                o.Add(hx(Vector3.Lerp(a, bv, len > 1e-3f ? placed / len : 0f)));
+                pads.Add(FuelPad(Vector3.Lerp(a, b, len > 1e-3f ? placed / len : 0f)));
             }
             walked += len - placed;                           // carry the remainder
         }
-        return o;
+        return pads;
     }
 
     public static WeatherData WeatherFor(WeatherChoice c) => c switch

@@ -30,11 +30,11 @@ public readonly record struct CollisionBox(float CenterX, float CenterZ, float H
         // distance zero.
         float cx = Math.Clamp(lx, -HalfX, HalfX);
         float cz = Math.Clamp(lz, -HalfZ, HalfZ);
-        float dxox = lx - cx;
-        float dxoz = lz - cz;
+        float gapX = lx - cx;
+        float gapZ = lz - cz;
         // The comparison is strict, so touching does not count; for example, a unit box with the
         // craft at lx 1.5 and wr 0.6 gives 0.25 < 0.36, which is an overlap.
-        return dxox * dxox + dxoz * dxoz < wr * wr;
+        return gapX * gapX + gapZ * gapZ < wr * wr;
     }
 
     /// <summary>Four corners CCW around the tangent/forward axes of the pad, starting at (−HalfX, −HalfZ).</summary>

@@ -10,7 +10,7 @@ namespace HoverGame.Core.Simulation;
 
 public sealed class HeightField
 {
-    private readonly TerrainData _t;
+    private readonly TerrainData _terrain;
     private readonly HeightmapData _heightmap;
 
 
@@ -23,16 +23,16 @@ public sealed class HeightField
 
     public bool IsFlat { get; }
 
-    public float BaseHeight => _t.BaseHeight;
+    public float BaseHeight => _terrain.BaseHeight;
 
     public HeightField(TerrainData terrain)
     {
-        _t = terrain ?? new TerrainData();
-        var hm = _t.Heightmap;
+        _terrain = terrain ?? new TerrainData();
+        var hm = _terrain.Heightmap;
         _heightmap = hm is not null && hm.Width > 0 && hm.Depth > 0
             && hm.Samples.Length == hm.Width * hm.Depth ? hm : null;
 
-        var src = _t.Depressions;
+        var src = _terrain.Depressions;
         int live = 0;
         for (int i = 0; i < src.Count; i++)
             if (src[i].Depth > 0f && src[i].Wall > 0f) live++;
@@ -40,9 +40,9 @@ public sealed class HeightField
         for (int i = 0, o = 0; i < src.Count; i++)
             if (src[i].Depth > 0f && src[i].Wall > 0f) _depressions[o++] = src[i];
 
-        IsFlat = _heightmap is null && (_t.Amplitude <= 0f || _t.Octaves <= 0) && _depressions.Length == 0;
+        IsFlat = _heightmap is null && (_terrain.Amplitude <= 0f || _terrain.Octaves <= 0) && _depressions.Length == 0;
 
-        int n = Math.Max(1, _t.Octaves);
+        int n = Math.Max(1, _terrain.Octaves);
         _cos = new float[n]; _sin = new float[n];
         _phaseX = new float[n]; _phaseZ = new float[n];
         _freq = new float[n]; _amp = new float[n];
@@ -51,12 +51,12 @@ public sealed class HeightField
         float w = 0f;
         for (int o = 0; o < n; o++)
         {
-            float angle = Hash01(_t.Seed, o * 3 + 0) * MathF.Tau;
+            float angle = Hash01(_terrain.Seed, o * 3 + 0) * MathF.Tau;
             _cos[o] = MathF.Cos(angle);
             _sin[o] = MathF.Sin(angle);
-            _phaseX[o] = Hash01(_t.Seed, o * 3 + 1) * MathF.Tau;
-            _phaseZ[o] = Hash01(_t.Seed, o * 3 + 2) * MathF.Tau;
-            _freq[o] = _t.Frequency * MathF.Pow(2f, o);
+            _phaseX[o] = Hash01(_terrain.Seed, o * 3 + 1) * MathF.Tau;
+            _phaseZ[o] = Hash01(_terrain.Seed, o * 3 + 2) * MathF.Tau;
+            _freq[o] = _terrain.Frequency * MathF.Pow(2f, o);
             _amp[o] = MathF.Pow(0.5f, o);
             w += _amp[o];
         }
@@ -69,11 +69,11 @@ public sealed class HeightField
     {
         float h;
         if (_heightmap != null)
-            h = _t.BaseHeight + SampleHeightmap(x, z) + ParametricUndulation(x, z);
-        else if (_t.Amplitude <= 0f || _t.Octaves <= 0)
-            h = _t.BaseHeight;
+            h = _terrain.BaseHeight + SampleHeightmap(x, z) + ParametricUndulation(x, z);
+        else if (_terrain.Amplitude <= 0f || _terrain.Octaves <= 0)
+            h = _terrain.BaseHeight;
         else
-            h = _t.BaseHeight + ParametricUndulation(x, z);
+            h = _terrain.BaseHeight + ParametricUndulation(x, z);
 
         for (int i = 0; i < _depressions.Length; i++)
             h -= _depressions[i].DepthAt(x, z);
@@ -82,7 +82,7 @@ public sealed class HeightField
 
     private float ParametricUndulation(float x, float z)
     {
-        if (_t.Amplitude <= 0f || _t.Octaves <= 0) return 0f;
+        if (_terrain.Amplitude <= 0f || _terrain.Octaves <= 0) return 0f;
         float sum = 0f;
         for (int o = 0; o < _freq.Length; o++)
         {
@@ -91,7 +91,7 @@ public sealed class HeightField
             float v = x * _sin[o] + z * _cos[o];
             sum += _amp[o] * MathF.Sin(_freq[o] * u + _phaseX[o]) * MathF.Cos(_freq[o] * v + _phaseZ[o]);
         }
-        return _t.Amplitude * (sum / _weightSum);
+        return _terrain.Amplitude * (sum / _weightSum);
     }
 
 

@@ -130,7 +130,7 @@ public sealed class HoverCraftSimulation
                 float into = Vector3.Dot(state.Velocity, contact.Normal);
                 if (into < 0f) state.Velocity -= contact.Normal * into;
             }
-            else if (Grounded_Probe(previous, up))
+            else if (IsClearBelow(previous, up))
             {
 
                 var step = state.Position - previous;
@@ -138,7 +138,7 @@ public sealed class HoverCraftSimulation
                 for (int i = 0; i < 10; i++)
                 {
                     float mid = (lo + hi) * 0.5f;
-                    if (Grounded_Probe(previous + step * mid, up)) lo = mid; else hi = mid;
+                    if (IsClearBelow(previous + step * mid, up)) lo = mid; else hi = mid;
                 }
                 state.Position = previous + step * lo;
                 float travelled = step.Length();
@@ -176,15 +176,15 @@ public sealed class HoverCraftSimulation
                 for (int side = -1; side <= 1; side += 2)
                 {
                     var footPos = state.Position + right * (side * halfWidth);
-                    if (!_world.Raycast(footPos + up * _tuning.HoverHeight, -up, _tuning.HoverHeight, out var side_) || side_.Distance >= _tuning.HoverHeight) continue;
-                    float sg = MathF.Sqrt(side_.Normal.X * side_.Normal.X + side_.Normal.Z * side_.Normal.Z)
-                             / MathF.Max(side_.Normal.Y, 0.05f);
-                    if (sg <= MaxAssistGrade) continue;
-                    var outward = new Vector3(side_.Normal.X, 0f, side_.Normal.Z);
+                    if (!_world.Raycast(footPos + up * _tuning.HoverHeight, -up, _tuning.HoverHeight, out var sideHit) || sideHit.Distance >= _tuning.HoverHeight) continue;
+                    float sideGrade = MathF.Sqrt(sideHit.Normal.X * sideHit.Normal.X + sideHit.Normal.Z * sideHit.Normal.Z)
+                                    / MathF.Max(sideHit.Normal.Y, 0.05f);
+                    if (sideGrade <= MaxAssistGrade) continue;
+                    var outward = new Vector3(sideHit.Normal.X, 0f, sideHit.Normal.Z);
                     float ol = outward.Length();
                     if (ol <= 0.0001f) continue;
                     outward /= ol;
-                    float compression = _tuning.HoverHeight - side_.Distance;
+                    float compression = _tuning.HoverHeight - sideHit.Distance;
                     state.Position += outward * compression;
                     float moving = Vector3.Dot(state.Velocity, outward);
                     if (moving < 0f) state.Velocity -= outward * moving;
@@ -231,7 +231,7 @@ public sealed class HoverCraftSimulation
 
 
 
-    private bool Grounded_Probe(Vector3 p, Vector3 upAxis)
+    private bool IsClearBelow(Vector3 p, Vector3 upAxis)
     {
         var probeStart = p + upAxis * 0.01f;
         return !_world.Raycast(probeStart, -upAxis, 0.01f, out var h) || h.Distance > 0.005f;

@@ -107,8 +107,8 @@ public static partial class TeratornEncounter
             // The swoop's active window is the grab's hold time when the talon grab is on,
             // never shorter than 0.55 s.
             var grabHold = cfg.TalonGrab && cfg.GrabHoldSeconds > 0f
-                ? MathF.Max(0.55f, cfg.GrabHoldSeconds)
-                : 0.55f;
+                ? MathF.Max(SwoopActive, cfg.GrabHoldSeconds)
+                : SwoopActive;
             swoop = ScheduleTimeline(track, cfg, cfg.SwoopPeriod, t,
                 SwoopTelegraph, grabHold, cfg.SwoopRadius, 0xC2B2L ^ salt, targets, huntWard, birdIndex);
         }
@@ -116,12 +116,12 @@ public static partial class TeratornEncounter
 
         // Priority: a swoop in its window wins; else a screech; else a sweep; else
         // the bird is circling.
-        var tier3 = cfg.Tier >= 3 && cfg.TalonGrab;
+        var talonGrab = cfg.Tier >= 3 && cfg.TalonGrab;
         TeratornAction action;
         float telegraph;
         if (swoop.Zone.Live)
         {
-            action = tier3 ? TeratornAction.TalonGrab : TeratornAction.Swoop;
+            action = talonGrab ? TeratornAction.TalonGrab : TeratornAction.Swoop;
             telegraph = swoop.Telegraph;
         }
         else if (screech.Zone.Live)
@@ -147,7 +147,7 @@ public static partial class TeratornEncounter
         Vector3 quarryVel;
         if (swoop.PoseLive)
         {
-            poseAction = tier3 ? TeratornAction.TalonGrab : TeratornAction.Swoop;
+            poseAction = talonGrab ? TeratornAction.TalonGrab : TeratornAction.Swoop;
             poseCenter = swoop.PoseCenter;
             poseCommit = swoop.PoseCommit;
             quarryVel = swoop.QuarryVel;
@@ -178,7 +178,7 @@ public static partial class TeratornEncounter
         var flapPhase = Frac(t * FlapHz);
         return new TeratornState(true, pos, heading, flapPhase, action, telegraph,
             sweep.Zone, screech.Zone, swoop.Zone,
-            cfg.SweepBuffet, cfg.ScreechStun, cfg.SwoopDamage, cfg.SwoopImpulse, tier3,
+            cfg.SweepBuffet, cfg.ScreechStun, cfg.SwoopDamage, cfg.SwoopImpulse, talonGrab,
             cfg.GrabHoldSeconds);
     }
 
@@ -294,7 +294,7 @@ public static partial class TeratornEncounter
     /// phase so several birds share one circle.
     private static (Vector3 Position, float Heading) Pose(Vector3 centre, float radius,
         TeratornConfig cfg, float t,
-        TeratornAction action, Vector3 center, float commit, Vector3 quarryVel, float phaseOffset = 0f)
+        TeratornAction action, Vector3 strikeCenter, float commit, Vector3 quarryVel, float phaseOffset = 0f)
     {
         var orbitAngle = (t / MathF.Max(1f, cfg.OrbitPeriod)) * (MathF.PI * 2f)
             + phaseOffset * (MathF.PI * 2f);
@@ -316,7 +316,7 @@ public static partial class TeratornEncounter
             var approach = horiz.LengthSquared() > 1f ? Vector3.Normalize(horiz)
                 : new Vector3(MathF.Cos(orbitAngle), 0f, MathF.Sin(orbitAngle));
             var passAlt = MathF.Max(10f, cfg.Altitude * 0.18f);
-            var passPoint = center with { Y = center.Y + passAlt };
+            var passPoint = strikeCenter with { Y = strikeCenter.Y + passAlt };
             // The arc's control point sits at orbit altitude, the clamped orbit radius
             // out along the approach.
             const float ArcRadiusMin = 45f, ArcRadiusMax = 90f;
@@ -328,7 +328,7 @@ public static partial class TeratornEncounter
             return (commanded, FaceHeading(commanded, passPoint, tangent, arcCommit));
         }
         // The screech descends from the orbit toward a point above its centre, facing it.
-        var lowered = center with { Y = center.Y + cfg.Altitude * 0.55f };
+        var lowered = strikeCenter with { Y = strikeCenter.Y + cfg.Altitude * 0.55f };
         return (Vector3.Lerp(radial, lowered, commit),
             FaceHeading(Vector3.Lerp(radial, lowered, commit), lowered, tangent, commit));
     }
@@ -386,10 +386,10 @@ public static partial class TeratornEncounter
     {
         for (var i = 0; i < deterrents.Length; i++)
         {
-            var bite = deterrents[i];
-            var dx = center.X - bite.Center.X;
-            var dz = center.Z - bite.Center.Z;
-            if ((dx * dx) + (dz * dz) > bite.Radius * bite.Radius) continue;
+            var deterrent = deterrents[i];
+            var dx = center.X - deterrent.Center.X;
+            var dz = center.Z - deterrent.Center.Z;
+            if ((dx * dx) + (dz * dz) > deterrent.Radius * deterrent.Radius) continue;
             return true;
         }
         return false;

@@ -145,8 +145,7 @@ namespace HoverGame.Core.Simulation
 
             var (strike, ordinal, _) = StrikeTiming(weather, tick, dt);
 
-            Vector2 h = Hash01(ordinal);
-            return (strike, h);
+            return (strike, Hash01(ordinal));
         }
 
         /// <summary>
