@@ -37,12 +37,12 @@ public sealed class BackdropFeature : IWorldFeature
         float seaward = 0f;
         if (coast)
         {
-            var height = new Sim.HeightField(track.Terrain);
+            var field = new Sim.HeightField(track.Terrain);
             float best = float.MaxValue;
             for (int i = 0; i < HeadingProbes; i++)
             {
                 float a = i / (float)HeadingProbes * Mathf.Tau;
-                float h = height.Height(center.X + Mathf.Cos(a) * extent,
+                float h = field.Height(center.X + Mathf.Cos(a) * extent,
                     center.Z + Mathf.Sin(a) * extent);
                 if (h < best) { best = h; seaward = a; }
             }
@@ -53,7 +53,7 @@ public sealed class BackdropFeature : IWorldFeature
         // A cluster of background towers near the ring — the far
         // silhouette the player reads the course against.
         var towers = new List<Transform3D>();
-        Vector3 towerDir = center + new Vector3(Mathf.Cos(0.7f), 0f, Mathf.Sin(0.7f)) * extent * 0.95f;
+        Vector3 towerCentre = center + new Vector3(Mathf.Cos(0.7f), 0f, Mathf.Sin(0.7f)) * extent * 0.95f;
         for (int i = 0; i < 16; i++)
         {
             float dx = (i % 4 - 1.5f) * 26f + (RaceSceneBuilder.Hash01(i * 7 + 3) - 0.5f) * 14f;
@@ -62,7 +62,7 @@ public sealed class BackdropFeature : IWorldFeature
             float diam = Mathf.Lerp(12f, 22f, RaceSceneBuilder.Hash01(i * 13 + 7));
             towers.Add(RaceSceneBuilder.Scaled(
                 new Vector3(diam, height, diam),
-                towerDir + new Vector3(dx, height * 0.5f - 8f, dz)));
+                towerCentre + new Vector3(dx, height * 0.5f - 8f, dz)));
         }
         parent.AddChild(RaceSceneBuilder.Batch(RaceSceneBuilder.UnitBox,
             new StandardMaterial3D { AlbedoColor = new Color(0.34f, 0.37f, 0.45f, 1f),

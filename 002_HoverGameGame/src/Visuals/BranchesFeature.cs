@@ -23,7 +23,7 @@ public sealed class BranchesFeature : IWorldFeature
         var field = new HeightField(track.Terrain);
         // On shaped terrain the road floor follows the rendered terrain mesh, just above it.
         Func<float, float, float>? floor = track.RoadIsCollider || track.Terrain is null || field.IsFlat
-            ? null : (x, z) => TerrainMeshBuilder.MeshHeight(field, x, z) + 0.1f;
+            ? null : (x, z) => TerrainMeshBuilder.MeshHeight(field, x, z) + RaceSceneBuilder.DrapeClearance;
         float surfaceWidth = track.Width * 0.72f;          // the spine rate
         float SurfaceY(float x, float z, float authoredY)
             => track.RoadIsCollider ? authoredY : field.Height(x, z);
@@ -51,17 +51,17 @@ public sealed class BranchesFeature : IWorldFeature
             }
             var last = branch.Waypoints[branch.Waypoints.Count - 1];
             pts.Add(new Vector3(last.X, SurfaceY(last.X, last.Z, last.Y), last.Z));
-            bool[]? above = null;
+            bool[]? gap = null;
             if (!track.RoadIsCollider && track.Water is { } dw)
             {
-                above = new bool[pts.Count];
+                gap = new bool[pts.Count];
                 for (int i = 0; i + 1 < pts.Count; i++)
-                    above[i] = field.Height(pts[i].X, pts[i].Z) < dw.Level - 0.2f
+                    gap[i] = field.Height(pts[i].X, pts[i].Z) < dw.Level - 0.2f
                                && field.Height(pts[i + 1].X, pts[i + 1].Z) < dw.Level - 0.2f;
-                RaceSceneBuilder.ExtendGapsAcrossCliffs(pts, above, false);
+                RaceSceneBuilder.ExtendGapsAcrossCliffs(pts, gap, false);
             }
             parent.AddChild(new MeshInstance3D
-            { Mesh = TrackMeshBuilder.Road(pts, surfaceWidth, above, floor, false),
+            { Mesh = TrackMeshBuilder.Road(pts, surfaceWidth, gap, floor, false),
               MaterialOverride = mat });
         }
     }

@@ -25,7 +25,7 @@ public sealed class CheckpointBuilder
         float SurfaceY(float x, float z, float authoredY)
             => track.RoadIsCollider ? authoredY : field.Height(x, z);
         float waterY = track.Water?.Level ?? float.NegativeInfinity;
-        float width = track.Width * 0.5f + 1.5f;
+        float halfSpan = track.Width * 0.5f + 1.5f;
         for (int i = 0; i < n; i++)
         {
             var p = route.Position(i);
@@ -35,11 +35,11 @@ public sealed class CheckpointBuilder
             float groundY = field.Height(p.X, p.Z);
             bool underwater = track.Water != null && groundY < waterY - 0.3f;
             // The last main gate of an open course.
-            bool terminusRail = !route.Loop && i == route.MainGateCount - 1;
+            bool isFinish = !route.Loop && i == route.MainGateCount - 1;
             renderer.AddGate(new Vector3(p.X, SurfaceY(p.X, p.Z, p.Y), p.Z),
                 across,
-                width,
-                underwater, waterY, terminusRail,
+                halfSpan,
+                underwater, waterY, isFinish,
                 track.Water?.WaveAmplitude ?? 0.5f,
                 groundY);
         }

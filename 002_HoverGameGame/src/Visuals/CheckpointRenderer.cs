@@ -107,14 +107,14 @@ public sealed partial class CheckpointRenderer : Node3D
                 var buoyPivot = new Node3D {Position = at};
                 AddChild(buoyPivot);
 
-                var sphere = new MeshInstance3D {Mesh = BuoyMesh};
-                sphere.MaterialOverride = BuoyMat;
-                sphere.Position = new Vector3(0f, -0.1f, 0f);
-                buoyPivot.AddChild(sphere);
+                var buoy = new MeshInstance3D {Mesh = BuoyMesh};
+                buoy.MaterialOverride = BuoyMat;
+                buoy.Position = new Vector3(0f, -0.1f, 0f);
+                buoyPivot.AddChild(buoy);
 
                 var stick = new MeshInstance3D {Mesh = PostMesh};
                 stick.MaterialOverride = PostMat;
-                stick.Position = new Vector3(0f, TiltExaggerate, 0f);
+                stick.Position = new Vector3(0f, 2.2f, 0f);
                 stick.Scale = new Vector3(0.45f, 3.4f, 0.45f);
                 buoyPivot.AddChild(stick);
 
@@ -193,7 +193,7 @@ public sealed partial class CheckpointRenderer : Node3D
             _lights[i].AlbedoColor = color;
             _lights[i].Emission = color;
             _lights[i].EmissionEnergyMultiplier =
-                isNext ? 2.6f * pulse : (_finish[i] ? FloatDraft : 0.8f);
+                isNext ? 2.6f * pulse : (_finish[i] ? 1.5f : 0.8f);
         }
     }
 

@@ -253,7 +253,7 @@ public partial class CraftVisual
             Amount = high ? 28 : 8, Lifetime = 0.6, LocalCoords = false,
             Direction = new Vector3(0f, -1f, 0f), Spread = 35f,
             InitialVelocityMin = 2f, InitialVelocityMax = 5f, Gravity = new Vector3(0f, -2f, 0f),
-            ScaleAmountMin = 0.5f, ScaleAmountMax = EngineHostRadius, ScaleAmountCurve = Ramp01To(0.2f),
+            ScaleAmountMin = 0.5f, ScaleAmountMax = 1.1f, ScaleAmountCurve = Ramp01To(0.2f),
             EmissionShape = CpuParticles3D.EmissionShapeEnum.Sphere, EmissionSphereRadius = 0.5f,
             Mesh = new QuadMesh { Size = new Vector2(0.7f, 0.7f) },
             MaterialOverride = DustMat(), ColorRamp = DustFade(),
@@ -385,7 +385,7 @@ public partial class CraftVisual
             var p = new Vector3(spreadX + side * dx, gpos.Y, gpos.Z);
             var host = Mount("headlight", p, this, side < 0f);
             // A visible bulb, so the light has a source you can see; it toggles with the spot in SetHeadlights.
-            var nozzle = new MeshInstance3D
+            var bulb = new MeshInstance3D
             {
                 Mesh = new SphereMesh { Radius = 0.12f, Height = 0.24f, RadialSegments = 10, Rings = 5 },
                 MaterialOverride = new StandardMaterial3D { AlbedoColor = warm, EmissionEnabled = true, Emission = warm, EmissionEnergyMultiplier = 6f, ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded },
@@ -393,8 +393,8 @@ public partial class CraftVisual
                 CastShadow = GeometryInstance3D.ShadowCastingSetting.Off,
                 Visible = false,
             };
-            host.AddChild(nozzle);
-            _headlights.Add(nozzle);
+            host.AddChild(bulb);
+            _headlights.Add(bulb);
             // The spot sits just ahead of the bulb, aimed along the nose.
             var light = new SpotLight3D
             {

@@ -97,11 +97,11 @@ public partial class CraftVisual : Node3D
     private void BuildFallbackNacelle(Node3D eng, Vector3 centre, float len, float rad,
         Color color, EngineFamily family, string finish = "")
     {
-        static CylinderMesh NacelleCyl(float top, float bot, float e) => new()
+        static CylinderMesh NacelleCyl(float top, float bot, float height) => new()
         {
             TopRadius = top,
             BottomRadius = bot,
-            Height = e,
+            Height = height,
             RadialSegments = 16,
             Rings = 1,
         };
@@ -359,7 +359,7 @@ public partial class CraftVisual : Node3D
         var box = HullAabb();
         if (_engineBounds is Aabb eb) box = box.Merge(eb);
         var halfW = Mathf.Max(1.5f, box.Size.X * 0.5f * 1.4f);
-        var halfH = Mathf.Max(EngineHostRadius, box.Size.Y * 0.5f * 1.4f);
+        var halfH = Mathf.Max(1.1f, box.Size.Y * 0.5f * 1.4f);
         var halfL = Mathf.Max(2.2f, box.Size.Z * 0.5f * 1.4f);
         var bubbleC = box.GetCenter();
         _shieldMat = new ShaderMaterial { Shader = ShieldShader };

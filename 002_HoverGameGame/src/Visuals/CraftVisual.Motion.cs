@@ -218,7 +218,7 @@ namespace HoverGame.Game.Visuals
             };
             parent.AddChild(new MeshInstance3D
             {
-                Mesh = new CylinderMesh { TopRadius = radius, BottomRadius = radius, Height = 0.012f, RadialSegments = SocketProfileSlices, Rings = 0 },
+                Mesh = new CylinderMesh { TopRadius = radius, BottomRadius = radius, Height = 0.012f, RadialSegments = 12, Rings = 0 },
                 MaterialOverride = blurMat,
                 Position = position,
                 Rotation = axisEulerRad,
@@ -341,7 +341,7 @@ namespace HoverGame.Game.Visuals
             }
         }
 
-        private Vector3 OffsetOf(int group) => group == -1 ? _bodyOffset : _engineOffset[group];
+        private Vector3 OffsetOf(int group) => group == BodyGroup ? _bodyOffset : _engineOffset[group];
 
         private void SnapMotionToRest()
         {

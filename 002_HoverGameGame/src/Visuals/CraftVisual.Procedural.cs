@@ -17,7 +17,7 @@ public partial class CraftVisual : Node3D
         VfxQuality quality, string finish = "", Color? speckle = null, Color? flip = null)
     {
         // Performance and durability express through the body itself.
-        float sp = Mathf.Clamp((tuning.MaxSpeed - TeleportThresholdSq) / 18f, 0f, 1f);
+        float sp = Mathf.Clamp((tuning.MaxSpeed - 36f) / 18f, 0f, 1f);
         float dur = Mathf.Clamp((tuning.Mass - 600f) / 450f, 0f, 1f);
 
         float engZ = Mathf.Lerp(2.2f, 3f, sp);
@@ -92,18 +92,18 @@ public partial class CraftVisual : Node3D
                 case EngineFamily.Integrated:
                     // A short rail shaft with a flush ring and spinner in
                     // front and one wide glow slot behind.
-                    float gapY = rad * 0.9f;
+                    float shaftR = rad * 0.9f;
                     float len2 = len * 0.55f;
                     g.AddChild(new MeshInstance3D
                     {
-                        Mesh = root.Cyl(gapY * 0.9f, gapY, len2),
+                        Mesh = root.Cyl(shaftR * 0.9f, shaftR, len2),
                         MaterialOverride = bodyMat,
                         RotationDegrees = new Vector3(90f, 0f, 0f),
                         Position = centre,
                     });
                     g.AddChild(new MeshInstance3D
                     {
-                        Mesh = root.Cyl(gapY * 0.7f, gapY * 0.7f, 0.06f),
+                        Mesh = root.Cyl(shaftR * 0.7f, shaftR * 0.7f, 0.06f),
                         MaterialOverride = intakeMat,
                         RotationDegrees = new Vector3(90f, 0f, 0f),
                         Position = centre + new Vector3(0f, 0f, len2 * 0.5f + 0.02f),
@@ -112,13 +112,13 @@ public partial class CraftVisual : Node3D
                     {
                         Mesh = new BoxMesh
                         {
-                            Size = new Vector3(gapY * 1.7f, gapY * 0.55f, 0.1f),
+                            Size = new Vector3(shaftR * 1.7f, shaftR * 0.55f, 0.1f),
                         },
                         MaterialOverride = glowMat,
                         Position = centre - new Vector3(0f, 0f, len2 * 0.5f + 0.06f),
                     });
                     root.AddSpinner(g, centre + new Vector3(0f, 0f, len2 * 0.5f + 0.03f),
-                        new Vector3(Mathf.Pi / 2f, 0f, 0f), gapY * 0.62f, 3, intakeMat);
+                        new Vector3(Mathf.Pi / 2f, 0f, 0f), shaftR * 0.62f, 3, intakeMat);
                     break;
                 default: // Liquid
                     g.AddChild(new MeshInstance3D
@@ -198,7 +198,7 @@ public partial class CraftVisual : Node3D
                     root.AddBinder(
                         new Vector3(xs * podW * 0.8f, 0.52f, L),
                         new Vector3(xs * (gap - r * 0.4f), 0.42f, L),
-                        0.07f, binderMaterial, -1, xs < 0f ? 0 : 1);
+                        0.07f, binderMaterial, BodyGroup, xs < 0f ? 0 : 1);
                 }
                 // Hardpoint sockets around the pod.
                 root.SetSocket("weapon_0", new Vector3(0f, podH - 0.05f, podZ + podLen * 0.6f));
@@ -297,7 +297,7 @@ public partial class CraftVisual : Node3D
                     foreach (float xs in new[] { -1f, 1f })
                         root.Body.AddChild(new MeshInstance3D
                         {
-                            Mesh = new BoxMesh { Size = new Vector3(0.035f, 0.05f, satZ * EngineHostRadius) },
+                            Mesh = new BoxMesh { Size = new Vector3(0.035f, 0.05f, satZ * 1.1f) },
                             MaterialOverride = Emissive(flankGlow, 3f),
                             RotationDegrees = new Vector3(0f, xs * Mathf.RadToDeg(
                                 Mathf.Atan2(satX - tipX, satZ * 2f)), 0f),
@@ -327,8 +327,8 @@ public partial class CraftVisual : Node3D
             case CraftStyle.LiftFan:
             { // Ring-wing craft: a dark torus, a flat deck, a central spinner
               // hub, the pod on top and twin engines on struts.
-                float pZ = gap * 1.15f;   // hub radius
-                float wingR = pZ * 1.18f;
+                float hubR = gap * 1.15f;   // hub radius
+                float wingR = hubR * 1.18f;
                 root.Body.AddChild(new MeshInstance3D
                 {
                     Mesh = root.Tor(wingR * 0.76f, wingR),
@@ -352,21 +352,21 @@ public partial class CraftVisual : Node3D
                 });
                 root.Body.AddChild(new MeshInstance3D
                 {
-                    Mesh = root.Tor(pZ * 0.85f, pZ * 1.12f),
+                    Mesh = root.Tor(hubR * 0.85f, hubR * 1.12f),
                     MaterialOverride = intakeMat,
                     Position = new Vector3(0f, 0.42f, 0f),
                 });
                 root.Body.AddChild(new MeshInstance3D
                 {
-                    Mesh = root.Cyl(pZ * 0.82f, pZ * 0.82f, 0.12f),
+                    Mesh = root.Cyl(hubR * 0.82f, hubR * 0.82f, 0.12f),
                     MaterialOverride = bodyMat,
                     Position = new Vector3(0f, 0.44f, 0f),
                 });
                 root.AddSpinner(root.Body, new Vector3(0f, 0.51f, 0f),
-                    Vector3.Zero, pZ * 0.8f, 4, intakeMat);
+                    Vector3.Zero, hubR * 0.8f, 4, intakeMat);
                 root.Body.AddChild(new MeshInstance3D
                 {
-                    Mesh = root.Cyl(pZ * 0.7f, pZ * 0.7f, 0.06f),
+                    Mesh = root.Cyl(hubR * 0.7f, hubR * 0.7f, 0.06f),
                     MaterialOverride = glowMat,
                     Position = new Vector3(0f, 0.28f, 0f),
                 });
@@ -376,14 +376,14 @@ public partial class CraftVisual : Node3D
                 // Twin engines on struts, flanking the pod.
                 float strutX = gap * 0.7f;
                 float engY = 0.92f;
-                float nacZ = -pZ * 0.6f;
+                float nacZ = -hubR * 0.6f;
                 float nLen = engZ * 0.5f, nRad = r * 0.6f;
                 AddEngine(new Vector3(-strutX, engY, nacZ), nLen, nRad);
                 AddEngine(new Vector3(strutX, engY, nacZ), nLen, nRad);
                 foreach (float xs in new[] { -1f, 1f })
                     root.AddBinder(new Vector3(xs * 0.32f, 0.92f, 0.1f),
                         new Vector3(xs * strutX, engY, nacZ - nLen * 0.4f),
-                        0.06f, binderMaterial, -1, xs < 0f ? 0 : 1);
+                        0.06f, binderMaterial, BodyGroup, xs < 0f ? 0 : 1);
 
                 // Hardpoints on the deck plate.
                 float wBridge = 0.54f + 0.055f;
@@ -394,13 +394,13 @@ public partial class CraftVisual : Node3D
                 root.SetSocket("perf_intake", new Vector3(wingR * 0.55f, wBridge + 0.07f, wingR * 0.35f));
                 root.SetSocket("perf_fin", new Vector3(0f, wBridge + 0.28f, -wingR * 0.78f));
                 root.SetSocket("perf_cone", new Vector3(0f, engY, nacZ + nLen * 0.5f + 0.05f));
-                root.SetSocket("perf_exhaust", new Vector3(strutX, 0.52f, -pZ * 0.95f));
+                root.SetSocket("perf_exhaust", new Vector3(strutX, 0.52f, -hubR * 0.95f));
                 float engZActual = nacZ - nLen * 0.5f - 0.2f;
                 root.BuildFx(color, quality, tuning.EngineFamily, new[]
                 {
                     new Vector3(-strutX, engY, engZActual),
                     new Vector3(strutX, engY, engZActual),
-                }, new Vector3(0f, engY, engZActual), strutX + nRad, pZ, 1.6f,
+                }, new Vector3(0f, engY, engZActual), strutX + nRad, hubR, 1.6f,
                     new Vector3(0f, 0.22f, 0f));
                 break;
             }
@@ -413,7 +413,7 @@ public partial class CraftVisual : Node3D
                 Vector3 spineTop = new(0f, 0.96f, -0.55f);
                 foreach (float xs in new[] { -1f, 1f })
                 {  // spine to each nacelle
-                    root.AddBinder(spineTop, new Vector3(xs * gap, 0.42f, L - engZ * 0.4f), 0.07f, binderMaterial, -1, xs < 0f ? 0 : 1);
+                    root.AddBinder(spineTop, new Vector3(xs * gap, 0.42f, L - engZ * 0.4f), 0.07f, binderMaterial, BodyGroup, xs < 0f ? 0 : 1);
                 }
                 root.AddBinder(new Vector3(-gap, 0.42f, L + engZ * 0.25f),
                     new Vector3(gap, 0.42f, L + engZ * 0.25f), 0.056f, binderMaterial, 0, 1);

@@ -18,7 +18,7 @@ public sealed partial class HazardRenderer : Node3D
     private readonly SphereMesh  _cloudMesh  = new() { RadialSegments = 12, Rings = 8 };
     private readonly SphereMesh  _mineMesh   = new() { RadialSegments = 8, Rings = 6 };
     private readonly CylinderMesh _fieldMesh = new() { TopRadius = 1f, BottomRadius = 1f, Height = 0.5f, RadialSegments = 24 };
-    private readonly CylinderMesh _funnelMesh = new() { TopRadius = 1f, BottomRadius = 0.15f, Height = 3f, RadialSegments = 16 };
+    private readonly CylinderMesh _funnelMesh = new() { TopRadius = 1f, BottomRadius = 0.15f, Height = FunnelHeight, RadialSegments = 16 };
     private readonly BoxMesh     _debrisMesh = new() { Size = new Vector3(0.12f, 0.12f, 0.12f) };
 
     // Height of the funnel mesh; used to lift the centred cone so its narrow end sits near the ground.

@@ -212,8 +212,8 @@ public sealed partial class PickupRenderer : Node3D
             // Artifacts stay shrunk once collected; a grabbed gem regrows as the cooldown runs out.
             float rise = p.Kind == PickupKind.Artifact ? (p.Collected ? 0f : 1f) : (i == _grabbed ? Mathf.Clamp(1f - cooldown / Cooldown, 0f, 1f) : 1f);
             bool relic = p.Kind == PickupKind.Artifact;
-            float hover = relic ? 0.7f + 0.3f * Mathf.Sin(t * 2.2f + p.Phase)
-                                : 0.85f + 0.15f * Mathf.Sin(t * 3.0f + p.Phase);
+            float glowPulse = relic ? 0.7f + 0.3f * Mathf.Sin(t * 2.2f + p.Phase)
+                                    : 0.85f + 0.15f * Mathf.Sin(t * 3.0f + p.Phase);
             float bob = Mathf.Sin(t * (relic ? 1.3f : 2.0f) + p.Phase) * (relic ? 0.45f : 0.30f);
             p.Gem.Position = p.Pos + new Vector3(0f, GemUp + bob, 0f);
             p.Gem.RotationDegrees = new Vector3(0f, t * (relic ? 45.0f : 90.0f) + p.Phase * 30f, 0f);
@@ -224,9 +224,9 @@ public sealed partial class PickupRenderer : Node3D
                 halo.RotationDegrees = new Vector3(70f, -t * 70f, 0f);
                 halo.Scale = Vector3.One * Mathf.Lerp(0.12f, 1f, rise);
             }
-            p.GemMat.EmissionEnergyMultiplier = Mathf.Lerp(0.4f, 2.6f, rise) * hover;
+            p.GemMat.EmissionEnergyMultiplier = Mathf.Lerp(0.4f, 2.6f, rise) * glowPulse;
             p.BeamMat.AlbedoColor = new Color(p.Color.R, p.Color.G, p.Color.B, 0.18f * rise);
-            p.RingMat.EmissionEnergyMultiplier = Mathf.Lerp(0.4f, 1.4f, rise) * hover;
+            p.RingMat.EmissionEnergyMultiplier = Mathf.Lerp(0.4f, 1.4f, rise) * glowPulse;
         }
         return collected;
     }

@@ -127,7 +127,7 @@ public sealed partial class ProjectileRenderer : Node3D
 
             if (b.Node.MaterialOverride is StandardMaterial3D mat)
             {
-                ((BaseMaterial3D)mat).EmissionEnergyMultiplier = pulse;
+                mat.EmissionEnergyMultiplier = pulse;
             }
         }
 
@@ -147,10 +147,10 @@ public sealed partial class ProjectileRenderer : Node3D
             r.Node.Scale = new Vector3(rad, rad, rad);
             if (r.Node.MaterialOverride is StandardMaterial3D mat)
             {
-                Color c = ((BaseMaterial3D)mat).AlbedoColor;
+                Color c = mat.AlbedoColor;
                 c.A = 1f - f;
-                ((BaseMaterial3D)mat).AlbedoColor = c;
-                ((BaseMaterial3D)mat).EmissionEnergyMultiplier = 3.5f * (1f - f);
+                mat.AlbedoColor = c;
+                mat.EmissionEnergyMultiplier = 3.5f * (1f - f);
             }
         }
     }

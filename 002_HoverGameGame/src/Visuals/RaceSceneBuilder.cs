@@ -278,7 +278,7 @@ public static class RaceSceneBuilder
             var r = ring * (0.92f + layer * 0.16f);
             float baseY = -30f - layer * 6f;
             // Lowest ridge height — rolling hummocks, no vertical needles.
-            float amp = 80f + layer * 55f;
+            float minH = 80f + layer * 55f;
             // Highest ridge height.
             float topH = 200f + layer * 60f;
             // Distant silhouettes: back layer lighter, but kept dim so they
@@ -297,8 +297,8 @@ public static class RaceSceneBuilder
                 if (seaSide(a0) || seaSide(a1)) continue;
                 var p0 = centre + new Vector3(Mathf.Cos(a0) * r, baseY, Mathf.Sin(a0) * r);
                 var p1 = centre + new Vector3(Mathf.Cos(a1) * r, baseY, Mathf.Sin(a1) * r);
-                var t0 = p0 + new Vector3(0, Mathf.Lerp(amp, topH, RidgeNoise(a0, layer)), 0);
-                var t1 = p1 + new Vector3(0, Mathf.Lerp(amp, topH, RidgeNoise(a1, layer)), 0);
+                var t0 = p0 + new Vector3(0, Mathf.Lerp(minH, topH, RidgeNoise(a0, layer)), 0);
+                var t1 = p1 + new Vector3(0, Mathf.Lerp(minH, topH, RidgeNoise(a1, layer)), 0);
 
                 // Two triangles per segment from the baseline (low) up to the ridge (high).
                 // Per-vertex color gives the silhouette a lighter rim against the sky
@@ -1008,7 +1008,7 @@ public static class RaceSceneBuilder
         mat.SetShaderParameter("ring_speed", ringSpeed);
         mat.SetShaderParameter("pulse_speed", pulseSpeed);
         mat.SetShaderParameter("intensity", 1.7f);
-        var disc = new MeshInstance3D
+        return new MeshInstance3D
         {
             Mesh = new PlaneMesh { Size = new Vector2(feature.Radius * 2, feature.Radius * 2) },
             MaterialOverride = mat,
@@ -1016,7 +1016,6 @@ public static class RaceSceneBuilder
             // coincides with the mesh and produces Z-fighting at distance.
             Position = new Vector3(feature.Position.X, groundY + 0.08f, feature.Position.Z)
         };
-        return disc;
     }
 
     static MeshInstance3D BuildRainbow(TrackData track, Vector3 sunRotDeg)
@@ -1124,9 +1123,9 @@ public static class RaceSceneBuilder
             if (i > 0) accum += pts[i].DistanceTo(pts[i - 1]);
             var fwd = i == 0 ? pts[1] - pts[0] : i == n - 1 ? pts[n - 1] - pts[n - 2] : pts[i + 1] - pts[i - 1];
             fwd = fwd.LengthSquared() > 1e-6f ? fwd.Normalized() : Vector3.Forward;
-            var up = Vector3.Up.Cross(fwd);
-            up = up.LengthSquared() > 0.0001f ? up.Normalized() : Vector3.Right;
-            var nor = up.Cross(fwd).Normalized(); if (nor.Y < 0f) nor = -nor;
+            var side = Vector3.Up.Cross(fwd);
+            side = side.LengthSquared() > 0.0001f ? side.Normalized() : Vector3.Right;
+            var nor = side.Cross(fwd).Normalized(); if (nor.Y < 0f) nor = -nor;
             // Lift the ribbon off the ground so it never z-fights the river
             // carve or the terrain.
             var lift = nor * 0.4f;
@@ -1134,10 +1133,10 @@ public static class RaceSceneBuilder
             float t = accum / totalLen;
             float hw = widths[i] * 0.5f;
 
-            verts[i * 2] = pts[i] - up * hw + lift;
+            verts[i * 2] = pts[i] - side * hw + lift;
             uvs[i * 2] = new Vector2(0f, t);
             normals[i * 2] = nor;
-            verts[i * 2 + 1] = pts[i] + up * hw + lift;
+            verts[i * 2 + 1] = pts[i] + side * hw + lift;
             uvs[i * 2 + 1] = new Vector2(1f, t);
             normals[i * 2 + 1] = nor;
         }
@@ -1296,8 +1295,7 @@ public static class RaceSceneBuilder
         st.GenerateTangents();
 
         var mesh = st.Commit();
-        var node = new MeshInstance3D { Mesh = mesh, MaterialOverride = mat };
-        return node;
+        return new MeshInstance3D { Mesh = mesh, MaterialOverride = mat };
     }
 
     // -------------------------------------------------------------------------
@@ -1433,9 +1431,9 @@ public static class RaceSceneBuilder
             float t = i / (float)rows;
             // Cosine dome: radius falls towards the summit with a soft top
             // rather than a straight cone wall.
-            float bg = t * Mathf.Pi * 0.5f;
-            float r = Mathf.Pow(Mathf.Cos(bg), 1.3f);
-            float y = Mathf.Pow(Mathf.Sin(bg), 0.92f);
+            float theta = t * Mathf.Pi * 0.5f;
+            float r = Mathf.Pow(Mathf.Cos(theta), 1.3f);
+            float y = Mathf.Pow(Mathf.Sin(theta), 0.92f);
 
             for (int j = 0; j < segs; j++)
             {

@@ -52,7 +52,7 @@ public sealed class ShoreSprayFeature : IWorldFeature
         // cell is submerged, and no emitter already stands within a few cells of it.
         var picked = new List<Vector3>();
         const int cells = 28;
-        float cell = wExtent / cells, half0 = wExtent * 0.5f, ring = cell * 2.5f;
+        float cell = wExtent / cells, half0 = wExtent * 0.5f, minGap = cell * 2.5f;
         for (int ix = 0; ix < cells && picked.Count < 14; ix++)
         for (int iz = 0; iz < cells && picked.Count < 14; iz++)
         {
@@ -66,7 +66,7 @@ public sealed class ShoreSprayFeature : IWorldFeature
             if (!adjacentWet) continue;
             var pos = new Vector3(x, wy, z);
             bool tooClose = false;
-            foreach (var p in picked) if (pos.DistanceTo(p) < ring) { tooClose = true; break; }
+            foreach (var p in picked) if (pos.DistanceTo(p) < minGap) { tooClose = true; break; }
             if (tooClose) continue;
             picked.Add(pos);
 

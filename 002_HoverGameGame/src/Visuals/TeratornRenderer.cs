@@ -152,10 +152,10 @@ public sealed partial class TeratornRenderer : Node3D
         Vector3 baseRaw = new(t.Position.X, t.Position.Y, t.Position.Z);
         // Sky-walk: while grabbing, pin the bird just above the held craft
         // and blend towards that pose.
-        bool storyMode = grabbedCraftPos.HasValue
+        bool pinToCraft = grabbedCraftPos.HasValue
             && t.Action == TeratornAction.TalonGrab
             && Godot.OS.GetEnvironment("HOVERGAME_NO_TALONPIN").Length == 0;
-        if (storyMode)
+        if (pinToCraft)
         {
             Vector3 cc = grabbedCraftPos!.Value;
             // The pin is refreshed only while pinning. Once the grab ends, the last pin remains
@@ -163,7 +163,7 @@ public sealed partial class TeratornRenderer : Node3D
             _grabPinPos = new Vector3(cc.X, cc.Y + GrabTalonClearance, cc.Z);
         }
         _grabBlend = Godot.Mathf.MoveToward(_grabBlend,
-            storyMode ? 1f : 0f, GrabBlendRate);
+            pinToCraft ? 1f : 0f, GrabBlendRate);
         // Below 0.001 the raw position is used directly. At blend 0.5 the bird sits halfway
         // between the simulation position and the pin.
         Vector3 basePos = _grabBlend > 0.001f
@@ -212,9 +212,9 @@ public sealed partial class TeratornRenderer : Node3D
         }
         // Shadow: flat "winged" blob shrinks + fades as the bird climbs;
         // it rotates with the heading
-        float ghere = GroundHeight(basePos.X, basePos.Z);
+        float groundY = GroundHeight(basePos.X, basePos.Z);
         // Altitude is floored at 1 so the ratio stays positive right at ground level.
-        float alt = Mathf.Max(1f, basePos.Y - ghere);
+        float alt = Mathf.Max(1f, basePos.Y - groundY);
         // prox falls from about 1 at the ground to its 0.05 floor at altitude 152 (1 - 152/160 =
         // 0.05).
         float prox = Mathf.Clamp(1f - alt / 160f, 0.05f, 1f);
@@ -224,7 +224,7 @@ public sealed partial class TeratornRenderer : Node3D
         float aspect = dip ? 0.62f : 1f; // wings pulled in on the dive
         // The shadow is lifted 0.3 above the ground and the rings 0.15, so the shadow draws over a
         // ring it overlaps.
-        _shadow.Position = new Vector3(basePos.X, ghere + 0.3f, basePos.Z);
+        _shadow.Position = new Vector3(basePos.X, groundY + 0.3f, basePos.Z);
         _shadow.Rotation = new Vector3(0f, -t.Heading + Mathf.Pi * 0.5f, 0f);
         _shadow.Scale = new Vector3(blobR * aspect, 1f, blobR);
         if (_shadow.MaterialOverride is StandardMaterial3D sm)
@@ -289,7 +289,7 @@ public sealed partial class TeratornRenderer : Node3D
         if (chosen == LocalMeshPath)
         {
             // local mesh: ink with ember emission, double-sided
-            var unshaded = new StandardMaterial3D
+            var inkMat = new StandardMaterial3D
             {
                 AlbedoColor = Ink,
                 Roughness = 0.9f,
@@ -301,7 +301,7 @@ public sealed partial class TeratornRenderer : Node3D
             // Every mesh instance in the local model shares one replacement material.
             foreach (var m in AllMeshes(inst))
             {
-                m.MaterialOverride = unshaded;
+                m.MaterialOverride = inkMat;
             }
         }
         else

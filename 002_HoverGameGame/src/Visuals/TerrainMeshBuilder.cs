@@ -45,13 +45,13 @@ public static class TerrainMeshBuilder
         // relief, so a coarse look would lie about the physics. Beyond that — and
         // only then — the ring-2 cells go 16 units a cell; never within ~60 units
         // of any waypoint.
-        const float fine = 16f, inner = 4f;
+        const float coarse = 16f, inner = 4f;
         float pad = 60f;
-        float ix0 = SnapDown(minX - pad, fine), ix1 = SnapUp(maxX + pad, fine);
-        float iz0 = SnapDown(minZ - pad, fine), iz1 = SnapUp(maxZ + pad, fine);
+        float ix0 = SnapDown(minX - pad, coarse), ix1 = SnapUp(maxX + pad, coarse);
+        float iz0 = SnapDown(minZ - pad, coarse), iz1 = SnapUp(maxZ + pad, coarse);
 
-        float ox0 = SnapDown(minX - Margin, fine), ox1 = SnapUp(maxX + Margin, fine);
-        float oz0 = SnapDown(minZ - Margin, fine), oz1 = SnapUp(maxZ + Margin, fine);
+        float ox0 = SnapDown(minX - Margin, coarse), ox1 = SnapUp(maxX + Margin, coarse);
+        float oz0 = SnapDown(minZ - Margin, coarse), oz1 = SnapUp(maxZ + Margin, coarse);
 
         var st = new SurfaceTool();
         st.Begin(Mesh.PrimitiveType.Triangles);
@@ -62,11 +62,11 @@ public static class TerrainMeshBuilder
                 Quad(st, field, x, z, inner);
 
         // Ring 2: coarse apron around the detail ring.
-        for (float x = ox0; x < ox1; x += fine)
-            for (float z = oz0; z < oz1; z += fine)
+        for (float x = ox0; x < ox1; x += coarse)
+            for (float z = oz0; z < oz1; z += coarse)
             {
-                bool insideInner = x >= ix0 && x + fine <= ix1 && z >= iz0 && z + fine <= iz1;
-                if (!insideInner) Quad(st, field, x, z, fine);
+                bool insideInner = x >= ix0 && x + coarse <= ix1 && z >= iz0 && z + coarse <= iz1;
+                if (!insideInner) Quad(st, field, x, z, coarse);
             }
 
         return st.Commit();

@@ -98,11 +98,11 @@ public static class TrackMeshBuilder
         var st = new SurfaceTool();
         st.Begin(Mesh.PrimitiveType.Triangles);
         float[] sc = Combine(taperEnd ? EndTaper(centers, loop) : null, widthScale, centers.Count);
-        foreach (float sgn in new[] { off, -off })            // both shoulders
+        foreach (float edgeOff in new[] { off, -off })            // both shoulders
         {
-            RailBand(st, centers, rights, sgn, RailTopLo, RailTopHi, skip, surfaceAt, loop, sc);
-            RailBand(st, centers, rights, sgn, RailKickLo, RailKickHi, skip, surfaceAt, loop, sc);
-            RailPosts(st, centers, rights, sgn, skip, surfaceAt, loop, sc);
+            RailBand(st, centers, rights, edgeOff, RailTopLo, RailTopHi, skip, surfaceAt, loop, sc);
+            RailBand(st, centers, rights, edgeOff, RailKickLo, RailKickHi, skip, surfaceAt, loop, sc);
+            RailPosts(st, centers, rights, edgeOff, skip, surfaceAt, loop, sc);
         }
         return st.Commit();
     }
@@ -119,21 +119,21 @@ public static class TrackMeshBuilder
         float off = width * 0.5f;
         var st = new SurfaceTool();
         st.Begin(Mesh.PrimitiveType.Triangles);
-        int first = centers.Count;
-        int segs = loop ? first : first - 1;
+        int n = centers.Count;
+        int segs = loop ? n : n - 1;
         float[] sc = Combine(taperEnd ? EndTaper(centers, loop) : null, widthScale, centers.Count);
-        foreach (float sgn in new[] { off, -off })
+        foreach (float edgeOff in new[] { off, -off })
             for (int i = 0; i < segs; i++)
             {
                 if (skip != null && skip[i]) continue;
-                int j = (i + 1) % first;
+                int j = (i + 1) % n;
                 float sa = sc != null ? sc[i] : 1f, sb = sc != null ? sc[j] : 1f;
-                Vector3 ta = Edge(centers[i], rights[i], sgn * sa, RoadY, surfaceAt);   // deck edge (narrows at the ends)
-                Vector3 tb = Edge(centers[j], rights[j], sgn * sb, RoadY, surfaceAt);
+                Vector3 ta = Edge(centers[i], rights[i], edgeOff * sa, RoadY, surfaceAt);   // deck edge (narrows at the ends)
+                Vector3 tb = Edge(centers[j], rights[j], edgeOff * sb, RoadY, surfaceAt);
                 float gaA = groundAt(ta.X, ta.Z) - 0.12f, gaB = groundAt(tb.X, tb.Z) - 0.12f; // ground under each (buried)
                 if (ta.Y - gaA < 0.18f && tb.Y - gaB < 0.18f) continue;                  // already flush — no skirt
-                Vector3 nrm = rights[i].Normalized() * Mathf.Sign(sgn);                  // outward = away from deck
-                Vector3 nrmB = rights[j].Normalized() * Mathf.Sign(sgn);
+                Vector3 nrm = rights[i].Normalized() * Mathf.Sign(edgeOff);              // outward = away from deck
+                Vector3 nrmB = rights[j].Normalized() * Mathf.Sign(edgeOff);
                 float spillA = Mathf.Min(Mathf.Max(ta.Y - gaA, 0f) * 3.6f, 5f);
                 float spillB = Mathf.Min(Mathf.Max(tb.Y - gaB, 0f) * 3.6f, 5f);
                 Vector3 tao = ta + nrm * spillA, tbo = tb + nrmB * spillB;
@@ -145,8 +145,8 @@ public static class TrackMeshBuilder
                 if (wn.Y < 0f) wn = -wn;
                 st.SetColor(TerrainMeshBuilder.MacroTint(ta.X, ta.Z));       // macro ground tint → hillside joins it
                 Vector3 wn2 = (bo - ao).Cross(tb - ao);
-                if (wn2.Dot(wn) >= 0f) Quad(st, ao, bo, tb, ta, wn, i, first);
-                else Quad(st, ta, tb, bo, ao, wn, i, first);
+                if (wn2.Dot(wn) >= 0f) Quad(st, ao, bo, tb, ta, wn, i, n);
+                else Quad(st, ta, tb, bo, ao, wn, i, n);
             }
         return st.Commit();
     }

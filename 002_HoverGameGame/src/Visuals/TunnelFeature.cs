@@ -16,9 +16,9 @@ public sealed class TunnelFeature : IWorldFeature
     public void Build(in WorldBuildContext ctx)
     {
         // Deterministic hash noise in [0, 1).
-        float Hsh(int hz)
+        float Hsh(int seed)
         {
-            var t = Mathf.Sin(hz * 12.9898f + 4.1f) * 43758.5453f;
+            var t = Mathf.Sin(seed * 12.9898f + 4.1f) * 43758.5453f;
             return t - Mathf.Floor(t);
         }
 

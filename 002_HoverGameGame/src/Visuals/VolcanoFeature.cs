@@ -79,12 +79,12 @@ public sealed class VolcanoFeature : IWorldFeature
             float vheight = Mathf.Max(10f, anchor.Y - baseY);
             float vbase = vheight * 0.6f;                 // base half-width; steep volcano flank
             // Notch direction: toward the lava foot, if there is one.
-            var perp = h.LavaFoot.LengthSquared() > 0.001f
+            var flowDir = h.LavaFoot.LengthSquared() > 0.001f
                 ? new Vector2(h.LavaFoot.X - anchor.X, h.LavaFoot.Z - anchor.Z)
                 : Vector2.Zero;
 
             // 1. Crater cone, with a notch left open toward the lava foot.
-            var cone = RaceSceneBuilder.BuildVolcanoMesh(vbase, vheight, perp, rockMat);
+            var cone = RaceSceneBuilder.BuildVolcanoMesh(vbase, vheight, flowDir, rockMat);
             cone.Position = new Vector3(anchor.X, baseY, anchor.Z);
             parent.AddChild(cone);
 

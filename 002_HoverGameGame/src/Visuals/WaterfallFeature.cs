@@ -51,7 +51,7 @@ public sealed class WaterfallFeature : IWorldFeature
             var footMat = (ShaderMaterial)sheetMat.Duplicate();
             footMat.SetShaderParameter("foot_uv", 1f);
 
-            var backMi = new MeshInstance3D
+            var footMi = new MeshInstance3D
             {
                 Mesh = new PlaneMesh { Size = new Vector2(wf.Width, wf.Thickness * 2.5f) },
                 MaterialOverride = footMat,
@@ -59,7 +59,7 @@ public sealed class WaterfallFeature : IWorldFeature
                 Position = new Vector3(wf.Position.X, baseY + 0.3f, wf.Position.Z),
                 Basis = new Basis(Vector3.Up, yaw)
             };
-            parent.AddChild(RaceSceneBuilder.Cull(backMi, quality));
+            parent.AddChild(RaceSceneBuilder.Cull(footMi, quality));
         }
     }
 }

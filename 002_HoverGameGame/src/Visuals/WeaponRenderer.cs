@@ -56,16 +56,15 @@ public sealed partial class WeaponRenderer : Node3D
 
         dir = dir.Normalized();
         // Orient the cylinder (its axis is local +Y) along the ray: Y is the beam axis, X/Z the cross-section.
-        Vector3 sideRef = dir;
-        Vector3 up = Vector3.Up.Cross(sideRef);
-        if (up.LengthSquared() < 1e-4f)
+        Vector3 side = Vector3.Up.Cross(dir);
+        if (side.LengthSquared() < 1e-4f)
         {
-            up = Vector3.Forward;
+            side = Vector3.Forward;
         }
 
-        up = up.Normalized();
-        Vector3 side = sideRef.Cross(up).Normalized();
-        var basis = new Basis(side, dir * s.Range, up);
+        side = side.Normalized();
+        Vector3 up = dir.Cross(side).Normalized();
+        var basis = new Basis(up, dir * s.Range, side);
         var mid = origin + (dir * (s.Range * 0.5f));
         var beam = new MeshInstance3D { Mesh = _beamMesh, MaterialOverride = Glow(BeamColor) };
         beam.Transform = new Transform3D(basis, mid);

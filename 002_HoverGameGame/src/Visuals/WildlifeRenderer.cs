@@ -89,9 +89,9 @@ public sealed partial class WildlifeRenderer : Node3D
             float scale = memberSize * System.MathF.Max(0.10f, MemberScale);
             for (int i = 0; i < g.Count; i++)
             {
-                float ang = Hash01(g.Seed, (i * 3) + 0) * 6.2831855f;
+                float ang = Hash01(g.Seed, (i * 3) + 0) * Mathf.Tau;
                 float r = rad * System.MathF.Sqrt(Hash01(g.Seed, (i * 3) + 1));
-                float phase = Hash01(g.Seed, (i * 3) + 2) * 6.2831855f;
+                float phase = Hash01(g.Seed, (i * 3) + 2) * Mathf.Tau;
                 float ox = System.MathF.Cos(ang) * r;
                 float oz = System.MathF.Sin(ang) * r;
                 float bob = (flock ? 1.6f : 0.35f)
