@@ -32,7 +32,7 @@ public partial class Main : Node3D
     private string _armHazard = "";
     private string _armPerk = "";
     private string _armPart = "";
-    private string _finish = "";
+    private string _paintFinish = "";
     private string _captureDir = "";
     private int _distractionAmmoBaseline = -1;
     private readonly List<TeratornRenderer> _teratorns = new();

@@ -14,7 +14,6 @@ using HoverGame.Game.Input;
 using HoverGame.Game.Visuals;
 using HoverGame.Game.Ui;
 using Godot;
-using GodotEnv = Godot.OS;
 using System;
 
 namespace HoverGame.Game;
@@ -260,7 +259,7 @@ public partial class Main : Node3D
                 DecorationId = "neon-trim",
             };
         // Paint finish / engine paint overrides for presentation QA.
-        if (_finish.Length > 0) loadout = loadout with { PaintFinish = _finish };
+        if (_paintFinish.Length > 0) loadout = loadout with { PaintFinish = _paintFinish };
         if (_enginePaint != 0) loadout = loadout with { EnginePaintColor = _enginePaint };
         // Debug/QA-only full kit.
         if (_armKit)
@@ -311,7 +310,7 @@ public partial class Main : Node3D
             }
         }
         _distractionAmmoBaseline = loadout.Distraction?.Ammo ?? -1;
-        _autoDrive = Array.IndexOf(GodotEnv.GetCmdlineUserArgs(), "--autodrive") >= 0;
+        _autoDrive = Array.IndexOf(OS.GetCmdlineUserArgs(), "--autodrive") >= 0;
         if (_autoDrive)
             _autoDriver = new WaypointDriver(_track, profile: null, branches: _track.Branches, botIndex: 0, botCount: 1);
 
@@ -418,7 +417,7 @@ public partial class Main : Node3D
             // Lava pools use the hazard's own radius.
             if (h.Type == TrackHazardType.LavaZone) ambient.Add(new AmbientLoop("lava", h.At, h.Radius));
         foreach (var f in _track.Waterfalls)
-            ambient.Add(new AmbientLoop("waterfall", f.Position, System.MathF.Max(f.Width, f.Height) * GoHoldSeconds));
+            ambient.Add(new AmbientLoop("waterfall", f.Position, System.MathF.Max(f.Width, f.Height) * 0.7f));
         foreach (var p in RaceSceneBuilder.ShorePoints(_track, 10))
             ambient.Add(new AmbientLoop("waves", new System.Numerics.Vector3(p.X, p.Y, p.Z), 30f));
         _audio.SetAmbientLoops(ambient);

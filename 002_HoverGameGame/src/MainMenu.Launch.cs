@@ -455,9 +455,9 @@ public partial class MainMenu : Control
             GhostClient.FetchPlayer(this, trackKey, picked, _ => launch());
             return;
         }
-        var timeTrial = s.Mode == RaceMode.TimeTrial
+        var ghostRace = s.Mode == RaceMode.TimeTrial
             || (s.Mode == RaceMode.Standard && s.GhostInStandard);
-        if (!timeTrial) { launch(); return; }
+        if (!ghostRace) { launch(); return; }
 
         switch (s.GhostRival)
         {

@@ -1059,7 +1059,7 @@ public partial class OnlineMain : Node3D
     private void NotifyTeratornEvents(GameClient client)
     {
         var local = client.LocalRenderState;
-        var localPlayer = GodotConvert.ToGodot(local.Position);
+        var localPos = GodotConvert.ToGodot(local.Position);
 
         bool grabbed = local.GrabTimer > 0f;
         if (grabbed && !_wasGrabbed)
@@ -1084,7 +1084,7 @@ public partial class OnlineMain : Node3D
 
             // First sighting of a dive aimed near us.
             if (diving
-                && WithinXZ(localPlayer, GodotConvert.ToGodot(bird.Swoop.Center), SwoopNoticeRadius)
+                && WithinXZ(localPos, GodotConvert.ToGodot(bird.Swoop.Center), SwoopNoticeRadius)
                 && !_swoopAtPlayer[i])
             {
                 _swoopAtPlayer[i] = true;
@@ -1098,7 +1098,7 @@ public partial class OnlineMain : Node3D
                 _swoopConnected[i] = true;
 
             if (bird.Swoop.Active
-                && WithinXZ(localPlayer, GodotConvert.ToGodot(bird.Swoop.Center), bird.Swoop.Radius))
+                && WithinXZ(localPos, GodotConvert.ToGodot(bird.Swoop.Center), bird.Swoop.Radius))
                 _swoopConnected[i] = true;
 
             // The dive is over: if it never reached us, it missed.
@@ -1161,7 +1161,7 @@ public partial class OnlineMain : Node3D
         var half = size * 0.5f - new Vector2(54f, 54f);
         float reach = Mathf.Min(half.X / Mathf.Max(0.001f, Mathf.Abs(dir.X)), half.Y / Mathf.Max(0.001f, Mathf.Abs(dir.Y)));
         // The arrow art points up, so turn it a quarter further.
-        _hud.SetTeratornMarker(true, centre + dir * reach, Mathf.Atan2(dir.Y, dir.X) + 1.5707964f, best >= 1f);
+        _hud.SetTeratornMarker(true, centre + dir * reach, Mathf.Atan2(dir.Y, dir.X) + Mathf.Pi * 0.5f, best >= 1f);
     }
 
     /// <summary>Entrants actually in the race: finished, moving through gates, or us.</summary>
@@ -1210,7 +1210,7 @@ public partial class OnlineMain : Node3D
 
     private void UpdateCamera()
     {
-        var (eye, lookAt) = ChaseFrame(_client!.LocalRenderState, ref _grabCamBlend, 0.02666667f);
+        var (eye, lookAt) = ChaseFrame(_client!.LocalRenderState, ref _grabCamBlend, Dt * 1.6f);
         bool snap = !_cameraPlaced;
         _cameraPlaced = true;
         _camera.GlobalPosition = _camera.GlobalPosition.Lerp(eye, snap ? 1f : 0.18f);

@@ -100,7 +100,7 @@ public partial class SpectatorScene : Node3D
         RaceSceneBuilder.BuildGround(_worldRoot!, track, materials);
         var sea = RaceSceneBuilder.BuildWater(_worldRoot!, track, settings.VfxQuality, tod);
         RaceSceneBuilder.BuildShoreSpray(_worldRoot!, track, settings.VfxQuality);
-        _seaMat = (sea as GeometryInstance3D)?.MaterialOverride as ShaderMaterial;
+        _seaMat = sea?.MaterialOverride as ShaderMaterial;
         _track = track;
         rig.BindSea(_seaMat);
         RaceSceneBuilder.BuildTrack(_worldRoot!, track, settings.VfxQuality, materials);

@@ -24,7 +24,7 @@ public sealed class TutorialDirector
     /// <summary>
     /// Index of the current step in _script; only Tick advances it.
     /// </summary>
-    private int _i;
+    private int _stepIndex;
     private int _gatesAtStart;
     /// <summary>
     /// Sticky flags: a press in any frame since the last Begin counts, even if the button is no
@@ -35,7 +35,7 @@ public sealed class TutorialDirector
     public TutorialDirector(System.Collections.Generic.IReadOnlyList<TutorialStep> script) => _script = script;
 
     /// <summary>The step currently highlighted, or null once every step is done.</summary>
-    public TutorialStep Current => Done ? null : _script[_i];
+    public TutorialStep Current => Done ? null : _script[_stepIndex];
     public bool Done { get; private set; }
 
     /// <summary>Snapshot the baseline (gate count, fresh sticky flags) when a run starts —
@@ -56,16 +56,16 @@ public sealed class TutorialDirector
         var obs = new TutorialObservation(speed, gatesCleared, _boosted, _fired, _usedPerk, finished);
         // Gate goals are judged against _gatesAtStart, so only gates cleared since the last
         // baseline count.
-        if (!TutorialRules.IsCleared(_script[_i].Goal, obs, _gatesAtStart)) return null;
+        if (!TutorialRules.IsCleared(_script[_stepIndex].Goal, obs, _gatesAtStart)) return null;
 
-        var done = _script[_i];
-        _i++;
+        var cleared = _script[_stepIndex];
+        _stepIndex++;
         // The last step sets Done without re-baselining and is returned once; every later Tick
         // returns null early.
-        if (_i >= _script.Count) { Done = true; return done; }
+        if (_stepIndex >= _script.Count) { Done = true; return cleared; }
         // For example, a step that clears at 3 gates moves the baseline to 3 and resets the flags,
         // so an earlier boost cannot also clear the next step.
         Begin(gatesCleared);                          // next step judges fresh progress
-        return done;
+        return cleared;
     }
 }

@@ -45,7 +45,7 @@ public sealed partial class GodotAudio : Node, IAudio
     readonly Dictionary<string, AudioStreamPlayer> _beds = new();
 
     // Small dB dip on one-shot impacts so the ambience breathes under a blast/strike.
-    float _ambientDuck, _ambientBaseDb = -2.5f;
+    float _ambientDuck, _ambientBaseDb = AudioBuses.AmbientTrimDb;
     // Cues that trigger a dip, and ones with a little pitch/level jitter for repeat play.
     static readonly HashSet<string> LoudCues = new()
     {
@@ -450,7 +450,7 @@ public sealed partial class GodotAudio : Node, IAudio
     public void SetVolumes(float master, float music, float sfx, float ambience = 0.9f)
     {
         AudioBuses.Apply(master, music, sfx);
-        _ambientBaseDb = ambience <= 0.005f ? -80f : -2.5f + Mathf.LinearToDb(Mathf.Clamp(ambience, 0.005f, 1f));
+        _ambientBaseDb = ambience <= 0.005f ? -80f : AudioBuses.AmbientTrimDb + Mathf.LinearToDb(Mathf.Clamp(ambience, 0.005f, 1f));
         int bus = AudioServer.GetBusIndex("Ambient");
         if (bus >= 0) { AudioServer.SetBusVolumeDb(bus, _ambientBaseDb); }
     }

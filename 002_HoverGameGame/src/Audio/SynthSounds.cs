@@ -240,7 +240,7 @@ public static class SynthSounds
 
         var baseF = 40f + 24f * Rand();           // body sine 40–64Hz
         var highF = baseF * (1.4f + 0.3f * Rand()); // second body sine
-        var damp = 1.4f + 1.8f * Rand();          // gust rate 1.4–3.2Hz
+        var gustHz = 1.4f + 1.8f * Rand();        // gust rate 1.4–3.2Hz
         var layers = 3 + (int)(Rand() * 4);       // 3–6 decaying reflections
         var layerAt = new float[layers];
         var layerGain = new float[layers];
@@ -274,7 +274,7 @@ public static class SynthSounds
             rumble += 0.06f * (w - rumble);
             var body =
                 (float)(Math.Sin(ph1) + 0.5 * Math.Sin(ph2)) + rumble * 0.8f;
-            var gust = 0.7f + 0.3f * Mathf.Sin(t * Mathf.Tau * damp);
+            var gust = 0.7f + 0.3f * Mathf.Sin(t * Mathf.Tau * gustHz);
             var bodyEnv = body * Decay01(t, 1.9f) * gust * 0.5f;
             ph1 += Mathf.Tau * baseF / Rate;
             ph2 += Mathf.Tau * highF / Rate;
@@ -345,8 +345,8 @@ public static class SynthSounds
         float Rand() => ((rng = rng * 1664525u + 1013904223u) >> 8) * (1f / 16777216f);
         if (rng == 0u) rng = 1u;
 
-        var baseF = 1320f + 380f * Rand();
-        var peakF = 560f + 140f * Rand();
+        var startF = 1320f + 380f * Rand();
+        var endF = 560f + 140f * Rand();
         var wobble = 30f + 18f * Rand();
         var ph0 = 0d; var ph1 = 0d; var ph2 = 0d;
         float n1 = 0f;
@@ -356,7 +356,7 @@ public static class SynthSounds
             var t = i / (float)Rate;
             var w = Rand() * 2f - 1f;
             var k = Mathf.Clamp(t / 0.8f, 0f, 1f);
-            var pitch = Mathf.Lerp(baseF, peakF, Mathf.Pow(k, 0.55f));
+            var pitch = Mathf.Lerp(startF, endF, Mathf.Pow(k, 0.55f));
             var on = Mathf.Min(t / 0.03f, 1f) * Decay01(Mathf.Max(0f, t - 0.35f), 5.5f);
             ph0 += Mathf.Tau * pitch / Rate;
             ph1 += Mathf.Tau * pitch * 1.98f / Rate; // near-octave partial
@@ -402,9 +402,8 @@ public static class SynthSounds
             // Distant sub thud: one low sine on a tight envelope right after the stroke.
             var te = t - 1.05f;
             var thudEnv = te < 0f ? 0f : Mathf.Min(te / 0.02f, 1f) * Decay01(te, 7f);
-            var thud = 0f;
             ph += Mathf.Tau * thudF / Rate;
-            thud = (float)Math.Sin(ph) * thudEnv * 0.9f;
+            var thud = (float)Math.Sin(ph) * thudEnv * 0.9f;
             lp += 0.7f * (whoosh + thud - lp);
             s[i] = lp;
         }

@@ -148,8 +148,8 @@ public partial class StickScheme : TouchInputScheme
 
         // --- boost ---
         Vector2 bc = BoostCentre();
-        float pull = Boost ? BrakePull : 0.15f;
-        Color boostRing = new(0.55f, 0.92f, 1f, pull);
+        float ringAlpha = Boost ? 0.6f : 0.15f;
+        Color boostRing = new(0.55f, 0.92f, 1f, ringAlpha);
         DrawCircle(bc, BoostRadius, new Color(0.2f, 0.55f, 0.8f, Boost ? 0.4f : 0.18f));
         DrawArc(bc, BoostRadius, 0f, Mathf.Tau, 48, outline, 8f, true);
         DrawArc(bc, BoostRadius, 0f, Mathf.Tau, 48, boostRing, 4f, true);
@@ -159,7 +159,7 @@ public partial class StickScheme : TouchInputScheme
     private void DrawLabel(Font font, Vector2 centre, string text, int size,
                            Color col, Color outline)
     {
-        Vector2 pos = new(centre.X - BaseStickRadius, centre.Y);
+        Vector2 pos = new(centre.X - 140f, centre.Y);
         for (int dx = -1; dx <= 1; dx++)
             for (int dy = -1; dy <= 1; dy++)
                 if (dx != 0 || dy != 0)

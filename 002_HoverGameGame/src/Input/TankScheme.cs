@@ -148,20 +148,20 @@ public partial class TankScheme : TouchInputScheme
 
 		var centre = PadCentre(left);
 		var tall = PadHalfHeight;
-		var half = new Rect2(centre.X - PadWidth * 0.5f, centre.Y - tall, PadWidth, tall * 2f);
+		var padRect = new Rect2(centre.X - PadWidth * 0.5f, centre.Y - tall, PadWidth, tall * 2f);
 
-		DrawRect(half, new Color(0, 0, 0, held ? 0.3f : 0.22f), true);
-		DrawRect(half, new Color(1, 1, 1, held ? 0.75f : 0.5f), false, 3f);
+		DrawRect(padRect, new Color(0, 0, 0, held ? 0.3f : 0.22f), true);
+		DrawRect(padRect, new Color(1, 1, 1, held ? 0.75f : 0.5f), false, 3f);
 
 		// Centre line, so it is obvious where zero is without having to let go first.
-		DrawLine(new Vector2(half.Position.X, centre.Y), new Vector2(half.End.X, centre.Y),
+		DrawLine(new Vector2(padRect.Position.X, centre.Y), new Vector2(padRect.End.X, centre.Y),
 			new Color(1, 1, 1, 0.4f), 2f);
 
 		var knob = new Vector2(centre.X, centre.Y - value * tall);
 		DrawCircle(knob, KnobRadius + 2f, shadow);
 		DrawCircle(knob, KnobRadius, new Color(1, 1, 1, held ? 0.85f : 0.5f));
 
-		DrawLabel(font, new Vector2(centre.X, half.Position.Y - 10f), left ? "L" : "R", 22, new Color(1, 1, 1, held ? 0.85f : 0.6f), shadow);
+		DrawLabel(font, new Vector2(centre.X, padRect.Position.Y - 10f), left ? "L" : "R", 22, new Color(1, 1, 1, held ? 0.85f : 0.6f), shadow);
 	}
 
 	private void DrawLabel(Font font, Vector2 centre, string text, int size, Color col, Color outline)

@@ -37,8 +37,8 @@ public partial class CraftBuilder : Control
     private OptionButton _partPicker = null!;
     private bool _syncing;
     private readonly List<Label> _labels = new();
-    private Vector2[] _scr = System.Array.Empty<Vector2>();
-    private bool[] _vis = System.Array.Empty<bool>();
+    private Vector2[] _markerScreenPos = System.Array.Empty<Vector2>();
+    private bool[] _markerOnScreen = System.Array.Empty<bool>();
     private Label _status = null!;
     private Label _title = null!;
     private float _yaw = 0.7f, _pitch = 0.3f, _dist = 8f;
@@ -302,14 +302,14 @@ public partial class CraftBuilder : Control
     /// dispenser variant is filled at a time — the panel offers exactly one None|variant choice per type.</summary>
     private CraftLoadout BuildLoadout()
     {
-        var l = new CraftLoadout
+        return new CraftLoadout
         {
             Weapon = _tWeapon ? new WeaponEffect(18f, 40f, 22f, 0.6f, 6f) : null,
             Projectile = _tLauncher switch
             {
-                1 => new ProjectileEffect(60f, 1f, 4f, 20f, 0.5f, RotStep, 0f, 0f), // bolt
-                2 => new ProjectileEffect(60f, 1f, 4f, 20f, 0.5f, RotStep, 2.5f, 0f), // seeker
-                3 => new ProjectileEffect(60f, 1f, 4f, 20f, 0.5f, RotStep, 0f, 6f), // cluster
+                1 => new ProjectileEffect(60f, 1f, 4f, 20f, 0.5f, 15f, 0f, 0f), // bolt
+                2 => new ProjectileEffect(60f, 1f, 4f, 20f, 0.5f, 15f, 2.5f, 0f), // seeker
+                3 => new ProjectileEffect(60f, 1f, 4f, 20f, 0.5f, 15f, 0f, 6f), // cluster
                 _ => null,
             },
             Shield = _tShield ? new ShieldEffect(0.6f, 0f, 0f) : null,
@@ -324,7 +324,6 @@ public partial class CraftBuilder : Control
             },
             Perf = new PerfMods(_tThrust ? 1.2f : 1f, _tTop ? 1.18f : 1f, _tSteer ? 1.15f : 1f, _tBoost ? 1.2f : 1f),
         };
-        return l;
     }
 
     // ---- Preview ----------------------------------------------------------
@@ -379,8 +378,8 @@ public partial class CraftBuilder : Control
         if (_names.Count == 0)
         {
             _names = _craft.KitSockets.Keys.OrderBy(k => k, System.StringComparer.Ordinal).ToList();
-            _scr = new Vector2[_names.Count];
-            _vis = new bool[_names.Count];
+            _markerScreenPos = new Vector2[_names.Count];
+            _markerOnScreen = new bool[_names.Count];
             foreach (string n in _names)
             {
                 var l = new Label { ZIndex = 10, MouseFilter = MouseFilterEnum.Ignore };
@@ -425,9 +424,9 @@ public partial class CraftBuilder : Control
         if (_names.Count == 0) { _status.Text = "—"; return; }
         string n = _names[_sel];
         string friendly = PartName.TryGetValue(n, out var f) && f != n ? " (" + f + ")" : "";
-        bool o = _pos.ContainsKey(n) || _rot.ContainsKey(n) || _scale.ContainsKey(n);
+        bool overridden = _pos.ContainsKey(n) || _rot.ContainsKey(n) || _scale.ContainsKey(n);
         int count = _pos.Keys.Union(_rot.Keys).Union(_scale.Keys).Count();
-        _status.Text = $"socket [{_sel + 1}/{_names.Count}]  {n}{friendly}  {(o ? "overridden" : "seeded")}   step {_step:0.00} m   ·  {count} override(s){(_dirty ? "   *unsaved*" : "")}";
+        _status.Text = $"socket [{_sel + 1}/{_names.Count}]  {n}{friendly}  {(overridden ? "overridden" : "seeded")}   step {_step:0.00} m   ·  {count} override(s){(_dirty ? "   *unsaved*" : "")}";
     }
 
     public override void _Process(double delta)
@@ -451,11 +450,11 @@ public partial class CraftBuilder : Control
         for (int i = 0; i < _names.Count; i++)
         {
             Vector3 lp = _craft.KitSockets.TryGetValue(_names[i], out var v) ? v : default;
-            Vector3 wp = _craft.ToGlobal(new Vector3(lp.X, lp.Y, lp.Z));
+            Vector3 wp = _craft.ToGlobal(lp);
             bool behind = _cam.IsPositionBehind(wp);
             Vector2 p = _cam.UnprojectPosition(wp);
-            _scr[i] = p;
-            _vis[i] = !behind;
+            _markerScreenPos[i] = p;
+            _markerOnScreen[i] = !behind;
             Label l = _labels[i];
             l.Visible = !behind;
             l.Position = p + new Vector2(8, -8);
@@ -501,8 +500,8 @@ public partial class CraftBuilder : Control
         float bestD = px * px;
         for (int i = 0; i < _names.Count; i++)
         {
-            if (!_vis[i]) continue;
-            float d = _scr[i].DistanceSquaredTo(p);
+            if (!_markerOnScreen[i]) continue;
+            float d = _markerScreenPos[i].DistanceSquaredTo(p);
             if (d < bestD) { bestD = d; best = i; }
         }
         return best;

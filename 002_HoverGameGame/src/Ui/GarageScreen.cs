@@ -684,7 +684,7 @@ public partial class GarageScreen : Control
         string equippedId = Session.Profile.GetEquipped(_kitCraftId, slot);
         // The owned parts of the slot's category. Their count decides whether CHANGE has anything
         // to offer.
-        var owned2 = OwnedInCategory(PlayerProfile.CategoryForSlot(slot));
+        var ownedParts = OwnedInCategory(PlayerProfile.CategoryForSlot(slot));
 
         string score = "";
         // Cosmetics get no score, and a fitted part missing from the catalogue gets none either.
@@ -716,9 +716,9 @@ public partial class GarageScreen : Control
 
         // With no owned parts in the category, the button shows a dash and stays disabled even on
         // an owned craft.
-        var change = MakeButton(owned2.Count == 0 ? "—" : "CHANGE");
+        var change = MakeButton(ownedParts.Count == 0 ? "—" : "CHANGE");
         change.CustomMinimumSize = new Vector2(110, 38);
-        change.Disabled = !owned || owned2.Count == 0;
+        change.Disabled = !owned || ownedParts.Count == 0;
         change.Pressed += () => OpenPicker(slot, label);
         row.AddChild(change);
 
@@ -857,8 +857,8 @@ public partial class GarageScreen : Control
         row.AddThemeConstantOverride("separation", 8);
 
         uint argb = Session.Profile.GetEnginePaintColor(_kitCraftId);
-        uint hullProfile = Session.Profile.GetPaintColor(_kitCraftId);
-        Color hullColor = hullProfile != 0 ? CraftVisual.FromArgb(hullProfile) : StockHullColor;
+        uint hullArgb = Session.Profile.GetPaintColor(_kitCraftId);
+        Color hullColor = hullArgb != 0 ? CraftVisual.FromArgb(hullArgb) : StockHullColor;
         // An engine colour of 0 means the engines follow the hull, whose own 0 means stock. The
         // swatch then shows the hull's effective colour.
         bool matching = argb == 0;
@@ -898,12 +898,12 @@ public partial class GarageScreen : Control
         var paint = MakeButton("PAINT");
         paint.CustomMinimumSize = new Vector2(110, 38);
         paint.Disabled = !owned;
-        string enginePaint = LoadoutRules.ResolveEngineFinish(Session.Profile, _catalog, _kitCraftId);
+        string resolvedEngineFinish = LoadoutRules.ResolveEngineFinish(Session.Profile, _catalog, _kitCraftId);
         // A resolved "matt" engine finish is passed as "", because the wheel's Matt entry uses the
         // empty key (see OwnedFinishes). Engines get no second-colour seed.
-        string engineSeed = enginePaint == "matt" ? "" : enginePaint;
+        string engineFinishKey = resolvedEngineFinish == "matt" ? "" : resolvedEngineFinish;
         // Sets _paintingEngine so the wheel's values go to the engine fields.
-        paint.Pressed += () => { _paintingEngine = true; _paintDialog.Open(shown, OwnedFinishes(), engineSeed); };
+        paint.Pressed += () => { _paintingEngine = true; _paintDialog.Open(shown, OwnedFinishes(), engineFinishKey); };
         row.AddChild(paint);
 
         _cosmetics.AddChild(row);
@@ -1393,7 +1393,7 @@ public partial class GarageScreen : Control
     {
         // Stock is capped at 99 here. With 95 held, room is 4 and the spin box allows 1 to 4. At
         // 99 the box keeps a maximum of 1 but is not editable, and the button reads STOCK FULL.
-        int room = 99 - Session.Profile.GetStock(node.Id);
+        int room = UpgradeRules.MaxStock - Session.Profile.GetStock(node.Id);
         var qty = new SpinBox
         {
             MinValue = 1,

@@ -226,7 +226,7 @@ public partial class GraphScreen : Control
     {
         PlayerProfile p = Session.Profile;
         _capacityLabel.Text = $"Research capacity: {p.ResearchCapacity}   ·   {p.ActiveResearchCount} running";
-        bool maxed = p.ResearchCapacity >= 6;
+        bool maxed = p.ResearchCapacity >= ResearchRules.MaxResearchCapacity;
         _capacityBtn.Text = maxed
             ? "capacity maxed"
             : $"Increase +1  ({ResearchRules.ResearchCapacityCost(p)} coins)";

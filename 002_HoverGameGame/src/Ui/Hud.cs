@@ -65,7 +65,7 @@ public partial class Hud : CanvasLayer
     // Scale a font size by the player's text-size setting. Labels with an
     // explicit font_size override bypass the theme's font_scale_multiplier
     // and must be scaled at this call site instead.
-    int FS(int size) => Mathf.RoundToInt(size * _textScale);
+    int ScaledFontSize(int size) => Mathf.RoundToInt(size * _textScale);
 
     public override void _Ready()
     {
@@ -82,19 +82,19 @@ public partial class Hud : CanvasLayer
 
         _banner = new Label { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center,
             AnchorRight = 1, AnchorBottom = 1 };
-        _banner.AddThemeFontSizeOverride("font_size", FS(64));
+        _banner.AddThemeFontSizeOverride("font_size", ScaledFontSize(64));
         _banner.AddThemeColorOverride("font_color", new Color(1f, 0.95f, 0.6f));
         AddChild(_banner);
 
-        _coach = new Label { HorizontalAlignment = HorizontalAlignment.Center, AnchorRight = 1, OffsetTop = FS(64) };
-        _coach.AddThemeFontSizeOverride("font_size", FS(24));
+        _coach = new Label { HorizontalAlignment = HorizontalAlignment.Center, AnchorRight = 1, OffsetTop = ScaledFontSize(64) };
+        _coach.AddThemeFontSizeOverride("font_size", ScaledFontSize(24));
         _coach.AddThemeColorOverride("font_color", new Color(0.6f, 0.85f, 1f));
         AddChild(_coach);
 
-        _event = new Label { HorizontalAlignment = HorizontalAlignment.Center, AnchorRight = 1, OffsetTop = FS(108), Visible = false };
-        _event.AddThemeFontSizeOverride("font_size", FS(44));
+        _event = new Label { HorizontalAlignment = HorizontalAlignment.Center, AnchorRight = 1, OffsetTop = ScaledFontSize(108), Visible = false };
+        _event.AddThemeFontSizeOverride("font_size", ScaledFontSize(44));
         _event.AddThemeColorOverride("font_outline_color", new Color(0, 0, 0, 0.85f));
-        _event.AddThemeConstantOverride("outline_size", FS(6));
+        _event.AddThemeConstantOverride("outline_size", ScaledFontSize(6));
         AddChild(_event);
 
         // Teratorn tracker arrow: points toward the chaser, hugging the screen edge.
@@ -121,7 +121,7 @@ public partial class Hud : CanvasLayer
 
         _assist = new Label { Visible = false };
         _assist.Text = $"⛑ DRIVING AIDS — {KeyFor("toggle_assists")} to toggle";
-        _assist.AddThemeFontSizeOverride("font_size", FS(16));
+        _assist.AddThemeFontSizeOverride("font_size", ScaledFontSize(16));
         _assist.AddThemeColorOverride("font_color", new Color(0.6f, 0.9f, 1f));
         _assist.AddThemeColorOverride("font_outline_color", new Color(0, 0, 0, 0.8f));
         _assist.AddThemeConstantOverride("outline_size", 4);
@@ -200,7 +200,7 @@ public partial class Hud : CanvasLayer
         var box = new Control { Visible = false, MouseFilter = Control.MouseFilterEnum.Ignore };
         AddChild(box);
         var tag = new Label { Position = new Vector2(24, y - 4) };
-        tag.AddThemeFontSizeOverride("font_size", FS(12));
+        tag.AddThemeFontSizeOverride("font_size", ScaledFontSize(12));
         tag.AddThemeColorOverride("font_color", new Color(1, 1, 1, 0.75f));
         tag.AddThemeColorOverride("font_outline_color", new Color(0, 0, 0, 0.7f));
         tag.AddThemeConstantOverride("outline_size", 3);
@@ -257,7 +257,7 @@ public partial class Hud : CanvasLayer
             Size = new Vector2(268, 72), MouseFilter = Control.MouseFilterEnum.Ignore,
         });
         _wardTitle = new Label { Position = new Vector2(-130, 16) };
-        _wardTitle.AddThemeFontSizeOverride("font_size", FS(18));
+        _wardTitle.AddThemeFontSizeOverride("font_size", ScaledFontSize(18));
         _wardTitle.AddThemeColorOverride("font_color", new Color(1f, 0.9f, 0.7f));
         _wardTitle.AddThemeColorOverride("font_outline_color", new Color(0, 0, 0, 0.8f));
         _wardTitle.AddThemeConstantOverride("outline_size", 4);
@@ -270,7 +270,7 @@ public partial class Hud : CanvasLayer
     ColorRect WardBar(float x, float y, Color fill, string caption)
     {
         var tag = new Label { Position = new Vector2(x, y - 2) };
-        tag.AddThemeFontSizeOverride("font_size", FS(12));
+        tag.AddThemeFontSizeOverride("font_size", ScaledFontSize(12));
         tag.AddThemeColorOverride("font_color", new Color(1, 1, 1, 0.85f));
         tag.AddThemeColorOverride("font_outline_color", new Color(0, 0, 0, 0.7f));
         tag.AddThemeConstantOverride("outline_size", 3);
@@ -495,7 +495,7 @@ public partial class Hud : CanvasLayer
     Label Corner(Vector2 pos, int size)
     {
         var l = new Label { Position = pos };
-        l.AddThemeFontSizeOverride("font_size", FS(size));
+        l.AddThemeFontSizeOverride("font_size", ScaledFontSize(size));
         l.AddThemeColorOverride("font_color", Colors.White);
         l.AddThemeColorOverride("font_outline_color", new Color(0, 0, 0, 0.7f));
         l.AddThemeConstantOverride("outline_size", 4);
@@ -661,7 +661,7 @@ public partial class Hud : CanvasLayer
 
     public void SetBanner(string text, int size = 64, Color? color = null)
     {
-        _banner.AddThemeFontSizeOverride("font_size", FS(size));
+        _banner.AddThemeFontSizeOverride("font_size", ScaledFontSize(size));
         _banner.AddThemeColorOverride("font_color", color ?? new Color(1f, 0.95f, 0.6f));
         _banner.Text = text;
     }
@@ -670,7 +670,7 @@ public partial class Hud : CanvasLayer
 
     public void ShowResults(IReadOnlyList<RaceStanding> standings, bool allFinished, string note = null)
     {
-        _banner.AddThemeFontSizeOverride("font_size", FS(28));
+        _banner.AddThemeFontSizeOverride("font_size", ScaledFontSize(28));
         var sb = new System.Text.StringBuilder();
         sb.AppendLine(allFinished ? "RESULTS" : "FINISHED");
         if (!string.IsNullOrEmpty(note)) sb.AppendLine(note);
@@ -719,13 +719,13 @@ public partial class Hud : CanvasLayer
             return;
         }
         var head = new Label { Text = title };
-        head.AddThemeFontSizeOverride("font_size", FS(22));
+        head.AddThemeFontSizeOverride("font_size", ScaledFontSize(22));
         head.AddThemeColorOverride("font_color", new Color(1f, 0.95f, 0.6f));
         _rewardsBox.AddChild(head);
         foreach (var (text, color) in rows)
         {
             var line = new Label { Text = text };
-            line.AddThemeFontSizeOverride("font_size", FS(20));
+            line.AddThemeFontSizeOverride("font_size", ScaledFontSize(20));
             line.AddThemeColorOverride("font_color", color);
             _rewardsBox.AddChild(line);
         }

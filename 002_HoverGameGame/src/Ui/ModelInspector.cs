@@ -271,7 +271,7 @@ public partial class ModelInspector : Control
         // World-space extents & mesh stats — the thing eyeballing hides (is it a hull-scale ship
         // or a scene-prop box?).
         Aabb total = default;
-        bool first = false;
+        bool haveBounds = false;
         int tris = 0, verts = 0, surfaces = 0;
         foreach (MeshInstance3D mi in Meshes(node))
         {
@@ -280,8 +280,8 @@ public partial class ModelInspector : Control
                 continue;
             }
             Aabb box = _model.GlobalTransform.AffineInverse() * mi.GlobalTransform * mi.Mesh.GetAabb();
-            total = first ? total.Merge(box) : box;
-            first = true;
+            total = haveBounds ? total.Merge(box) : box;
+            haveBounds = true;
             surfaces += mi.Mesh.GetSurfaceCount();
             for (int si = 0; si < mi.Mesh.GetSurfaceCount(); si++)
             {
@@ -289,7 +289,7 @@ public partial class ModelInspector : Control
             }
             tris += mi.Mesh.GetFaces().Length / 3;
         }
-        if (first)
+        if (haveBounds)
         {
             Vector3 c = total.GetCenter();
             _model.Position = -c;

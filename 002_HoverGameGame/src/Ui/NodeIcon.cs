@@ -24,8 +24,6 @@ public partial class NodeIcon : Control
         Repair, Overdrive, Cleanse, Research, Generic,
     }
 
-    private const float Tau = Mathf.Pi * 2f;
-
     public void Set(Glyph glyph, Color tint, Texture2D tex)
     {
         _glyph = glyph;
@@ -70,12 +68,12 @@ public partial class NodeIcon : Control
     {
         if (e == null) return Glyph.Generic;
         var best = Glyph.Generic;
-        float bd = 0.005f;
-        void C(Glyph g, float mul) { float d = Mathf.Abs(mul - 1f); if (d > bd) { bd = d; best = g; } }
-        C(Glyph.Speed, e.MaxSpeedMul);
-        C(Glyph.Thrust, e.ThrustMul);
-        C(Glyph.Handling, e.SteerMul);
-        C(Glyph.Boost, e.BoostMul);
+        float bestDeviation = 0.005f;
+        void Consider(Glyph g, float mul) { float d = Mathf.Abs(mul - 1f); if (d > bestDeviation) { bestDeviation = d; best = g; } }
+        Consider(Glyph.Speed, e.MaxSpeedMul);
+        Consider(Glyph.Thrust, e.ThrustMul);
+        Consider(Glyph.Handling, e.SteerMul);
+        Consider(Glyph.Boost, e.BoostMul);
         return best;
     }
 
@@ -110,7 +108,7 @@ public partial class NodeIcon : Control
                 DrawColoredPolygon(new[] { P(0f, -0.85f), P(0.42f, 0.05f), P(0.22f, 0.55f), P(0f, 0.3f), P(-0.22f, 0.55f), P(-0.42f, 0.05f) }, col);
                 break;
             case Glyph.Handling: // a steering wheel: ring + hub + 3 spokes -- more steer authority
-                DrawArc(c, r * 0.82f, 0f, Tau, 40, col, w, true);
+                DrawArc(c, r * 0.82f, 0f, Mathf.Tau, 40, col, w, true);
                 DrawCircle(c, r * 0.16f, col);
                 Line(c, P(0f, -0.82f)); Line(c, P(0.71f, 0.41f)); Line(c, P(-0.71f, 0.41f));
                 break;
@@ -129,7 +127,7 @@ public partial class NodeIcon : Control
                 DrawArc(c + new Vector2(0f, r * 0.1f), r * 0.4f, 3.6128316f, 5.811947f, 16, col, w * 0.8f, true);
                 break;
             case Glyph.Weapon: // a target: ring + crosshair -- increase weapon damage
-                DrawArc(c, r * 0.7f, 0f, Tau, 32, col, w, true);
+                DrawArc(c, r * 0.7f, 0f, Mathf.Tau, 32, col, w, true);
                 Line(P(0f, -1f), P(0f, -0.45f)); Line(P(0f, 0.45f), P(0f, 1f));
                 Line(P(-1f, 0f), P(-0.45f, 0f)); Line(P(0.45f, 0f), P(1f, 0f));
                 DrawCircle(c, w * 0.6f, col);
@@ -165,7 +163,7 @@ public partial class NodeIcon : Control
             default: // a small hex
                 Vector2 P6(int k) { float a = k * (Mathf.Pi / 3f) - Mathf.Pi / 2f; return P(0.82f * Mathf.Cos(a), 0.82f * Mathf.Sin(a)); }
                 Closed(P6(0), P6(1), P6(2), P6(3), P6(4), P6(5));
-                DrawArc(c, r * 0.3f, 0f, Tau, 20, col, w, true);
+                DrawArc(c, r * 0.3f, 0f, Mathf.Tau, 20, col, w, true);
                 break;
         }
     }

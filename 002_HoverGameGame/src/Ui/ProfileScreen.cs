@@ -286,7 +286,7 @@ public partial class ProfileScreen : Control
 
         var name = new Label
         {
-            Text = $"{TrackName(trackId)}   {MasteryRules.Rank(tier)} ({tier}/{5})",
+            Text = $"{TrackName(trackId)}   {MasteryRules.Rank(tier)} ({tier}/{MasteryRules.MaxTier})",
             SizeFlagsHorizontal = SizeFlags.ExpandFill,
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -383,8 +383,8 @@ public partial class ProfileScreen : Control
         bool done = Session.Profile.HasChallenge(Challenges.DailyKeyFor(c.Id, day));
         var lbl = new Label
         {
-            Text = done ? $"✓ {c.Name} — {c.Description}  (+{25} ✓)"
-                        : $"◻ {c.Name} — {c.Description}  (+{25})",
+            Text = done ? $"✓ {c.Name} — {c.Description}  (+{Challenges.DailyReward} ✓)"
+                        : $"◻ {c.Name} — {c.Description}  (+{Challenges.DailyReward})",
             AutowrapMode = TextServer.AutowrapMode.WordSmart,
         };
         lbl.AddThemeFontSizeOverride("font_size", UiTheme.Scaled(16));

@@ -77,7 +77,7 @@ public static class RewardToasts
         foreach (var ch in reward.Challenges)
             rows.Add(($"◆ {ch.Name} (+{ch.Reward})", new Color(1f, 0.85f, 0.4f)));
         foreach (var ch in reward.DailyChallenges)
-            rows.Add(($"◈ Daily: {ch.Name} (+25)", new Color(0.5f, 0.9f, 1f)));
+            rows.Add(($"◈ Daily: {ch.Name} (+{Challenges.DailyReward})", new Color(0.5f, 0.9f, 1f)));
         foreach (var id in newlyReachableTrackIds)
             rows.Add(("Unlocked: " + TrackName(id), UiTheme.Accent));
         if (researchRows != null)

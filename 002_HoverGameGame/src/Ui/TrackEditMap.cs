@@ -81,8 +81,8 @@ public partial class TrackEditMap : Godot.Control
         foreach (var o in _obstacles) Span(o.p.X, o.p.Z);
         foreach (var sc in _scenery) Span(sc.Center.X, sc.Center.Z);
         foreach (var wf in _waterfalls) Span(wf.Position.X, wf.Position.Z);
-        float pad = (maxX - minX) * 0.12f + 20f, pz = (maxZ - minZ) * 0.12f + 20f;
-        _eMinX = minX - pad; _eMaxX = maxX + pad; _eMinZ = minZ - pz; _eMaxZ = maxZ + pz;
+        float padX = (maxX - minX) * 0.12f + 20f, padZ = (maxZ - minZ) * 0.12f + 20f;
+        _eMinX = minX - padX; _eMaxX = maxX + padX; _eMinZ = minZ - padZ; _eMaxZ = maxZ + padZ;
     }
 
     void FitTransform()
@@ -157,7 +157,7 @@ public partial class TrackEditMap : Godot.Control
             var a = P(new Vector3(_eMinX, 0, _eMinZ)); var b = P(new Vector3(_eMaxX, 0, _eMaxZ));
             DrawTextureRect(_terrain, new Rect2(a, b - a), false, new GColor(1, 1, 1, 0.92f));
         }
-        float width = t.Width > 0 ? t.Width : GrabPx;
+        float width = t.Width > 0 ? t.Width : 14f;
         var font = ThemeDB.FallbackFont;
         if (_volcano is { } volcano)
         {
@@ -182,10 +182,10 @@ public partial class TrackEditMap : Godot.Control
         {
             var sc = _scenery[i];
             var p = P(sc.Center);
-            var sc2 = KindColor(sc.Kind);
-            DrawArc(p, sc.Radius * _scale, 0, Mathf.Tau, 28, new GColor(sc2.R, sc2.G, sc2.B, 0.35f), 1.5f);
+            var kindColor = KindColor(sc.Kind);
+            DrawArc(p, sc.Radius * _scale, 0, Mathf.Tau, 28, new GColor(kindColor.R, kindColor.G, kindColor.B, 0.35f), 1.5f);
             bool sHot = _dragKind == 2 && _drag == i;
-            DrawRect(new Rect2(p - new Godot.Vector2(4, 4), new Godot.Vector2(8, 8)), sc2, true);
+            DrawRect(new Rect2(p - new Godot.Vector2(4, 4), new Godot.Vector2(8, 8)), kindColor, true);
             if (sHot) DrawArc(p, 9f, 0, Mathf.Tau, 16, Godot.Colors.White, 2f);
         }
         // obstacles (colour by kind)
@@ -234,7 +234,7 @@ public partial class TrackEditMap : Godot.Control
         DrawCircle(P(t.StartPosition), 6f, new GColor(1, 1, 1, 0.95f));
         TrackFlow.TightestCornerRadius(t);
         DrawString(font, new Godot.Vector2(Pad, 24), $"EDIT {_id}  (drag dots; canyon=dark/blue, water shaded){(_dirty ? "  *unsaved*" : "")}", HorizontalAlignment.Left, -1, 16, new GColor(1, 1, 1, 0.95f));
-        DrawString(font, new Godot.Vector2(Pad, Size.Y - GrabPx), $"width {width:0} m   drag line/obstacle ●/scenery ■ handles · +buttons add an obstacle · Del removes one · SAVE writes JSON", HorizontalAlignment.Left, -1, 12, new GColor(0.8f, 0.85f, 0.9f, 0.9f));
+        DrawString(font, new Godot.Vector2(Pad, Size.Y - 14f), $"width {width:0} m   drag line/obstacle ●/scenery ■ handles · +buttons add an obstacle · Del removes one · SAVE writes JSON", HorizontalAlignment.Left, -1, 12, new GColor(0.8f, 0.85f, 0.9f, 0.9f));
     }
 
     static GColor KindColor(string kind) => kind switch

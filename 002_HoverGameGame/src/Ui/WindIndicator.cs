@@ -38,7 +38,7 @@ public partial class WindIndicator : Control
         DrawArc(centre, Radius, 0, Mathf.Tau, 40, new Color(1, 1, 1, 0.22f), 2f, true);
 
         // Wind with speed/gust blend to a hotter, longer arrow.
-        var wind = new Vector2(_dir.X, _dir.Y);
+        var wind = _dir;
         float mag = Radius * (0.35f + 0.60f * _strength01);
         var cool = new Color(0.55f, 0.80f, 1f);
         var warm = new Color(1f, 0.55f, 0.25f);
