@@ -56,8 +56,7 @@ public static class RouteChoice
             return true;
         }
         // A craft in the back half of the field takes the branch.
-        bool shortcutAhead = ctx.FieldSize > 1 && ctx.Position * 2 > ctx.FieldSize + 1;
-        return shortcutAhead;
+        return ctx.FieldSize > 1 && ctx.Position * 2 > ctx.FieldSize + 1;
     }
 
     /// <summary>

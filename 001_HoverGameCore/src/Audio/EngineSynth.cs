@@ -117,8 +117,7 @@ public sealed class EngineSynth
 
             // Steering brace and lateral load slew on a short tau so a hard bank feels
             // responsive but never clicks.
-            const float SteerTau = 0.18f;
-            float coefS = dt / SteerTau;
+            float coefS = dt / LoadTau;
             if (coefS > 1f) coefS = 1f;
             _steer += (_steerTarget - _steer) * coefS;
             _lateral += (_lateralTarget - _lateral) * coefS;
@@ -144,8 +143,7 @@ public sealed class EngineSynth
             float white = NextWhite();
             float lpCoef = 0.04f + 0.15f * rev;
             _noiseLow += lpCoef * (white - _noiseLow);
-            float noiseLow = _noiseLow;
-            float noiseBand = white - noiseLow;
+            float noiseBand = white - _noiseLow;
             _noiseBand += NoiseBandCoef * (noiseBand - _noiseBand);
             float grit = _noiseBand * v.NoiseMix * (0.30f + 0.70f * rev);
 
@@ -156,8 +154,8 @@ public sealed class EngineSynth
             float grind = 0f;
             if (transient > 0.12f)
             {
-                float whiteSq = white * white * white;
-                grind = whiteSq * (transient - 0.12f) * 1.6f;
+                float whiteCubed = white * white * white;
+                grind = whiteCubed * (transient - 0.12f) * 1.6f;
             }
             float contactGrind = noiseBand * (_lateral * 0.9f + _steer * 0.45f);
             float noiseSum = grit + grind + contactGrind;
@@ -181,7 +179,7 @@ public sealed class EngineSynth
             // Output level: quiet at idle, climbing with the audible rev and further with boost.
             // The signal sits a bit hot so tanh does real grinding.
             float level = 0.16f + 0.84f * boostRev;
-            float sigraw = (body * DecayTau + noiseSum * 0.5f + whirr * 0.25f) * pulse * level;
+            float sigraw = (body * 0.55f + noiseSum * 0.5f + whirr * 0.25f) * pulse * level;
             buffer[i] = Tanh(sigraw);
 
             // Phase advance and wrap.

@@ -20,7 +20,7 @@ public static class Artifacts
                          "the first hint that the ancients flew.")
     };
 
-    private static readonly Dictionary<string, Artifact> ById_ = BuildIndex();
+    private static readonly Dictionary<string, Artifact> IndexById = BuildIndex();
     private static Dictionary<string, Artifact> BuildIndex()
     {
         var d = new Dictionary<string, Artifact>(StringComparer.Ordinal);
@@ -29,7 +29,7 @@ public static class Artifacts
     }
 
     public static Artifact? ById(string id)
-        => ById_.TryGetValue(id, out var a) ? a : null;
+        => IndexById.TryGetValue(id, out var a) ? a : null;
 
     public static string NameOf(string id)
         => ById(id)?.Name ?? id;

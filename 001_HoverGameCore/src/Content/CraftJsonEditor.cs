@@ -18,11 +18,11 @@ public static class CraftJsonEditor
 
         // every top-level key closes its line on the example file ("socketOverrides": {), so the indentation
         // of the first quote after the root brace is the top-level indent — reuse it for the block.
-        int fq = json.IndexOf('"', root + 1);
-        int ls = fq >= 0 ? json.LastIndexOf('\n', fq) : -1;
-        string key = ls >= 0 && fq > ls ? json.Substring(ls + 1, fq - ls - 1) : "  ";
+        int firstQuote = json.IndexOf('"', root + 1);
+        int lineStart = firstQuote >= 0 ? json.LastIndexOf('\n', firstQuote) : -1;
+        string indent = lineStart >= 0 && firstQuote > lineStart ? json.Substring(lineStart + 1, firstQuote - lineStart - 1) : "  ";
 
-        string block = BuildObject(overrides, key);
+        string block = BuildObject(overrides, indent);
         int keyIx = FindKey(json, "socketOverrides");
         if (keyIx >= 0)
         {
@@ -35,7 +35,7 @@ public static class CraftJsonEditor
         }
 
         // key absent: insert the block as the first top-level key
-        result = json.Substring(0, root + 1) + $"\n{key}\"socketOverrides\": {block}," + json.Substring(root + 1);
+        result = json.Substring(0, root + 1) + $"\n{indent}\"socketOverrides\": {block}," + json.Substring(root + 1);
         return true;
     }
 

@@ -85,14 +85,14 @@ public static class RoadGroundProfile
 
         // Non-bridge sections whose centerline terrain lies below the water surface at both
         // ends are skipped.
-        float? deck = track.Water?.Level;
+        float? waterLevel = track.Water?.Level;
 
         for (int i = 0; i < steps; i++)
         {
             int j = (i + 1) % m;
             // Both ends must lie more than 0.2 below the water level for the section to be
             // skipped.
-            if (!bridge && deck is { } d
+            if (!bridge && waterLevel is { } d
                 && field.Height(cxz[i].X, cxz[i].Y) < d - 0.2f
                 && field.Height(cxz[j].X, cxz[j].Y) < d - 0.2f)
             {

@@ -87,11 +87,11 @@ public sealed record SharedGhost(
     internal Dto ToDto()
     {
         var f = new List<float>(Frames.Count * 3);
-        foreach (var i in Frames)
+        foreach (var frame in Frames)
         {
-            f.Add(i.Throttle);
-            f.Add(i.Steer);
-            f.Add((i.Boost ? BoostFlag : 0) | (i.Brake ? BrakeFlag : 0));
+            f.Add(frame.Throttle);
+            f.Add(frame.Steer);
+            f.Add((frame.Boost ? BoostFlag : 0) | (frame.Brake ? BrakeFlag : 0));
         }
         return new Dto { P = PlayerId, Nm = Name, T = TrackId, C = CraftId, S = Time, F = f };
     }

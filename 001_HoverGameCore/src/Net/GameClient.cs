@@ -487,9 +487,9 @@ public sealed class GameClient
 
         float grabTimer = s.GrabTimer;
         intent = CraftAbilities.ApplyStatus(ref s, in intent, dt, _loadout.Shield?.Capacity ?? 0f, _loadout.Shield?.Recharge ?? 0f);
-        var ward = _track.Teratorn;
-        if (ward != null && ward.GrabSetbackMeters > 0f)
-            CraftFeatures.ApplyTeratornGrabRelease(_track, ref s, _hoverHeight, ward.GrabSetbackMeters, grabTimer);
+        var teratorn = _track.Teratorn;
+        if (teratorn != null && teratorn.GrabSetbackMeters > 0f)
+            CraftFeatures.ApplyTeratornGrabRelease(_track, ref s, _hoverHeight, teratorn.GrabSetbackMeters, grabTimer);
 
         s = _sim.Step(s, intent, dt);
 
@@ -505,11 +505,11 @@ public sealed class GameClient
         if (quake != null && quake.Period > 0f)
             CraftFeatures.ApplyEarthquake(quake, ref s, dt, worldTick);
 
-        if (ward != null)
+        if (teratorn != null)
         {
             var target = new TeratornTarget(s.Position, s.Velocity, true, 0f, 0, false, TeratornEncounter.InBore(_track, s.Position));
             var targets = new Span<TeratornTarget>(ref target);
-            int count = TeratornEncounter.CountFor(ward, _roster.Entries.Length);
+            int count = TeratornEncounter.CountFor(teratorn, _roster.Entries.Length);
             if (_teratorns.Length != count) _teratorns = new TeratornState[count];
             for (int i = 0; i < count; i++)
             {

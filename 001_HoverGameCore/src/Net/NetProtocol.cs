@@ -456,7 +456,7 @@ namespace HoverGame.Core.Net
             }
             // Destroyed track obstacles (gate indices). Trailing like the other rosters.
             w.Write((byte)snap.DestroyedObstacles.Length);
-            foreach (int gateIndex in snap.DestroyedObstacles) w.Write(gateIndex);
+            foreach (int obstacleIndex in snap.DestroyedObstacles) w.Write(obstacleIndex);
             return stream.ToArray();
         }
 
@@ -496,23 +496,23 @@ namespace HoverGame.Core.Net
                     float remaining = r.ReadSingle();
                     zones[i] = new HazardZone(zid, zowner, kind, pos, radius, strength, remaining);
                 }
-                // Live packets: id, firer, position, velocity, radius, impulse, damage, remaining,
+                // Live projectiles: id, firer, position, velocity, radius, impulse, damage, remaining,
                 // turn rate, blast radius.
-                int packetCount = r.ReadByte();
-                var packets = new Projectile[packetCount];
-                for (int i = 0; i < packetCount; i++)
+                int projectileCount = r.ReadByte();
+                var projectiles = new Projectile[projectileCount];
+                for (int i = 0; i < projectileCount; i++)
                 {
                     int pid = r.ReadInt32();
                     int firer = r.ReadInt32();
                     var pos = ReadVec3(r);
                     var vel = ReadVec3(r);
-                    float pr = r.ReadSingle();
+                    float projRadius = r.ReadSingle();
                     float imp = r.ReadSingle();
                     float damage = r.ReadSingle();
                     float rem = r.ReadSingle();
                     float turn = r.ReadSingle();
                     float blast = r.ReadSingle();
-                    packets[i] = new Projectile(pid, firer, pos, vel, pr, imp, damage, rem, turn, blast);
+                    projectiles[i] = new Projectile(pid, firer, pos, vel, projRadius, imp, damage, rem, turn, blast);
                 }
                 // Trailing old format: a payload that stops here is a snapshot from a pre-escort
                 // server, which reads back as "no escort".
@@ -571,7 +571,7 @@ namespace HoverGame.Core.Net
                         }
                     }
                 }
-                snap = new WorldSnapshot(serverTick, ack, entrants, phase, phaseSeconds, zones, packets, escort, rockfalls, shots, perks, destroyed);
+                snap = new WorldSnapshot(serverTick, ack, entrants, phase, phaseSeconds, zones, projectiles, escort, rockfalls, shots, perks, destroyed);
                 return true;
             }
             catch (EndOfStreamException) { return false; }

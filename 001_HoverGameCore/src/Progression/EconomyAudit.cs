@@ -135,7 +135,7 @@ public static class EconomyAudit
     /// races, summed over the tracks: one tier per two races, at most five.</summary>
     public static long MasterySinkAvailable(int racesPerTrack, int trackCount)
     {
-        int tiers = System.Math.Min(5, racesPerTrack / 2);
+        int tiers = System.Math.Min(MasteryRules.MaxTier, racesPerTrack / MasteryRules.RacesPerTier);
         long perTrack = 0;
         for (int t = 1; t <= tiers; t++) perTrack += MasteryRules.CostFor(t);
         return perTrack * System.Math.Max(0, trackCount);

@@ -61,10 +61,10 @@ namespace HoverGame.Core.Progression
             if (t.Obstacles.Count > 0) c += 0.15f;
             if (t.Survival != null)   c += 0.2f;
             if (t.Water != null)     c += 0.1f;
-            if (t.Weather != null)   c += EasyTaperRate;
-            if (t.Terrain != null)   c += EasyTaperRate;
+            if (t.Weather != null)   c += 0.05f;
+            if (t.Terrain != null)   c += 0.05f;
             if (t.Waypoints.Count > 12) c += 0.1f;              // richer layouts pay a bit more
-            if (t.Laps > 1)         c += EasyTaperRate * (t.Laps - 1); // extra laps = lead changes
+            if (t.Laps > 1)         c += 0.05f * (t.Laps - 1); // extra laps = lead changes
             return c;
         }
 
@@ -89,10 +89,10 @@ namespace HoverGame.Core.Progression
             if (o.IsFreeTier) gross = (int)System.Math.Round(gross * FreeTierTaper(profile.UnlockedTrackCount), System.MidpointRounding.AwayFromZero);
 
             int repairs = System.Math.Min(RepairCost(o), gross);
-            int withheld = gross - repairs;       // the purse left after repairs
+            int raceCoins = gross - repairs;       // the purse left after repairs
             // Free-tier races always pay at least a FreeTierFloor so a modest grind
             // still feels rewarding early on; harder tracks are where real earnings live.
-            if (o.IsFreeTier) withheld = System.Math.Max(withheld, FreeTierFloor);
+            if (o.IsFreeTier) raceCoins = System.Math.Max(raceCoins, FreeTierFloor);
 
             var earned = new System.Collections.Generic.List<Achievement>();
             int bounties = 0;
@@ -105,7 +105,7 @@ namespace HoverGame.Core.Progression
             // Weekly and daily challenges share one settling pass; only the key and the
             // reward differ per cadence.
             var weeklyEarned = new System.Collections.Generic.List<Challenge>();
-            int weeklyCoins = PayPeriodChallenges(Challenges.ActiveFor(o.WeekId, 3),
+            int weeklyCoins = PayPeriodChallenges(Challenges.ActiveFor(o.WeekId, Challenges.ActiveCount),
                 o.WeekId, Challenges.KeyFor, c => c.Reward, o, profile, weeklyEarned);
 
             var dailyEarned = new System.Collections.Generic.List<Challenge>();
@@ -115,11 +115,10 @@ namespace HoverGame.Core.Progression
                 dailyCoins = PayPeriodChallenges(new[] { today }, o.DayId, Challenges.DailyKeyFor,
                     _ => Challenges.DailyReward, o, profile, dailyEarned);
 
-            int purse = withheld + bounties + weeklyCoins + dailyCoins;
+            int purse = raceCoins + bounties + weeklyCoins + dailyCoins;
             profile.AddCoins(purse);
-            var summary = new RewardSummary(withheld, bounties, earned, weeklyCoins, weeklyEarned,
+            return new RewardSummary(raceCoins, bounties, earned, weeklyCoins, weeklyEarned,
                 dailyCoins, dailyEarned, repairs);
-            return summary;
 
         }
 

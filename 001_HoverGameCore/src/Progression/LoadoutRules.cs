@@ -80,7 +80,7 @@ public static class LoadoutRules
         if (research == null) return VisualResearch.None;
         int sum = 0;
         foreach (var n in research.Nodes) if (n.TrailPower > 0 && profile.HasResearched(n.Id)) sum += n.TrailPower;
-        return new VisualResearch(Math.Min(sum, 3));
+        return new VisualResearch(Math.Min(sum, VisualResearch.MaxTier));
     }
 
     /// <summary>Dropped (→ "") unless the requested finish is owned on a card's finish node still in the catalog.</summary>
@@ -110,7 +110,7 @@ public static class LoadoutRules
         string id = profile.GetEquipped(craftId, "distraction");
         var node = catalog.ById(id);
         if (node is not { Consumable: true }) return -1;
-        return Math.Clamp(profile.GetStock(id), 0, 99);
+        return Math.Clamp(profile.GetStock(id), 0, UpgradeRules.MaxStock);
     }
 
     static int WeaponAmmo(UpgradeCatalog catalog, PlayerProfile profile, string craftId, string slotKey)
@@ -118,7 +118,7 @@ public static class LoadoutRules
         string id = profile.GetEquipped(craftId, slotKey);
         var node = catalog.ById(id);
         if (node is not { Consumable: true }) return -1;
-        return Math.Clamp(profile.GetStock(id), 0, 99);
+        return Math.Clamp(profile.GetStock(id), 0, UpgradeRules.MaxStock);
     }
 
     /// <summary>-1 unlimited for affordance; else clamped stock.</summary>
@@ -127,7 +127,7 @@ public static class LoadoutRules
         string id = profile.GetEquipped(craftId, "perk");
         var node = catalog.ById(id);
         if (node is not { Consumable: true }) return -1;
-        return Math.Clamp(profile.GetStock(id), 0, 99);
+        return Math.Clamp(profile.GetStock(id), 0, UpgradeRules.MaxStock);
     }
 
     /// <summary>Legacy alias: the equipped decoration's render-key id, or "" if unusable.</summary>
@@ -185,18 +185,18 @@ public static class LoadoutRules
                 case "weapon":
                     if (e.ProjSpeed > 0f)
                     {
-                        int unlimited = node.Consumable ? 99 : -1;                // D-E: slot unlimit cap
-                        p = p == null ? new ProjectileEffect(e.ProjSpeed, e.ProjRadius, e.ProjLifetime, e.Impulse, e.Cooldown, e.Damage, e.ProjTurnRate, e.ProjBlastRadius, unlimited)
+                        int ammoCap = node.Consumable ? UpgradeRules.MaxStock : -1;                // the slot's ammo cap
+                        p = p == null ? new ProjectileEffect(e.ProjSpeed, e.ProjRadius, e.ProjLifetime, e.Impulse, e.Cooldown, e.Damage, e.ProjTurnRate, e.ProjBlastRadius, ammoCap)
                             : new ProjectileEffect(Max(p.Speed, e.ProjSpeed), Max(p.Radius, e.ProjRadius),
                                 Max(p.Lifetime, e.ProjLifetime), Max(p.Impulse, e.Impulse), Min(p.Cooldown, e.Cooldown), Max(p.Damage, e.Damage), Max(p.TurnRate, e.ProjTurnRate), Max(p.BlastRadius, e.ProjBlastRadius),
-                                p.Ammo >= 0 && unlimited >= 0 ? Math.Max(p.Ammo, unlimited) : -1);
+                                p.Ammo >= 0 && ammoCap >= 0 ? Math.Max(p.Ammo, ammoCap) : -1);
                     }
                     else
                     {
-                        int unlimited = node.Consumable ? 99 : -1;                // D-E
-                        w = w == null ? new WeaponEffect(e.Range, e.ConeDegrees, e.Impulse, e.Cooldown, e.Damage, unlimited)
+                        int ammoCap = node.Consumable ? UpgradeRules.MaxStock : -1;
+                        w = w == null ? new WeaponEffect(e.Range, e.ConeDegrees, e.Impulse, e.Cooldown, e.Damage, ammoCap)
                             : new WeaponEffect(Max(w.Range, e.Range), Max(w.ConeDegrees, e.ConeDegrees), Max(w.Impulse, e.Impulse), Min(w.Cooldown, e.Cooldown), Max(w.Damage, e.Damage),
-                                w.Ammo >= 0 && unlimited >= 0 ? Math.Max(w.Ammo, unlimited) : -1);
+                                w.Ammo >= 0 && ammoCap >= 0 ? Math.Max(w.Ammo, ammoCap) : -1);
                     }
                     break;
                 case "shield":
@@ -205,19 +205,19 @@ public static class LoadoutRules
                     break;
                 case "distraction":
                     {
-                        int unlimited = node.Consumable ? 99 : -1;                // D-E
-                        d = d == null ? new DistractionEffect(e.Radius, e.Lifetime, e.SlowFactor, e.Cooldown, e.SpawnOffset, unlimited, HazardKind.Smoke)
+                        int ammoCap = node.Consumable ? UpgradeRules.MaxStock : -1;
+                        d = d == null ? new DistractionEffect(e.Radius, e.Lifetime, e.SlowFactor, e.Cooldown, e.SpawnOffset, ammoCap, HazardKind.Smoke)
                             : new DistractionEffect(Max(d.Radius, e.Radius), Max(d.Lifetime, e.Lifetime),
                                 Max(d.SlowFactor, e.SlowFactor), Min(d.Cooldown, e.Cooldown), Max(d.SpawnOffset, e.SpawnOffset),
-                                d.Ammo >= 0 && unlimited >= 0 ? Math.Max(d.Ammo, unlimited) : -1, HazardKind.Smoke);
+                                d.Ammo >= 0 && ammoCap >= 0 ? Math.Max(d.Ammo, ammoCap) : -1, HazardKind.Smoke);
                         break;
                     }
                 case "perk":
                     {
-                        int unlimited = node.Consumable ? 99 : -1;                // D-E
-                        perk = perk == null ? new PerkEffect(e.PerkMagnitude, e.Cooldown, unlimited, PerkKind.Repair)
+                        int ammoCap = node.Consumable ? UpgradeRules.MaxStock : -1;
+                        perk = perk == null ? new PerkEffect(e.PerkMagnitude, e.Cooldown, ammoCap, PerkKind.Repair)
                             : new PerkEffect(Max(perk.Magnitude, e.PerkMagnitude), Min(perk.Cooldown, e.Cooldown),
-                                perk.Ammo >= 0 && unlimited >= 0 ? Math.Max(perk.Ammo, unlimited) : -1, PerkKind.Repair);
+                                perk.Ammo >= 0 && ammoCap >= 0 ? Math.Max(perk.Ammo, ammoCap) : -1, PerkKind.Repair);
                         break;
                     }
             }
